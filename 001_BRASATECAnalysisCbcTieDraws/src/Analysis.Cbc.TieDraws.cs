@@ -1,0 +1,981 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
+using System.Threading.Tasks;
+using BRASATEC.Analysis.Cbc.Constraints;
+using BRASATEC.Analysis.Conjoint.Core;
+using BRASATEC.Analysis.Utilities.Abstractions;
+using BRASATEC.Data.Conjoint.Attributes.Abstractions;
+using BRASATEC.Data.Conjoint.Attributes.Core.Extensions;
+using BRASATEC.Data.VariableCoding.Abstractions;
+using BRASATEC.Extensions.Core;
+using BRASATEC.Files.Writers.Conjoint.LegacyHbu;
+using BRASATEC.Files.Writers.Csv;
+using BRASATEC.Shared.OperationResult;
+using BRASATEC.Shared.Progress.Abstractions;
+
+namespace BRASATEC.Analysis.Cbc.TieDraws
+{
+    /// <summary>
+    /// Reads each respondent's utility draws, repairs every draw against the ordering constraints,
+    /// averages the repaired draws, and writes one row per respondent to a legacy scores file and a
+    /// CSV file. Instances keep per-run state in fields, so one instance must not run two jobs at
+    /// once.
+    /// </summary>
+    public class CbcTieDraws
+    {
+        /// <summary>
+        /// Upper bound on repair passes, used both by Constrain and by the per-interaction repair
+        /// loops; reaching it is treated as failure and throws.
+        /// </summary>
+        private const int MaxTries = 10000;
+
+        private readonly IAttributeModel _attributeModel;
+        private readonly bool _hasNoneUtility;
+        private readonly IList<CbcConstraint> _constraints;
+
+        private int _attributeCount;
+        private int[] _levelCounts;
+        /// <summary>
+        /// Square matrix indexed by attribute. The diagonal holds the coding of each attribute: +1
+        /// means one value per level, -1 means a single value, 0 means no values in the draw. An
+        /// off-diagonal 1 marks an interaction between the two attributes.
+        /// </summary>
+        private int[][] _effects;
+        private int _totalInteractionTerms;
+        private bool[] _attHasInteraction;
+
+        private int[] _violations;
+        /// <summary>
+        /// Working copy of the current draw, one row per attribute plus a final row that holds all
+        /// interaction terms. The constraint repairs edit this row set in place.
+        /// </summary>
+        private double[][] _respondentPartWorthSums;
+
+        public CbcTieDraws(IAttributeModel attributeModel, bool hasNoneUtility, IList<CbcConstraint> constraints)
+        {
+            _attributeModel = attributeModel ?? throw new ArgumentNullException(nameof(attributeModel), "Invalid attribute model");
+            _hasNoneUtility = hasNoneUtility;
+            // A null constraint list is treated as empty. The draws are then only averaged, and no
+            // violation report is written.
+            _constraints = constraints ?? new List<CbcConstraint>();
+        }
+
+        public async Task<OperationResult<string>> RunAsync(IUtilityDrawsProvider draws, string strHbuOut, string strCsvOut, CultureInfo locale, IProgress<ProgressUpdate> progress, CancellationToken cancellationToken)
+        {
+            LegacyUtilityFileWriter newhbu = null;
+            CsvFileWriter newcsv = null;
+
+            var strResults = string.Empty;
+
+            try
+            {
+                var model = _attributeModel;
+                InitializeMembers(model);
+
+                strResults = "Enforcing constraints by tying draws\n---------------------------------------------";
+
+                var iDrawsPerResp = draws.DrawCount;
+                strResults += string.Format("\n\nThere are {0} draws per respondent.", iDrawsPerResp);
+
+                // check crucial dimension
+                var expectedUtilityCount = model.GetCodedParameterCount(VariableCodingMethod.Effects, true, _hasNoneUtility);
+                // The draw layout is read strictly by position, so a count mismatch would shift
+                // every value after it. Failing here stops before any output file is created.
+                if (draws.UtilityCount != expectedUtilityCount)
+                {
+                    throw new Exception(
+                        $"The draw file contains {draws.UtilityCount} utilities, but the attribute settings would result in {expectedUtilityCount} expected utiliites.  Please check your attribute settings and try again.");
+                }
+
+                newhbu = new LegacyUtilityFileWriter(strHbuOut);
+                newhbu.WriteHeader(_attributeModel, _hasNoneUtility);
+
+                newcsv = new CsvFileWriter(strCsvOut, locale);
+
+                var headers = new List<string>();
+                headers.AddRange(new[] { "Respondent", "Fit Statistic (RLH)" });
+                headers.AddRange(_attributeModel.GetExpandedVariableLabels(_hasNoneUtility, false));
+                newcsv.WriteRecord(headers);
+
+                strResults += "\nTiedraws HBU file: " + strHbuOut;
+                strResults += "\nTiedraws CSV file: " + strCsvOut;
+                _violations = new int[_constraints.Count];
+
+                // zero matrix to accumulate part worth sums
+                // initialize part worth matrix
+                _respondentPartWorthSums = new double[_attributeCount + 1][];
+                var aadPartWorthSum = new double[_attributeCount + 1][];
+                for (var i = 0; i < _attributeCount; i++)
+                {
+                    if (_effects[i][i] > 0)
+                    {
+                        _respondentPartWorthSums[i] = new double[_levelCounts[i]];
+                        aadPartWorthSum[i] = new double[_levelCounts[i]];
+                    }
+                    else if (_effects[i][i] < 0)
+                    {
+                        _respondentPartWorthSums[i] = new double[1];
+                        aadPartWorthSum[i] = new double[1];
+                    }
+                    else
+                    {
+                        _respondentPartWorthSums[i] = Array.Empty<double>();
+                        aadPartWorthSum[i] = Array.Empty<double>();
+                    }
+                }
+
+                _respondentPartWorthSums[_attributeCount] = new double[_totalInteractionTerms];
+                aadPartWorthSum[_attributeCount] = new double[_totalInteractionTerms];
+
+                var respondentsCompleted = 0;
+                var respIds = (await draws.GetRespondentIdsAsync(cancellationToken).ConfigureAwait(false)).AsArray();
+                foreach (var id in respIds)
+                {
+                    // The sums start from zero for each respondent. The working matrix is not
+                    // cleared, because every slot in it is overwritten by each draw.
+                    aadPartWorthSum.InitializeZero();
+
+                    var iRespNum = respondentsCompleted + 1;
+                    var dNoneUtil = 0.0;
+                    var dNoneUtilSum = 0.0;
+                    var dFit = 0.0;
+                    for (var iDraw = 0; iDraw < iDrawsPerResp; iDraw++)
+                    {
+                        var record = await draws.GetDrawAsync(id, iDraw, cancellationToken).ConfigureAwait(false);
+
+                        // The respondent number falls back to the processing position (1-based)
+                        // unless the record ID parses as a positive integer. The ID of the last
+                        // draw wins.
+                        if (record.ID.IsPositiveInteger())
+                        {
+                            iRespNum = Convert.ToInt32(record.ID);
+                        }
+
+                        // transfer the fit
+                        dFit = record.Fit;
+
+                        // copy the part worths that we care about
+                        var q = 0;
+                        for (var i = 0; i < _attributeCount; i++)
+                        {
+                            if (_effects[i][i] > 0)
+                            {
+                                for (var j = 0; j < _levelCounts[i]; j++)
+                                {
+                                    _respondentPartWorthSums[i][j] = record.Utilities[q++];
+                                }
+                            }
+                            else if (_effects[i][i] < 0)
+                            {
+                                _respondentPartWorthSums[i][0] = record.Utilities[q++];
+                            }
+                        }
+
+                        for (var i = 0; i < _totalInteractionTerms; i++)
+                        {
+                            _respondentPartWorthSums[_attributeCount][i] = record.Utilities[q++];
+                        }
+
+                        if (_hasNoneUtility)
+                        {
+                            dNoneUtil = record.Utilities[q++];
+                        }
+
+                        // count and possibly fix the constraint violations
+                        CountViolations();
+                        Constrain();
+
+                        // keep track of the utility sums
+                        for (var i = 0; i < _attributeCount; i++)
+                        {
+                            if (_effects[i][i] > 0)
+                            {
+                                for (var j = 0; j < _levelCounts[i]; j++)
+                                {
+                                    aadPartWorthSum[i][j] += _respondentPartWorthSums[i][j];
+                                }
+                            }
+                            else if (_effects[i][i] < 0)
+                            {
+                                aadPartWorthSum[i][0] += _respondentPartWorthSums[i][0];
+                            }
+                        }
+
+                        for (var i = 0; i < _totalInteractionTerms; i++)
+                        {
+                            aadPartWorthSum[_attributeCount][i] += _respondentPartWorthSums[_attributeCount][i];
+                        }
+
+                        if (_hasNoneUtility)
+                        {
+                            dNoneUtilSum += dNoneUtil;
+                        }
+                    }
+
+                    var adWorthUtils = new List<double>();
+                    for (var i = 0; i < _attributeCount; i++)
+                    {
+                        if (_effects[i][i] > 0)
+                        {
+                            for (var j = 0; j < _levelCounts[i]; j++)
+                            {
+                                // Each output value is the mean over draws of the repaired value.
+                                // For example, repaired draws of 1.0, 0.5 and 0.0 give 0.5. If
+                                // DrawCount is zero, the division gives NaN.
+                                adWorthUtils.Add(aadPartWorthSum[i][j] / Convert.ToDouble(iDrawsPerResp));
+                            }
+                        }
+                        else if (_effects[i][i] < 0)
+                        {
+                            adWorthUtils.Add(aadPartWorthSum[i][0] / Convert.ToDouble(iDrawsPerResp));
+                        }
+                    }
+
+                    for (var i = 0; i < _totalInteractionTerms; i++)
+                    {
+                        adWorthUtils.Add(aadPartWorthSum[_attributeCount][i] / Convert.ToDouble(iDrawsPerResp));
+                    }
+
+                    if (_hasNoneUtility)
+                    {
+                        adWorthUtils.Add(dNoneUtilSum / Convert.ToDouble(iDrawsPerResp));
+                    }
+
+                    newhbu.WriteRespondent(iRespNum, dFit, _hasNoneUtility, adWorthUtils.ToArray());
+
+                    var records = new List<object>();
+                    records.AddRange(new object[] { iRespNum, dFit });
+                    foreach (var dVal in adWorthUtils)
+                    {
+                        records.Add(dVal);
+                    }
+
+                    newcsv.WriteRecord(records);
+                    respondentsCompleted++;
+                    progress.Report(new ProgressUpdate(Convert.ToDouble(respondentsCompleted) / Convert.ToDouble(respIds.Length), $"Processing respondent {iRespNum}..."));
+                    // Cancellation is checked only after a respondent is fully written, so both
+                    // files always end on a complete respondent.
+                    cancellationToken.ThrowIfCancellationRequested();
+                }
+
+                strResults += string.Format("\n\nThere were {0} respondents processed.", respondentsCompleted);
+
+                if (_constraints.Count > 0)
+                {
+                    strResults += string.Format("\n\nConstraint\t\tViolations Fixed (%)\n-----------------------------------------------------");
+                    var totalViolations = 0;
+                    for (var i = 0; i < _constraints.Count; i++)
+                    {
+                        totalViolations += _violations[i];
+                        // This is the percent of draws, across all respondents, in which the
+                        // constraint was broken. For example, 30 violations over 10 respondents
+                        // with 20 draws each gives 30/10/20*100 = 15.0.
+                        var constraintPercent = _violations[i] / Convert.ToDouble(respondentsCompleted) / Convert.ToDouble(iDrawsPerResp) * 100;
+                        switch (_constraints[i].Type)
+                        {
+                            case CbcConstraintType.LEVEL:
+                                {
+                                    var c = (CbcLevelConstraint)_constraints[i];
+                                    // The report adds 1 to attribute and level numbers, but
+                                    // CountViolations and Constrain subtract 1 from the same
+                                    // properties. These numbers are displayed as given.
+                                    strResults += $"\n{c.Attribute + 1}, {c.Level1 + 1} > {c.Level2 + 1}\t\t{constraintPercent,10:F1}";
+                                    break;
+                                }
+                            case CbcConstraintType.LINEAR_TO_ZERO:
+                                {
+                                    var c = (CbcLinearZeroConstraint)_constraints[i];
+                                    strResults += $"\n{c.Attribute + 1} {(c.Comparator == CbcConstraintComparator.ASCENDING ? ">" : "<")} zero\t\t{constraintPercent,10:F1}";
+                                    break;
+                                }
+                            case CbcConstraintType.TWO_LINEARS:
+                                {
+                                    var c = (CbcTwoLinearsConstraint)_constraints[i];
+                                    strResults += $"\n{c.Attribute1 + 1} {(c.Comparator == CbcConstraintComparator.ASCENDING ? ">" : "<")} {c.Attribute2 + 1}\t\t{constraintPercent,10:F1}";
+                                    break;
+                                }
+                            default:
+                                throw new Exception("Unknown constraint type");
+                        }
+                    }
+
+                    var dAverageOverall = 0.0;
+                    if (_constraints.Count * respondentsCompleted * iDrawsPerResp > 0)
+                    {
+                        // This is the overall violation rate across all constraints. The product
+                        // guard prevents a 0/0 result when there are no respondents or no draws.
+                        dAverageOverall = 100.0 * Convert.ToDouble(totalViolations) / Convert.ToDouble(_constraints.Count * respondentsCompleted * iDrawsPerResp);
+                    }
+
+                    var averagePer = 0.0;
+                    if (respondentsCompleted > 0 && iDrawsPerResp > 0)
+                    {
+                        // This is the mean number of violations per draw summed over all
+                        // constraints. For example, 30 violations over 200 draws gives 0.15.
+                        averagePer = Convert.ToDouble(totalViolations) / Convert.ToDouble(respondentsCompleted) / Convert.ToDouble(iDrawsPerResp);
+                    }
+
+                    strResults += $"\n\nAverage Percent  = {dAverageOverall,7:F2}\nAverage per Draw = {averagePer,7:F2}";
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                strResults += "\n**Canceled";
+                return new OperationResult<string>(OperationResultStatus.Canceled, null, strResults);
+            }
+            catch (Exception exception)
+            {
+                // Any failure returns only the message, and the partial report is dropped. The
+                // finally block still closes whatever writers were opened, so partial files may
+                // remain on disk.
+                return new OperationResult<string>(OperationResultStatus.Error, exception.Message, null);
+            }
+            finally
+            {
+                newhbu?.Close();
+                newcsv?.Close();
+            }
+
+            return new OperationResult<string>(OperationResultStatus.Success, null, strResults);
+        }
+
+        /// <summary>
+        /// Builds the coding matrix and counts the interaction terms. This must run before any part
+        /// worth storage is sized.
+        /// </summary>
+        private void InitializeMembers(IAttributeModel model)
+        {
+            _attributeCount = model.Count;
+            _levelCounts = new int[_attributeCount];
+            _totalInteractionTerms = 0;
+            var attSettings = new AttributeCodingMethod[_attributeCount];
+            for (var i = 0; i < _attributeCount; i++)
+            {
+                attSettings[i] = model.AttributeCodingMethods[i];
+                _levelCounts[i] = model[i].Count;
+            }
+
+            _effects = MatrixExtensions.AllocateMatrix<int>(_attributeCount);
+            for (var i = 0; i < _attributeCount; i++)
+            {
+                switch (attSettings[i])
+                {
+                    case AttributeCodingMethod.None:
+                        continue;
+                    case AttributeCodingMethod.Linear:
+                        continue;
+                    case AttributeCodingMethod.LinearNegatives:
+                        continue;
+                    case AttributeCodingMethod.Items:
+                        _effects[i][i] = +1;
+                        continue;
+                    case AttributeCodingMethod.Effects:
+                        _effects[i][i] = -1;
+                        continue;
+                    case AttributeCodingMethod.EffectsPenalty:
+                        _effects[i][i] = -1;
+                        continue;
+                    default:
+                        continue;
+                }
+            }
+
+            _attHasInteraction = new bool[_attributeCount];
+            for (var i = 0; i < model.Interactions.Count; i++)
+            {
+                var interaction = model.Interactions[i];
+                // The matrix is symmetric off the diagonal, so an interaction can be looked up
+                // from either attribute.
+                _effects[interaction.Attribute1][interaction.Attribute2] = 1;
+                _effects[interaction.Attribute2][interaction.Attribute1] = 1;
+
+                _attHasInteraction[interaction.Attribute1] = true;
+                _attHasInteraction[interaction.Attribute2] = true;
+
+                // A -1 or 0 attribute adds a factor of 1 to the interaction term count. For
+                // example, an attribute with 3 levels (+1) crossed with a single-value attribute
+                // (-1) adds 3 terms, and two +1 attributes with 3 and 4 levels add 12.
+                var level1Count = 1;
+                if (_effects[interaction.Attribute1][interaction.Attribute1] == 1)
+                {
+                    level1Count = _levelCounts[interaction.Attribute1];
+                }
+                var level2Count = 1;
+                if (_effects[interaction.Attribute2][interaction.Attribute2] == 1)
+                {
+                    level2Count = _levelCounts[interaction.Attribute2];
+                }
+
+                _totalInteractionTerms += level1Count * level2Count;
+            }
+        }
+
+        /// <summary>
+        /// Adds one to a constraint's counter for each draw in which it is broken. Unlike
+        /// Constrain, this does not check the attribute's coding.
+        /// </summary>
+        private void CountViolations()
+        {
+            for (var i = 0; i < _constraints.Count; i++)
+            {
+                int att1;
+                switch (_constraints[i].Type)
+                {
+                    case CbcConstraintType.LEVEL:
+                        {
+                            var c = (CbcLevelConstraint)_constraints[i];
+                            att1 = c.Attribute - 1;
+                            var level1 = c.Level1 - 1;
+                            var level2 = c.Level2 - 1;
+                            if (_respondentPartWorthSums[att1][level1] < _respondentPartWorthSums[att1][level2])
+                            {
+                                _violations[i]++;
+                            }
+
+                            break;
+                        }
+                    case CbcConstraintType.LINEAR_TO_ZERO:
+                        {
+                            var c = (CbcLinearZeroConstraint)_constraints[i];
+                            att1 = c.Attribute - 1;
+                            if (c.Comparator == CbcConstraintComparator.ASCENDING && _respondentPartWorthSums[att1][0] < 0)
+                            {
+                                _violations[i]++;
+                            }
+                            else if (c.Comparator == CbcConstraintComparator.DESCENDING && _respondentPartWorthSums[att1][0] > 0)
+                            {
+                                _violations[i]++;
+                            }
+
+                            break;
+                        }
+                    case CbcConstraintType.TWO_LINEARS:
+                        {
+                            var c = (CbcTwoLinearsConstraint)_constraints[i];
+                            var attribute1 = c.Attribute1 - 1;
+                            var attribute2 = c.Attribute2 - 1;
+                            if (c.Comparator == CbcConstraintComparator.ASCENDING && _respondentPartWorthSums[attribute1][0] < _respondentPartWorthSums[attribute2][0])
+                            {
+                                _violations[i]++;
+                            }
+                            else if (c.Comparator == CbcConstraintComparator.DESCENDING && _respondentPartWorthSums[attribute1][0] > _respondentPartWorthSums[attribute2][0])
+                            {
+                                _violations[i]++;
+                            }
+
+                            break;
+                        }
+                }
+            }
+        }
+
+        private void Constrain()
+        {
+            // Always true. The repeated "flag || bOneEnforced" lines in this method just set the
+            // flag.
+            const bool bOneEnforced = true;
+            var iConstraintCount = _constraints.Count;
+            int att1;
+            var iTry = 0;
+            // Each pass can undo an earlier constraint, because repairs of shared attributes
+            // interact. Passes repeat until one pass changes nothing, and a pass that finds no
+            // violation ends the loop.
+            for (; iTry < MaxTries; iTry++)
+            {
+                var bEnforceThisTime = false;
+                for (var i = 0; i < iConstraintCount; i++)
+                {
+                    switch (_constraints[i].Type)
+                    {
+                        case CbcConstraintType.LEVEL:
+                            {
+                                var c = (CbcLevelConstraint)_constraints[i];
+                                att1 = c.Attribute - 1;
+                                var iLevel1 = c.Level1 - 1;
+                                var iLevel2 = c.Level2 - 1;
+                                // Level order is only enforced for +1 attributes. Otherwise the
+                                // constraint is still counted but left unrepaired.
+                                if (_effects[att1][att1] > 0 && _respondentPartWorthSums[att1][iLevel1] < _respondentPartWorthSums[att1][iLevel2])
+                                {
+                                    if (_attHasInteraction[att1])
+                                    {
+                                        ConstrainLevelsWithInteraction(att1, iLevel1, iLevel2, ref bEnforceThisTime);
+                                    }
+                                    else
+                                    {
+                                        // The two levels are set to their mean plus or minus
+                                        // 0.0001, so the preferred level ends up strictly higher
+                                        // while their sum stays the same. For example, 1.0 and 3.0
+                                        // become 2.0001 and 1.9999.
+                                        var dMean = (_respondentPartWorthSums[att1][iLevel1] + _respondentPartWorthSums[att1][iLevel2]) / 2.0;
+                                        _respondentPartWorthSums[att1][iLevel1] = dMean + 0.0001;
+                                        _respondentPartWorthSums[att1][iLevel2] = dMean - 0.0001;
+                                        bEnforceThisTime = bEnforceThisTime || bOneEnforced;
+                                    }
+                                }
+
+                                break;
+                            }
+                        case CbcConstraintType.LINEAR_TO_ZERO:
+                            {
+                                var c = (CbcLinearZeroConstraint)_constraints[i];
+                                att1 = c.Attribute - 1;
+                                // Only single-value (-1) attributes are clamped to zero. A
+                                // violating value is set to exactly 0, which passes both the
+                                // ascending and the descending check.
+                                if (_effects[att1][att1] < 0)
+                                {
+                                    if (c.Comparator == CbcConstraintComparator.ASCENDING && _respondentPartWorthSums[att1][0] < 0)
+                                    {
+                                        if (_attHasInteraction[att1])
+                                        {
+                                            ConstrainLinearWithInteraction(att1, c.Comparator, ref bEnforceThisTime);
+                                        }
+                                        else
+                                        {
+                                            _respondentPartWorthSums[att1][0] = 0;
+                                            bEnforceThisTime = bEnforceThisTime || bOneEnforced;
+                                        }
+                                    }
+                                    else if (c.Comparator == CbcConstraintComparator.DESCENDING && _respondentPartWorthSums[att1][0] > 0)
+                                    {
+                                        if (_attHasInteraction[att1])
+                                        {
+                                            ConstrainLinearWithInteraction(att1, c.Comparator, ref bEnforceThisTime);
+                                        }
+                                        else
+                                        {
+                                            _respondentPartWorthSums[att1][0] = 0;
+                                            bEnforceThisTime = bEnforceThisTime || bOneEnforced;
+                                        }
+                                    }
+                                }
+
+                                break;
+                            }
+                        case CbcConstraintType.TWO_LINEARS:
+                            {
+                                var c = (CbcTwoLinearsConstraint)_constraints[i];
+                                var iAtt1 = c.Attribute1 - 1;
+                                var iAtt2 = c.Attribute2 - 1;
+                                if (_effects[iAtt1][iAtt1] < 0 && _effects[iAtt2][iAtt2] < 0)
+                                {
+                                    if (c.Comparator == CbcConstraintComparator.ASCENDING && _respondentPartWorthSums[iAtt1][0] < _respondentPartWorthSums[iAtt2][0])
+                                    {
+                                        var dMean = (_respondentPartWorthSums[iAtt1][0] + _respondentPartWorthSums[iAtt2][0]) / 2.0;
+                                        _respondentPartWorthSums[iAtt1][0] = dMean + 0.0001;
+                                        _respondentPartWorthSums[iAtt2][0] = dMean - 0.0001;
+                                        bEnforceThisTime = bEnforceThisTime || bOneEnforced;
+                                    }
+                                    else if (c.Comparator == CbcConstraintComparator.DESCENDING && _respondentPartWorthSums[iAtt2][0] < _respondentPartWorthSums[iAtt1][0])
+                                    {
+                                        var dMean = (_respondentPartWorthSums[iAtt1][0] + _respondentPartWorthSums[iAtt2][0]) / 2.0;
+                                        _respondentPartWorthSums[iAtt1][0] = dMean - 0.0001;
+                                        _respondentPartWorthSums[iAtt2][0] = dMean + 0.0001;
+                                        bEnforceThisTime = bEnforceThisTime || bOneEnforced;
+                                    }
+                                }
+
+                                break;
+                            }
+                    }
+                }
+
+                if (!bEnforceThisTime)
+                {
+                    break;
+                }
+            }
+
+            // iTry equals MaxTries only when no pass came out clean. A clean pass on the final try
+            // breaks first and does not throw.
+            if (iTry == MaxTries)
+            {
+                throw new Exception("Could not satisfy constraints.  Try using fewer constraints.");
+            }
+        }
+
+        /// <summary>
+        /// Enforces level1 over level2 on the combined worth (main effect of each level, plus the
+        /// partner's level effect, plus the interaction) at every level of each +1 interacting
+        /// partner. The result is then split back into main effects and interaction terms. The ref
+        /// flag is set whenever anything changed.
+        /// </summary>
+        private void ConstrainLevelsWithInteraction(int att, int level1, int level2, ref bool bOneEnforced)
+        {
+            const bool bDoConstrain = true;
+            for (var i = 0; i < _attributeCount; i++)
+            {
+                if (i == att)
+                {
+                    continue;
+                }
+
+                if (_effects[att][i] == 0)
+                {
+                    continue;
+                }
+
+                if (_effects[i][i] > 0)
+                {
+                    // The table is levels of att by levels of partner. Each cell is the full
+                    // utility of that level pair.
+                    var adWorth = new double[_levelCounts[att]][];
+                    for (var j = 0; j < _levelCounts[att]; j++)
+                    {
+                        adWorth[j] = new double[_levelCounts[i]];
+                        for (var k = 0; k < _levelCounts[i]; k++)
+                        {
+                            adWorth[j][k] = GetEffect(att, j, i, k);
+                            adWorth[j][k] += _respondentPartWorthSums[att][j];
+                            adWorth[j][k] += _respondentPartWorthSums[i][k];
+                        }
+                    }
+
+                    int iTry;
+                    for (iTry = 0; iTry < MaxTries; iTry++)
+                    {
+                        var bEnforceThis = false;
+                        for (var l = 0; l < _levelCounts[i]; l++)
+                        {
+                            if (adWorth[level1][l] < adWorth[level2][l])
+                            {
+                                var dMean = (adWorth[level1][l] + adWorth[level2][l]) / 2.0;
+                                adWorth[level1][l] = dMean + 0.0001;
+                                adWorth[level2][l] = dMean - 0.0001;
+                                bEnforceThis = true;
+                                bOneEnforced = bOneEnforced || bDoConstrain;
+                            }
+                        }
+
+                        if (!bEnforceThis)
+                        {
+                            break;
+                        }
+                    }
+
+                    if (iTry == MaxTries)
+                    {
+                        throw new Exception("Could not satisfy constraints.  Try using fewer constraints.");
+                    }
+
+                    // The row means become the new main effects of att, and the column means
+                    // become the new partner main effects. The remainders, stored as interactions,
+                    // then add back exactly to each cell total.
+                    for (var i1 = 0; i1 < _levelCounts[att]; i1++)
+                    {
+                        var dMean = 0.0;
+                        for (var j1 = 0; j1 < _levelCounts[i]; j1++)
+                        {
+                            dMean += adWorth[i1][j1];
+                        }
+                        _respondentPartWorthSums[att][i1] = dMean / Convert.ToDouble(_levelCounts[i]);
+                    }
+
+                    for (var j1 = 0; j1 < _levelCounts[i]; j1++)
+                    {
+                        var dMean = 0.0;
+                        for (var i1 = 0; i1 < _levelCounts[att]; i1++)
+                        {
+                            dMean += adWorth[i1][j1];
+                        }
+                        _respondentPartWorthSums[i][j1] = dMean / Convert.ToDouble(_levelCounts[att]);
+                    }
+
+                    for (var i1 = 0; i1 < _levelCounts[att]; i1++)
+                    {
+                        for (var j1 = 0; j1 < _levelCounts[i]; j1++)
+                        {
+                            var dVal = adWorth[i1][j1] - _respondentPartWorthSums[att][i1] - _respondentPartWorthSums[i][j1];
+                            SetEffect(att, i1, i, j1, dVal);
+                        }
+                    }
+                }
+                else
+                {
+                    // When the partner is not +1, the pair is tied on att's main effects alone,
+                    // with no interaction decomposition.
+                    if (_respondentPartWorthSums[att][level1] < _respondentPartWorthSums[att][level2])
+                    {
+                        var dMean = (_respondentPartWorthSums[att][level1] + _respondentPartWorthSums[att][level2]) / 2.0;
+                        _respondentPartWorthSums[att][level1] = dMean + 0.0001;
+                        _respondentPartWorthSums[att][level2] = dMean - 0.0001;
+                        bOneEnforced = bOneEnforced || bDoConstrain;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Applies the clamp to zero to att's total worth at each level of a +1 interacting
+        /// partner. The mean becomes att's single value, and the deviations from it become the
+        /// interaction terms.
+        /// </summary>
+        private void ConstrainLinearWithInteraction(int att, CbcConstraintComparator comparator, ref bool bOneEnforced)
+        {
+            const bool bDoConstrain = true;
+            for (var i = 0; i < _attributeCount; i++)
+            {
+                if (i == att)
+                {
+                    continue;
+                }
+
+                if (_effects[att][i] == 0)
+                {
+                    continue;
+                }
+
+                if (_effects[i][i] > 0)
+                {
+                    var adWorth = new double[_levelCounts[i]];
+                    for (var j = 0; j < _levelCounts[i]; j++)
+                    {
+                        adWorth[j] = GetEffect(att, 0, i, j);
+                        adWorth[j] += _respondentPartWorthSums[att][0];
+                    }
+
+                    int iTry;
+                    for (iTry = 0; iTry < MaxTries; iTry++)
+                    {
+                        var bEnforceThis = false;
+                        for (var j = 0; j < _levelCounts[i]; j++)
+                        {
+                            if (comparator == CbcConstraintComparator.ASCENDING && adWorth[j] < 0)
+                            {
+                                // Setting a value to 0 satisfies both directions, so this loop
+                                // settles after one repair pass.
+                                adWorth[j] = 0;
+                                bOneEnforced = bOneEnforced || bDoConstrain;
+                                bEnforceThis = true;
+                            }
+                            else if (comparator == CbcConstraintComparator.DESCENDING && adWorth[j] > 0)
+                            {
+                                adWorth[j] = 0;
+                                bOneEnforced = bOneEnforced || bDoConstrain;
+                                bEnforceThis = true;
+                            }
+                        }
+
+                        if (!bEnforceThis)
+                        {
+                            break;
+                        }
+                    }
+
+                    if (iTry == MaxTries)
+                    {
+                        throw new Exception("Could not satisfy constraints.  Try using fewer constraints.");
+                    }
+
+                    var dMean = 0.0;
+                    for (var j = 0; j < _levelCounts[i]; j++)
+                    {
+                        dMean += adWorth[j];
+                    }
+
+                    dMean /= Convert.ToDouble(_levelCounts[i]);
+                    _respondentPartWorthSums[att][0] = dMean;
+                    for (var j = 0; j < _levelCounts[i]; j++)
+                    {
+                        SetEffect(att, 0, i, j, adWorth[j] - dMean);
+                    }
+                }
+                else
+                {
+                    if (comparator == CbcConstraintComparator.ASCENDING && _respondentPartWorthSums[att][0] < 0)
+                    {
+                        _respondentPartWorthSums[att][0] = 0;
+                        bOneEnforced = bOneEnforced || bDoConstrain;
+                    }
+                    else if (comparator == CbcConstraintComparator.DESCENDING && _respondentPartWorthSums[att][0] > 0)
+                    {
+                        _respondentPartWorthSums[att][0] = 0;
+                        bOneEnforced = bOneEnforced || bDoConstrain;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Finds a term in the flat interaction row. The pair is ordered so the lower attribute
+        /// comes first. The first loop skips every block belonging to lower attributes. The second
+        /// loop skips the lower attribute's blocks with partners that fall between the two. The
+        /// level arguments are not swapped along with the attributes, so callers pass levels in the
+        /// order matching their attribute arguments. The offset logic must stay identical to
+        /// SetEffect.
+        /// </summary>
+        private double GetEffect(int iAtt1, int iLev1, int iAtt2, int iLev2)
+        {
+            if (iAtt1 > iAtt2)
+            {
+                var iTemp = iAtt1;
+                iAtt1 = iAtt2;
+                iAtt2 = iTemp;
+            }
+
+            double dVal;
+            var i = 0;
+            for (var j = 0; j < iAtt1; j++)
+            {
+                var iNumItemLevels = 1;
+                if (_effects[j][j] == 1)
+                {
+                    iNumItemLevels = _levelCounts[j];
+                }
+
+                for (var k = 0; k < _attributeCount; k++)
+                {
+                    if (j == k)
+                    {
+                        continue;
+                    }
+
+                    if (_effects[j][k] == 0)
+                    {
+                        continue;
+                    }
+
+                    if (_effects[k][k] == 1)
+                    {
+                        i += iNumItemLevels * _levelCounts[k];
+                    }
+                    else if (_effects[k][k] < 0)
+                    {
+                        i += iNumItemLevels;
+                    }
+                }
+            }
+
+            for (var j = iAtt1 + 1; j < iAtt2; j++)
+            {
+                if (_effects[iAtt1][j] != 1)
+                {
+                    continue;
+                }
+
+                if (_effects[iAtt1][iAtt1] > 0 && _effects[j][j] > 0)
+                {
+                    i += _levelCounts[iAtt1] * _levelCounts[j];
+                }
+                else if (_effects[iAtt1][iAtt1] > 0 && _effects[j][j] < 0)
+                {
+                    i += _levelCounts[iAtt1];
+                }
+                else if (_effects[iAtt1][iAtt1] < 0 && _effects[j][j] > 0)
+                {
+                    i += _levelCounts[j];
+                }
+                else
+                {
+                    i++;
+                }
+            }
+
+            if (_effects[iAtt1][iAtt1] < 0)
+            {
+                // When the lower attribute is single-value, only the partner's level selects the
+                // term. In the +1 by +1 case, terms are stored row-major by the lower attribute's
+                // level.
+                dVal = _respondentPartWorthSums[_attributeCount][i + iLev2];
+            }
+            else if (_effects[iAtt2][iAtt2] < 0)
+            {
+                dVal = _respondentPartWorthSums[_attributeCount][i + iLev1];
+            }
+            else
+            {
+                dVal = _respondentPartWorthSums[_attributeCount][i + iLev1 * _levelCounts[iAtt2] + iLev2];
+            }
+
+            return dVal;
+        }
+
+        /// <summary>
+        /// Write-side counterpart of GetEffect. It uses the same offset arithmetic, and the two
+        /// must change together.
+        /// </summary>
+        private void SetEffect(int iAtt1, int iLev1, int iAtt2, int iLev2, double dVal)
+        {
+            if (iAtt1 > iAtt2)
+            {
+                var iTemp = iAtt1;
+                iAtt1 = iAtt2;
+                iAtt2 = iTemp;
+            }
+
+            var i = 0;
+            for (var j = 0; j < iAtt1; j++)
+            {
+                var iNumItemLevels = 1;
+                if (_effects[j][j] == 1)
+                {
+                    iNumItemLevels = _levelCounts[j];
+                }
+
+                for (var k = 0; k < _attributeCount; k++)
+                {
+                    if (j == k)
+                    {
+                        continue;
+                    }
+
+                    if (_effects[j][k] == 0)
+                    {
+                        continue;
+                    }
+
+                    if (_effects[k][k] == 1)
+                    {
+                        i += iNumItemLevels * _levelCounts[k];
+                    }
+                    else if (_effects[k][k] < 0)
+                    {
+                        i += iNumItemLevels;
+                    }
+                }
+            }
+
+            for (var j = iAtt1 + 1; j < iAtt2; j++)
+            {
+                if (_effects[iAtt1][j] != 1)
+                {
+                    continue;
+                }
+
+                if (_effects[iAtt1][iAtt1] > 0 && _effects[j][j] > 0)
+                {
+                    i += _levelCounts[iAtt1] * _levelCounts[j];
+                }
+                else if (_effects[iAtt1][iAtt1] > 0 && _effects[j][j] < 0)
+                {
+                    i += _levelCounts[iAtt1];
+                }
+                else if (_effects[iAtt1][iAtt1] < 0 && _effects[j][j] > 0)
+                {
+                    i += _levelCounts[j];
+                }
+                else
+                {
+                    i++;
+                }
+            }
+
+            if (_effects[iAtt1][iAtt1] < 0)
+            {
+                _respondentPartWorthSums[_attributeCount][i + iLev2] = dVal;
+                return;
+            }
+
+            if (_effects[iAtt2][iAtt2] < 0)
+            {
+                _respondentPartWorthSums[_attributeCount][i + iLev1] = dVal;
+                return;
+            }
+
+            _respondentPartWorthSums[_attributeCount][i + iLev1 * _levelCounts[iAtt2] + iLev2] = dVal;
+        }
+    }
+}
