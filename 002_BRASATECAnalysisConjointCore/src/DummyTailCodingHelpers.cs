@@ -33,18 +33,18 @@ namespace BRASATEC.Analysis.Conjoint.Core
             {
                 switch (model.AttributeCodingMethods[i])
                 {
-                    case AttributeCodingMethod.Ignored:
-                    case AttributeCodingMethod.FullDummy:
-                    case AttributeCodingMethod.ManualType:
+                    case AttributeCodingMethod.DotsumSensitivity:
+                    case AttributeCodingMethod.PriceSensitivity:
+                    case AttributeCodingMethod.Ranking:
                         // don't increment utility index since value may need then be added from another method.
                         continue;
 
-                    case AttributeCodingMethod.LinearTail:
-                    case AttributeCodingMethod.PriceValue:
+                    case AttributeCodingMethod.LinearFunction:
+                    case AttributeCodingMethod.StepFunction:
                         daExpandedUtilities[iExpanded++] = adUtilities[iUtility++];
                         break;
 
-                    case AttributeCodingMethod.DummyTail:
+                    case AttributeCodingMethod.CategoricalCoding:
 
                         for (int j = 0; j < model[i].Count - 1; j++)
                         {
@@ -70,8 +70,8 @@ namespace BRASATEC.Analysis.Conjoint.Core
                 AttributeInteraction ai = model.Interactions[i];
 
                 int attribute1Levels = model[ai.Attribute1].Count;
-                if (model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.LinearTail
-                    || model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.PriceValue)
+                if (model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.LinearFunction
+                    || model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.StepFunction)
                 {
                     // A linear or price attribute has one slope value in an interaction rather
                     // than one value per level, so it counts as a single level.
@@ -79,8 +79,8 @@ namespace BRASATEC.Analysis.Conjoint.Core
                 }
 
                 int attribute2Levels = model[ai.Attribute2].Count;
-                if (model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.LinearTail
-                    || model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.PriceValue)
+                if (model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.LinearFunction
+                    || model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.StepFunction)
                 {
                     attribute2Levels = 1;
                 }
@@ -94,12 +94,12 @@ namespace BRASATEC.Analysis.Conjoint.Core
                         // each DummyTail side, but the coded input has no values for them. Those
                         // cells keep the array's default zero. For 3 x 4 DummyTail levels, the
                         // grid has 12 expanded cells filled from 2 x 3 = 6 coded values.
-                        if ((model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.DummyTail) && (j == attribute1Levels - 1))
+                        if ((model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.CategoricalCoding) && (j == attribute1Levels - 1))
                         {
                             use_utility = false;
                         }
 
-                        if ((model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.DummyTail) && (k == attribute2Levels - 1))
+                        if ((model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.CategoricalCoding) && (k == attribute2Levels - 1))
                         {
                             use_utility = false;
                         }
@@ -143,14 +143,14 @@ namespace BRASATEC.Analysis.Conjoint.Core
             {
                 switch (model.AttributeCodingMethods[i])
                 {
-                    case AttributeCodingMethod.Ignored:
-                    case AttributeCodingMethod.ManualType:
+                    case AttributeCodingMethod.DotsumSensitivity:
+                    case AttributeCodingMethod.Ranking:
 
                         // Shouldn't have to increment iExpanded here, as adExpanded should not have included anything for this attribute.
 
                         continue;
 
-                    case AttributeCodingMethod.DummyTail:
+                    case AttributeCodingMethod.CategoricalCoding:
 
                         for (int j = 0; j < model[i].Count - 1; j++)
                         {
@@ -163,9 +163,9 @@ namespace BRASATEC.Analysis.Conjoint.Core
 
                         break;
 
-                    case AttributeCodingMethod.LinearTail:
-                    case AttributeCodingMethod.PriceValue:
-                    case AttributeCodingMethod.FullDummy:
+                    case AttributeCodingMethod.LinearFunction:
+                    case AttributeCodingMethod.StepFunction:
+                    case AttributeCodingMethod.PriceSensitivity:
 
                         compressed_utilies.Add(adExpandedUtilities[iExpanded++]);
 
@@ -177,15 +177,15 @@ namespace BRASATEC.Analysis.Conjoint.Core
             for (int i = 0; i < model.Interactions.Count; i++)
             {
                 AttributeInteraction ai = model.Interactions[i];
-                if ((model.AttributeCodingMethods[ai.Attribute1] != AttributeCodingMethod.ManualType &&
-                    model.AttributeCodingMethods[ai.Attribute2] != AttributeCodingMethod.ManualType))
+                if ((model.AttributeCodingMethods[ai.Attribute1] != AttributeCodingMethod.Ranking &&
+                    model.AttributeCodingMethods[ai.Attribute2] != AttributeCodingMethod.Ranking))
                 {
                     // The expanded grid is read row by row. Each of the first n1-1 rows keeps n2-1
                     // values and skips its tail cell, and then the whole last row of n2 cells is
                     // skipped. For 3 x 4, that is 2 x (3 + 1) + 4 = 12 expanded cells read, with 6
                     // values kept.
-                    if ((model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.DummyTail) &&
-                        ((model.AttributeCodingMethods[ai.Attribute2]) == AttributeCodingMethod.DummyTail))
+                    if ((model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.CategoricalCoding) &&
+                        ((model.AttributeCodingMethods[ai.Attribute2]) == AttributeCodingMethod.CategoricalCoding))
                     {
                         for (int j = 0; j < model[ai.Attribute1].Count - 1; j++)
                         {
@@ -199,7 +199,7 @@ namespace BRASATEC.Analysis.Conjoint.Core
 
                         iExpanded += model[ai.Attribute2].Count;
                     }
-                    else if (model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.DummyTail)
+                    else if (model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.CategoricalCoding)
                     {
                         // Only attribute 1 is level-coded here, so there are n1 expanded cells and
                         // the tail cell is dropped.
@@ -210,7 +210,7 @@ namespace BRASATEC.Analysis.Conjoint.Core
 
                         iExpanded++;
                     }
-                    else if (model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.DummyTail)
+                    else if (model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.CategoricalCoding)
                     {
                         for (int j = 0; j < model[ai.Attribute2].Count - 1; j++)
                         {
@@ -250,12 +250,12 @@ namespace BRASATEC.Analysis.Conjoint.Core
             {
                 switch (model.AttributeCodingMethods[i])
                 {
-                    case AttributeCodingMethod.Ignored:
+                    case AttributeCodingMethod.DotsumSensitivity:
                         continue;
 
-                    case AttributeCodingMethod.DummyTail:
+                    case AttributeCodingMethod.CategoricalCoding:
                     // Manual attributes are labelled per level here, including the tail level.
-                    case AttributeCodingMethod.ManualType:
+                    case AttributeCodingMethod.Ranking:
 
                         for (int j = 0; j < model[i].Count; j++)
                         {
@@ -264,9 +264,9 @@ namespace BRASATEC.Analysis.Conjoint.Core
                         }
                         break;
 
-                    case AttributeCodingMethod.LinearTail:
-                    case AttributeCodingMethod.PriceValue:
-                    case AttributeCodingMethod.FullDummy:
+                    case AttributeCodingMethod.LinearFunction:
+                    case AttributeCodingMethod.StepFunction:
+                    case AttributeCodingMethod.PriceSensitivity:
                         // A single-value attribute always gets level number 1 in its indexed
                         // label.
                         if (bIncludeIndices) variableLabels.Add(String.Format("{0} 1 {1}", i + 1, model[i].Label));
@@ -336,10 +336,10 @@ namespace BRASATEC.Analysis.Conjoint.Core
             {
                 switch (model.AttributeCodingMethods[i])
                 {
-                    case AttributeCodingMethod.Ignored:
+                    case AttributeCodingMethod.DotsumSensitivity:
                         continue;
 
-                    case AttributeCodingMethod.DummyTail:
+                    case AttributeCodingMethod.CategoricalCoding:
 
                         for (int j = 0; j < model[i].Count - 1; j++)
                         {
@@ -349,7 +349,7 @@ namespace BRASATEC.Analysis.Conjoint.Core
                         }
                         break;
 
-                    case AttributeCodingMethod.ManualType:
+                    case AttributeCodingMethod.Ranking:
                         for (int j = 0; j < model[i].Count - 1; j++)
                         {
                             // Manual attributes get one step label per level after the first, e.g.
@@ -359,9 +359,9 @@ namespace BRASATEC.Analysis.Conjoint.Core
                             else variableLabels.Add(String.Format("{0}_Step{1}", model[i].Label, j + 1));
                         }
                         break;
-                    case AttributeCodingMethod.LinearTail:
-                    case AttributeCodingMethod.PriceValue:
-                    case AttributeCodingMethod.FullDummy:
+                    case AttributeCodingMethod.LinearFunction:
+                    case AttributeCodingMethod.StepFunction:
+                    case AttributeCodingMethod.PriceSensitivity:
                         if (bIncludeIndices) variableLabels.Add(String.Format("{0} 1 {1}", i + 1, model[i].Label));
                         else variableLabels.Add(model[i].Label);
 

@@ -22,8 +22,8 @@ namespace BRASATEC.Analysis.Conjoint.Core
             {
                 switch (model.AttributeCodingMethods[att])
                 {
-                    case AttributeCodingMethod.OrdinalScaling:
-                    case AttributeCodingMethod.Independent:
+                    case AttributeCodingMethod.Ranking:
+                    case AttributeCodingMethod.CategoricalCoding:
                         for (int lev = 0; lev < model[att].Count; lev++)
                         {
                             // Ordinal and independent coding get one row per level, numbered
@@ -32,15 +32,15 @@ namespace BRASATEC.Analysis.Conjoint.Core
                         }
 
                         break;
-                    case AttributeCodingMethod.ContrastCoding:
-                    case AttributeCodingMethod.EffectsCoding:
-                    case AttributeCodingMethod.DummyCoding:
+                    case AttributeCodingMethod.PriceSensitivity:
+                    case AttributeCodingMethod.LinearFunction:
+                    case AttributeCodingMethod.StepFunction:
                         // Contrast, effects and dummy coding get a single row, keyed by level 0
                         // only; asking for any other level of such an attribute is not mapped.
                         _indices[att, 0] = currentIndex++;
 
                         break;
-                    case AttributeCodingMethod.ExplicitCoding:
+                    case AttributeCodingMethod.DotsumSensitivity:
                     // Explicit coding and unknown methods take no rows, so they do not advance the
                     // row counter.
                     default:
@@ -54,8 +54,8 @@ namespace BRASATEC.Analysis.Conjoint.Core
             {
                 AttributeInteraction interaction = model.Interactions[i];
 
-                int a1Rows = model.GetCodedParameterCount(interaction.Attribute1, VariableCodingMethod.Independent);
-                int a2Rows = model.GetCodedParameterCount(interaction.Attribute2, VariableCodingMethod.Independent);
+                int a1Rows = model.GetCodedParameterCount(interaction.Attribute1, VariableCodingMethod.DummyFull);
+                int a2Rows = model.GetCodedParameterCount(interaction.Attribute2, VariableCodingMethod.DummyFull);
 
                 for (int a1Lev = 0; a1Lev < a1Rows; a1Lev++)
                 {

@@ -22,12 +22,12 @@ namespace BRASATEC.Analysis.Build.Conjoint
         {
             // Each attribute coding method maps to exactly one variable coding method.
             var methods = new Dictionary<AttributeCodingMethod, VariableCodingMethod>() {
-                { AttributeCodingMethod.Manual,VariableCodingMethod.Manual},
-                { AttributeCodingMethod.UnitCoded ,VariableCodingMethod.Unit},
-                { AttributeCodingMethod.PartWorthContrasts,VariableCodingMethod.PW},
-                { AttributeCodingMethod.PartWorthFullProfile,VariableCodingMethod.FPPW },
-                { AttributeCodingMethod.EffectsContrasts,VariableCodingMethod.Effects },
-                { AttributeCodingMethod.Covariates,VariableCodingMethod.Covariate }
+                { AttributeCodingMethod.DotsumSensitivity,VariableCodingMethod.None},
+                { AttributeCodingMethod.LinearFunction ,VariableCodingMethod.Unit},
+                { AttributeCodingMethod.Ranking,VariableCodingMethod.PW},
+                { AttributeCodingMethod.StepFunction,VariableCodingMethod.FPPW },
+                { AttributeCodingMethod.CategoricalCoding,VariableCodingMethod.EffectsCoding },
+                { AttributeCodingMethod.PriceSensitivity,VariableCodingMethod.Covariate }
             };
 
             _coder = new ConceptCoder(model, methods, 0);

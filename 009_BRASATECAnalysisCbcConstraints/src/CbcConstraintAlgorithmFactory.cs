@@ -24,8 +24,8 @@ namespace BRASATEC.Analysis.Cbc.Constraints
             // Factory constructor
             CbcConstraintAlgorithmBase cAlgorithm = variableCoding switch
             {
-                VariableCodingMethod.Effects => new CbcEffectsConstraintAlgorithm(),
-                VariableCodingMethod.Dummy => new CbcDummyConstraintAlgorithm(),
+                VariableCodingMethod.EffectsCoding => new CbcEffectsConstraintAlgorithm(),
+                VariableCodingMethod.DummyTail => new CbcDummyConstraintAlgorithm(),
                 VariableCodingMethod.DummyFull => new CbcDummyFullConstraintAlgorithm(),
                 _ => throw new CbcConstraintException("A constraint algorithm cannot be created for the specified variable coding."),
             };

@@ -92,7 +92,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                 for (int a = 0; a < AttributeCount; a++)
                 {
                     // Dummy coding
-                    _respondentPartWorths[a] = new double[Model.GetCodedParameterCount(a, VariableCodingMethod.Dummy, true)];
+                    _respondentPartWorths[a] = new double[Model.GetCodedParameterCount(a, VariableCodingMethod.DummyTail, true)];
                 }
             }
 
@@ -107,7 +107,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
             {
                 switch (Model.AttributeCodingMethods[a])
                 {
-                    case AttributeCodingMethod.Standard:
+                    case AttributeCodingMethod.CategoricalCoding:
                         // Add aggregate levels codes as a level
                         int b;
                         // Dummy coding stores only n-1 estimates per Standard attribute. After the
@@ -121,8 +121,8 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                         // -0.2 for a three-level attribute, the values become 0.4, -0.2 and 0.
                         _respondentPartWorths[a][b] = 0; // aggregate level codes get a zero on the dummy code level.
                         break;
-                    case AttributeCodingMethod.Linear:
-                    case AttributeCodingMethod.ZeroAnchored:
+                    case AttributeCodingMethod.LinearFunction:
+                    case AttributeCodingMethod.StepFunction:
                         // Linear and zero-anchored attributes take a single coefficient. The
                         // LinearZero and TwoLinears rules always read slot 0.
                         _respondentPartWorths[a][0] = adUtils[iIndex++];
@@ -222,14 +222,14 @@ namespace BRASATEC.Analysis.Cbc.Constraints
             {
                 // Re-bases on the last level so the reference slot becomes 0 again. For example,
                 // values 0.5, 0.2 and 0.1 give outputs 0.4 and 0.1.
-                if (Model.GetCodedParameterCount(a, VariableCodingMethod.Dummy, true) > 1)
+                if (Model.GetCodedParameterCount(a, VariableCodingMethod.DummyTail, true) > 1)
                 {
                     for (int b = 0; b < LevelCounts[a] - 1; b++)
                     {
                         results[iIndex++] = _respondentPartWorths[a][b] - _respondentPartWorths[a][LevelCounts[a] - 1];
                     }
                 }
-                else if (Model.GetCodedParameterCount(a, VariableCodingMethod.Dummy, true) == 1)
+                else if (Model.GetCodedParameterCount(a, VariableCodingMethod.DummyTail, true) == 1)
                 {
                     // A single-coefficient attribute has no reference level to subtract, so its
                     // value is copied unchanged.

@@ -171,7 +171,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
             double[] mainEffect = GetMainEffects(adUtils, con.Attribute - 1);
             foreach (int interactingAtt in _attInteractions[con.Attribute - 1])
             {
-                if (Model.AttributeCodingMethods[interactingAtt] == AttributeCodingMethod.Dummy)
+                if (Model.AttributeCodingMethods[interactingAtt] == AttributeCodingMethod.CategoricalCoding)
                 {
                     double[] interactingMainEffects = GetMainEffects(adUtils, interactingAtt);
                     int interactingLevelCount = LevelCounts[interactingAtt];
@@ -273,7 +273,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
             bool modified = false;
             foreach (var interactingAtt in _attInteractions[con.Attribute - 1])
             {
-                if (Model.AttributeCodingMethods[interactingAtt] == AttributeCodingMethod.Dummy)
+                if (Model.AttributeCodingMethods[interactingAtt] == AttributeCodingMethod.CategoricalCoding)
                 {
                     double mainEffect = GetEffect(adUtils, con.Attribute - 1, 0);
                     int interactingLevelCount = LevelCounts[interactingAtt];
@@ -401,22 +401,22 @@ namespace BRASATEC.Analysis.Cbc.Constraints
             int index = _indexHelper[iAtt1, iLev1, iAtt2, iLev2];
             if (index == -1)
             {
-                if (Model.AttributeCodingMethods[iAtt1] == AttributeCodingMethod.LinearZero ||
-                    Model.AttributeCodingMethods[iAtt1] == AttributeCodingMethod.LinearCentered ||
-                    Model.AttributeCodingMethods[iAtt1] == AttributeCodingMethod.LinearDummy)
+                if (Model.AttributeCodingMethods[iAtt1] == AttributeCodingMethod.LinearFunction ||
+                    Model.AttributeCodingMethods[iAtt1] == AttributeCodingMethod.StepFunction ||
+                    Model.AttributeCodingMethods[iAtt1] == AttributeCodingMethod.PriceSensitivity)
                 {
                     // At least two parameters are summed even when fewer are coded.
-                    int levelCount = Math.Max(Model.GetCodedParameterCount(iAtt2, VariableCodingMethod.EffectDummyZero), 2); // Multivariate after dummy zero coded parameters.
+                    int levelCount = Math.Max(Model.GetCodedParameterCount(iAtt2, VariableCodingMethod.EffectsCoding), 2); // Multivariate after dummy zero coded parameters.
                     for (int i = 0; i < levelCount; i++)
                     {
                         dValue -= adUtils[_indexHelper[iAtt1, iLev1, iAtt2, i]];
                     }
                 }
-                else if (Model.AttributeCodingMethods[iAtt2] == AttributeCodingMethod.LinearZero ||
-                         Model.AttributeCodingMethods[iAtt2] == AttributeCodingMethod.LinearCentered ||
-                         Model.AttributeCodingMethods[iAtt2] == AttributeCodingMethod.LinearDummy)
+                else if (Model.AttributeCodingMethods[iAtt2] == AttributeCodingMethod.LinearFunction ||
+                         Model.AttributeCodingMethods[iAtt2] == AttributeCodingMethod.StepFunction ||
+                         Model.AttributeCodingMethods[iAtt2] == AttributeCodingMethod.PriceSensitivity)
                 {
-                    int levelCount = Math.Max(Model.GetCodedParameterCount(iAtt1, VariableCodingMethod.EffectDummyZero), 2); // Multivariate after dummy zero coded parameters.
+                    int levelCount = Math.Max(Model.GetCodedParameterCount(iAtt1, VariableCodingMethod.EffectsCoding), 2); // Multivariate after dummy zero coded parameters.
                     for (int i = 0; i < levelCount; i++)
                     {
                         dValue -= adUtils[_indexHelper[iAtt1, i, iAtt2, iLev2]];

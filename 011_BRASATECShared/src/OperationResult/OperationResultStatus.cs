@@ -1,0 +1,10 @@
+namespace BRASATEC.Shared.OperationResult
+{
+    public enum OperationResultStatus
+    {
+        Success,
+        Warning,
+        Failed,
+        Canceled
+    }
+}
