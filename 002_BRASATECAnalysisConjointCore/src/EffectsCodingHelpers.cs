@@ -189,6 +189,11 @@ public static class EffectsCodingHelpers
                     adExpandedUtilities[iOutputIndex + iNLevel1 - 1] = dSumOfSquaresSumsOverSecondAttribute[0];
                     iOutputIndex += iNLevel1;
                 }
+                else
+                {
+                    // Two single-column sides: the one stored cell stands as read.
+                    iOutputIndex++;
+                }
             }
         }
 

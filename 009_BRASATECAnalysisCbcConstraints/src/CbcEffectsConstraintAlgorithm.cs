@@ -405,8 +405,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                     Model.AttributeCodingMethods[iAtt1] == AttributeCodingMethod.StepFunction ||
                     Model.AttributeCodingMethods[iAtt1] == AttributeCodingMethod.PriceSensitivity)
                 {
-                    // At least two parameters are summed even when fewer are coded.
-                    int levelCount = Math.Max(Model.GetCodedParameterCount(iAtt2, VariableCodingMethod.EffectsCoding), 2); // Multivariate after dummy zero coded parameters.
+                    int levelCount = Model.GetCodedParameterCount(iAtt2, VariableCodingMethod.EffectsCoding); // Multivariate after dummy zero coded parameters.
                     for (int i = 0; i < levelCount; i++)
                     {
                         dValue -= adUtils[_indexHelper[iAtt1, iLev1, iAtt2, i]];
@@ -416,7 +415,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                          Model.AttributeCodingMethods[iAtt2] == AttributeCodingMethod.StepFunction ||
                          Model.AttributeCodingMethods[iAtt2] == AttributeCodingMethod.PriceSensitivity)
                 {
-                    int levelCount = Math.Max(Model.GetCodedParameterCount(iAtt1, VariableCodingMethod.EffectsCoding), 2); // Multivariate after dummy zero coded parameters.
+                    int levelCount = Model.GetCodedParameterCount(iAtt1, VariableCodingMethod.EffectsCoding); // Multivariate after dummy zero coded parameters.
                     for (int i = 0; i < levelCount; i++)
                     {
                         dValue -= adUtils[_indexHelper[iAtt1, i, iAtt2, iLev2]];

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BRASATEC.Data.Abstractions;
@@ -37,6 +38,11 @@ namespace BRASATEC.Analysis.Tests
         }
 
         public static IAttributeModel New() => new AttributeModel();
+
+        /// <summary>
+        /// The values rounded to 10 decimals, to compare sums with exact expectations.
+        /// </summary>
+        public static double[] Rounded(this IEnumerable<double> values) => values.Select(v => System.Math.Round(v, 10)).ToArray();
 
         /// <summary>
         /// A fresh file name in a fresh temp folder.
