@@ -80,7 +80,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 strResults += string.Format("\n\nThere are {0} draws per respondent.", iDrawsPerResp);
 
                 // check crucial dimension
-                var expectedUtilityCount = model.GetCodedParameterCount(VariableCodingMethod.Effects, true, _hasNoneUtility);
+                var expectedUtilityCount = model.GetCodedParameterCount(VariableCodingMethod.EffectsCoding, true, _hasNoneUtility);
                 // The draw layout is read strictly by position, so a count mismatch would shift
                 // every value after it. Failing here stops before any output file is created.
                 if (draws.UtilityCount != expectedUtilityCount)
@@ -96,7 +96,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
                 var headers = new List<string>();
                 headers.AddRange(new[] { "Respondent", "Fit Statistic (RLH)" });
-                headers.AddRange(_attributeModel.GetExpandedVariableLabels(_hasNoneUtility, false));
+                headers.AddRange(EffectsCodingHelpers.GetExpandedVariableLabels(_attributeModel, _hasNoneUtility, false));
                 newcsv.WriteRecord(headers);
 
                 strResults += "\nTiedraws HBU file: " + strHbuOut;
@@ -275,25 +275,22 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                         var constraintPercent = _violations[i] / Convert.ToDouble(respondentsCompleted) / Convert.ToDouble(iDrawsPerResp) * 100;
                         switch (_constraints[i].Type)
                         {
-                            case CbcConstraintType.LEVEL:
+                            case CbcConstraintType.Level:
                                 {
                                     var c = (CbcLevelConstraint)_constraints[i];
-                                    // The report adds 1 to attribute and level numbers, but
-                                    // CountViolations and Constrain subtract 1 from the same
-                                    // properties. These numbers are displayed as given.
-                                    strResults += $"\n{c.Attribute + 1}, {c.Level1 + 1} > {c.Level2 + 1}\t\t{constraintPercent,10:F1}";
+                                    strResults += $"\n{c.Attribute}, {c.Level1} > {c.Level2}\t\t{constraintPercent,10:F1}";
                                     break;
                                 }
-                            case CbcConstraintType.LINEAR_TO_ZERO:
+                            case CbcConstraintType.LinearZero:
                                 {
                                     var c = (CbcLinearZeroConstraint)_constraints[i];
-                                    strResults += $"\n{c.Attribute + 1} {(c.Comparator == CbcConstraintComparator.ASCENDING ? ">" : "<")} zero\t\t{constraintPercent,10:F1}";
+                                    strResults += $"\n{c.Attribute} {(c.Comparator == CbcConstraintComparator.GreaterThan ? ">" : "<")} zero\t\t{constraintPercent,10:F1}";
                                     break;
                                 }
-                            case CbcConstraintType.TWO_LINEARS:
+                            case CbcConstraintType.TwoLinears:
                                 {
                                     var c = (CbcTwoLinearsConstraint)_constraints[i];
-                                    strResults += $"\n{c.Attribute1 + 1} {(c.Comparator == CbcConstraintComparator.ASCENDING ? ">" : "<")} {c.Attribute2 + 1}\t\t{constraintPercent,10:F1}";
+                                    strResults += $"\n{c.Attribute1} {(c.Comparator == CbcConstraintComparator.GreaterThan ? ">" : "<")} {c.Attribute2}\t\t{constraintPercent,10:F1}";
                                     break;
                                 }
                             default:
@@ -330,7 +327,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 // Any failure returns only the message, and the partial report is dropped. The
                 // finally block still closes whatever writers were opened, so partial files may
                 // remain on disk.
-                return new OperationResult<string>(OperationResultStatus.Error, exception.Message, null);
+                return new OperationResult<string>(OperationResultStatus.Failed, exception.Message, null);
             }
             finally
             {
@@ -362,19 +359,19 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
             {
                 switch (attSettings[i])
                 {
-                    case AttributeCodingMethod.None:
+                    case AttributeCodingMethod.DotsumSensitivity:
                         continue;
-                    case AttributeCodingMethod.Linear:
+                    case AttributeCodingMethod.Ranking:
                         continue;
-                    case AttributeCodingMethod.LinearNegatives:
+                    case AttributeCodingMethod.PriceSensitivity:
                         continue;
-                    case AttributeCodingMethod.Items:
+                    case AttributeCodingMethod.CategoricalCoding:
                         _effects[i][i] = +1;
                         continue;
-                    case AttributeCodingMethod.Effects:
+                    case AttributeCodingMethod.LinearFunction:
                         _effects[i][i] = -1;
                         continue;
-                    case AttributeCodingMethod.EffectsPenalty:
+                    case AttributeCodingMethod.StepFunction:
                         _effects[i][i] = -1;
                         continue;
                     default:
@@ -423,7 +420,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 int att1;
                 switch (_constraints[i].Type)
                 {
-                    case CbcConstraintType.LEVEL:
+                    case CbcConstraintType.Level:
                         {
                             var c = (CbcLevelConstraint)_constraints[i];
                             att1 = c.Attribute - 1;
@@ -436,31 +433,31 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
                             break;
                         }
-                    case CbcConstraintType.LINEAR_TO_ZERO:
+                    case CbcConstraintType.LinearZero:
                         {
                             var c = (CbcLinearZeroConstraint)_constraints[i];
                             att1 = c.Attribute - 1;
-                            if (c.Comparator == CbcConstraintComparator.ASCENDING && _respondentPartWorthSums[att1][0] < 0)
+                            if (c.Comparator == CbcConstraintComparator.GreaterThan && _respondentPartWorthSums[att1][0] < 0)
                             {
                                 _violations[i]++;
                             }
-                            else if (c.Comparator == CbcConstraintComparator.DESCENDING && _respondentPartWorthSums[att1][0] > 0)
+                            else if (c.Comparator == CbcConstraintComparator.LessThan && _respondentPartWorthSums[att1][0] > 0)
                             {
                                 _violations[i]++;
                             }
 
                             break;
                         }
-                    case CbcConstraintType.TWO_LINEARS:
+                    case CbcConstraintType.TwoLinears:
                         {
                             var c = (CbcTwoLinearsConstraint)_constraints[i];
                             var attribute1 = c.Attribute1 - 1;
                             var attribute2 = c.Attribute2 - 1;
-                            if (c.Comparator == CbcConstraintComparator.ASCENDING && _respondentPartWorthSums[attribute1][0] < _respondentPartWorthSums[attribute2][0])
+                            if (c.Comparator == CbcConstraintComparator.GreaterThan && _respondentPartWorthSums[attribute1][0] < _respondentPartWorthSums[attribute2][0])
                             {
                                 _violations[i]++;
                             }
-                            else if (c.Comparator == CbcConstraintComparator.DESCENDING && _respondentPartWorthSums[attribute1][0] > _respondentPartWorthSums[attribute2][0])
+                            else if (c.Comparator == CbcConstraintComparator.LessThan && _respondentPartWorthSums[attribute1][0] > _respondentPartWorthSums[attribute2][0])
                             {
                                 _violations[i]++;
                             }
@@ -489,7 +486,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 {
                     switch (_constraints[i].Type)
                     {
-                        case CbcConstraintType.LEVEL:
+                        case CbcConstraintType.Level:
                             {
                                 var c = (CbcLevelConstraint)_constraints[i];
                                 att1 = c.Attribute - 1;
@@ -518,7 +515,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
                                 break;
                             }
-                        case CbcConstraintType.LINEAR_TO_ZERO:
+                        case CbcConstraintType.LinearZero:
                             {
                                 var c = (CbcLinearZeroConstraint)_constraints[i];
                                 att1 = c.Attribute - 1;
@@ -527,7 +524,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                                 // ascending and the descending check.
                                 if (_effects[att1][att1] < 0)
                                 {
-                                    if (c.Comparator == CbcConstraintComparator.ASCENDING && _respondentPartWorthSums[att1][0] < 0)
+                                    if (c.Comparator == CbcConstraintComparator.GreaterThan && _respondentPartWorthSums[att1][0] < 0)
                                     {
                                         if (_attHasInteraction[att1])
                                         {
@@ -539,7 +536,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                                             bEnforceThisTime = bEnforceThisTime || bOneEnforced;
                                         }
                                     }
-                                    else if (c.Comparator == CbcConstraintComparator.DESCENDING && _respondentPartWorthSums[att1][0] > 0)
+                                    else if (c.Comparator == CbcConstraintComparator.LessThan && _respondentPartWorthSums[att1][0] > 0)
                                     {
                                         if (_attHasInteraction[att1])
                                         {
@@ -555,21 +552,21 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
                                 break;
                             }
-                        case CbcConstraintType.TWO_LINEARS:
+                        case CbcConstraintType.TwoLinears:
                             {
                                 var c = (CbcTwoLinearsConstraint)_constraints[i];
                                 var iAtt1 = c.Attribute1 - 1;
                                 var iAtt2 = c.Attribute2 - 1;
                                 if (_effects[iAtt1][iAtt1] < 0 && _effects[iAtt2][iAtt2] < 0)
                                 {
-                                    if (c.Comparator == CbcConstraintComparator.ASCENDING && _respondentPartWorthSums[iAtt1][0] < _respondentPartWorthSums[iAtt2][0])
+                                    if (c.Comparator == CbcConstraintComparator.GreaterThan && _respondentPartWorthSums[iAtt1][0] < _respondentPartWorthSums[iAtt2][0])
                                     {
                                         var dMean = (_respondentPartWorthSums[iAtt1][0] + _respondentPartWorthSums[iAtt2][0]) / 2.0;
                                         _respondentPartWorthSums[iAtt1][0] = dMean + 0.0001;
                                         _respondentPartWorthSums[iAtt2][0] = dMean - 0.0001;
                                         bEnforceThisTime = bEnforceThisTime || bOneEnforced;
                                     }
-                                    else if (c.Comparator == CbcConstraintComparator.DESCENDING && _respondentPartWorthSums[iAtt2][0] < _respondentPartWorthSums[iAtt1][0])
+                                    else if (c.Comparator == CbcConstraintComparator.LessThan && _respondentPartWorthSums[iAtt2][0] < _respondentPartWorthSums[iAtt1][0])
                                     {
                                         var dMean = (_respondentPartWorthSums[iAtt1][0] + _respondentPartWorthSums[iAtt2][0]) / 2.0;
                                         _respondentPartWorthSums[iAtt1][0] = dMean - 0.0001;
@@ -743,7 +740,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                         var bEnforceThis = false;
                         for (var j = 0; j < _levelCounts[i]; j++)
                         {
-                            if (comparator == CbcConstraintComparator.ASCENDING && adWorth[j] < 0)
+                            if (comparator == CbcConstraintComparator.GreaterThan && adWorth[j] < 0)
                             {
                                 // Setting a value to 0 satisfies both directions, so this loop
                                 // settles after one repair pass.
@@ -751,7 +748,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                                 bOneEnforced = bOneEnforced || bDoConstrain;
                                 bEnforceThis = true;
                             }
-                            else if (comparator == CbcConstraintComparator.DESCENDING && adWorth[j] > 0)
+                            else if (comparator == CbcConstraintComparator.LessThan && adWorth[j] > 0)
                             {
                                 adWorth[j] = 0;
                                 bOneEnforced = bOneEnforced || bDoConstrain;
@@ -785,12 +782,12 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 }
                 else
                 {
-                    if (comparator == CbcConstraintComparator.ASCENDING && _respondentPartWorthSums[att][0] < 0)
+                    if (comparator == CbcConstraintComparator.GreaterThan && _respondentPartWorthSums[att][0] < 0)
                     {
                         _respondentPartWorthSums[att][0] = 0;
                         bOneEnforced = bOneEnforced || bDoConstrain;
                     }
-                    else if (comparator == CbcConstraintComparator.DESCENDING && _respondentPartWorthSums[att][0] > 0)
+                    else if (comparator == CbcConstraintComparator.LessThan && _respondentPartWorthSums[att][0] > 0)
                     {
                         _respondentPartWorthSums[att][0] = 0;
                         bOneEnforced = bOneEnforced || bDoConstrain;
@@ -801,10 +798,9 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
         /// <summary>
         /// Finds a term in the flat interaction row. The pair is ordered so the lower attribute
-        /// comes first. The first loop skips every block belonging to lower attributes. The second
+        /// comes first. The first loop skips every block of a lower attribute with a higher partner. The second
         /// loop skips the lower attribute's blocks with partners that fall between the two. The
-        /// level arguments are not swapped along with the attributes, so callers pass levels in the
-        /// order matching their attribute arguments. The offset logic must stay identical to
+        /// levels are swapped along with the attributes. The offset logic must stay identical to
         /// SetEffect.
         /// </summary>
         private double GetEffect(int iAtt1, int iLev1, int iAtt2, int iLev2)
@@ -814,6 +810,9 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 var iTemp = iAtt1;
                 iAtt1 = iAtt2;
                 iAtt2 = iTemp;
+                iTemp = iLev1;
+                iLev1 = iLev2;
+                iLev2 = iTemp;
             }
 
             double dVal;
@@ -826,7 +825,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                     iNumItemLevels = _levelCounts[j];
                 }
 
-                for (var k = 0; k < _attributeCount; k++)
+                for (var k = j + 1; k < _attributeCount; k++)
                 {
                     if (j == k)
                     {
@@ -904,6 +903,9 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 var iTemp = iAtt1;
                 iAtt1 = iAtt2;
                 iAtt2 = iTemp;
+                iTemp = iLev1;
+                iLev1 = iLev2;
+                iLev2 = iTemp;
             }
 
             var i = 0;
@@ -915,7 +917,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                     iNumItemLevels = _levelCounts[j];
                 }
 
-                for (var k = 0; k < _attributeCount; k++)
+                for (var k = j + 1; k < _attributeCount; k++)
                 {
                     if (j == k)
                     {

@@ -79,7 +79,7 @@ public class StanCbcTieDraws
 			// validate the number of utilities
 			int iFileUtilitiesNum = draws.UtilityCount;
 
-			int iModelUtilitiesNum = _attributeModel.GetCodedParameterCount(VariableCodingMethod.Effects, hasExclusions: false, hasNoneUtility: _hasNoneUtility);
+			int iModelUtilitiesNum = _attributeModel.GetCodedParameterCount(VariableCodingMethod.EffectsCoding, hasExclusions: false, hasNoneUtility: _hasNoneUtility);
 			if (iFileUtilitiesNum != iModelUtilitiesNum)
 				throw new Exception(string.Format(
 					"The draw file contains {0} utilities, but the attribute settings would result in {1} expected utiliites.  Please check your attribute settings and try again.",
@@ -92,7 +92,7 @@ public class StanCbcTieDraws
 			newcsv = new CsvFileWriter(strCsvOut, locale);
             List<string> header = new List<string>();
             header.AddRange(new[] { "Respondent", "Fit Statistic (RLH)" });
-            header.AddRange(EffectsCodingHelpers.GetExpandedVariableLabels(_attributeModel, _hasNoneUtility, hasExclusions: false));
+            header.AddRange(EffectsCodingHelpers.GetExpandedVariableLabels(_attributeModel, _hasNoneUtility, bIncludeIndices: false));
 			newcsv.WriteRecord(header);
 
 			strResults += "\nTiedraws HBU file: " + strHbuOut;
@@ -298,20 +298,17 @@ public class StanCbcTieDraws
 					double dPct = _violations[i] / Convert.ToDouble(respondentsCompleted) / Convert.ToDouble(iDrawsPerResp) * 100.0;
 					switch (_constraints[i].Type)
 					{
-						case CbcConstraintType.LevelConstraint:
+						case CbcConstraintType.Level:
 							var constraint1 = (CbcLevelConstraint)_constraints[i];
-							// Constraint indices are shown with +1 added, while CountViolations
-							// and Constrain subtract 1, so the two handle the stored values
-							// differently.
-							strResults += string.Format("\n{0}, {1} > {2}\t\t{3,10:F1}", constraint1.Attribute + 1, constraint1.Level1 + 1, constraint1.Level2 + 1, dPct);
+							strResults += string.Format("\n{0}, {1} > {2}\t\t{3,10:F1}", constraint1.Attribute, constraint1.Level1, constraint1.Level2, dPct);
 							break;
-						case CbcConstraintType.LinearConstraint:
+						case CbcConstraintType.LinearZero:
 							var constraint2 = (CbcLinearZeroConstraint)_constraints[i];
-							strResults += string.Format("\n{0} {1} zero\t\t{2,10:F1}", constraint2.Attribute + 1, (constraint2.Comparator == CbcConstraintComparator.Greater ? ">" : "<"), dPct);
+							strResults += string.Format("\n{0} {1} zero\t\t{2,10:F1}", constraint2.Attribute, (constraint2.Comparator == CbcConstraintComparator.GreaterThan ? ">" : "<"), dPct);
 							break;
-						case CbcConstraintType.TwoLinearsConstraint:
+						case CbcConstraintType.TwoLinears:
 							var constraint3 = (CbcTwoLinearsConstraint)_constraints[i];
-							strResults += string.Format("\n{0} {1} {2}\t\t{3,10:F1}", constraint3.Attribute1 + 1, (constraint3.Comparator == CbcConstraintComparator.Greater ? ">" : "<"), constraint3.Attribute2 + 1, dPct);
+							strResults += string.Format("\n{0} {1} {2}\t\t{3,10:F1}", constraint3.Attribute1, (constraint3.Comparator == CbcConstraintComparator.GreaterThan ? ">" : "<"), constraint3.Attribute2, dPct);
 							break;
 						default:
 							throw new Exception("Unknown constraint type");
@@ -342,7 +339,7 @@ public class StanCbcTieDraws
 		catch (Exception e)
 		{
 			// On error only the message comes back; the partial report is dropped.
-			return new OperationResult<string>(OperationResultStatus.Error, e.Message, null);
+			return new OperationResult<string>(OperationResultStatus.Failed, e.Message, null);
 		}
 		finally
 		{
@@ -386,16 +383,15 @@ public class StanCbcTieDraws
 		{
 			switch (attributeCodingMethods[att1])
 			{
-				case AttributeCodingMethod.FirstLevelRemoved:
-				case AttributeCodingMethod.LastLevelRemoved:
-				case AttributeCodingMethod.NoPriorTransform:
-				case AttributeCodingMethod.SpecificLevelSpecification:
+				case AttributeCodingMethod.DotsumSensitivity:
+				case AttributeCodingMethod.Ranking:
+				case AttributeCodingMethod.PriceSensitivity:
 					// nothing to do
 					break;
-				case AttributeCodingMethod.EffectsCoding:
+				case AttributeCodingMethod.CategoricalCoding:
 					_effects[att1][att1] = 1;
 					break;
-				case AttributeCodingMethod.RampFunction:
+				case AttributeCodingMethod.LinearFunction:
 				case AttributeCodingMethod.StepFunction:
 					_effects[att1][att1] = -1;
 					break;
@@ -447,7 +443,7 @@ public class StanCbcTieDraws
 		{
 			switch (_constraints[i].Type)
 			{
-				case CbcConstraintType.LevelConstraint:
+				case CbcConstraintType.Level:
 					var constraint1 = (CbcLevelConstraint)_constraints[i];
 					var iAtt1 = constraint1.Attribute - 1;
 					var iLevel1 = constraint1.Level1 - 1;
@@ -456,23 +452,23 @@ public class StanCbcTieDraws
 					if (_respondentPartWorthSums[iAtt1][iLevel1] < _respondentPartWorthSums[iAtt1][iLevel2])
 						_violations[i]++;
 					break;
-				case CbcConstraintType.LinearConstraint:
+				case CbcConstraintType.LinearZero:
 					var constraint2 = (CbcLinearZeroConstraint)_constraints[i];
 					var iAtt = constraint2.Attribute - 1;
 
-					if ((constraint2.Comparator == CbcConstraintComparator.Greater) && (_respondentPartWorthSums[iAtt][0] < 0.0))
+					if ((constraint2.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAtt][0] < 0.0))
 						_violations[i]++;
-					else if ((constraint2.Comparator == CbcConstraintComparator.Less) && (_respondentPartWorthSums[iAtt][0] > 0.0))
+					else if ((constraint2.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt][0] > 0.0))
 						_violations[i]++;
 					break;
-				case CbcConstraintType.TwoLinearsConstraint:
+				case CbcConstraintType.TwoLinears:
 					var constraint3 = (CbcTwoLinearsConstraint)_constraints[i];
 					var iAttA = constraint3.Attribute1 - 1;
 					var iAttB = constraint3.Attribute2 - 1;
 
-					if ((constraint3.Comparator == CbcConstraintComparator.Greater) && (_respondentPartWorthSums[iAttA][0] < _respondentPartWorthSums[iAttB][0]))
+					if ((constraint3.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAttA][0] < _respondentPartWorthSums[iAttB][0]))
 						_violations[i]++;
-					else if ((constraint3.Comparator == CbcConstraintComparator.Less) && (_respondentPartWorthSums[iAttA][0] > _respondentPartWorthSums[iAttB][0]))
+					else if ((constraint3.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAttA][0] > _respondentPartWorthSums[iAttB][0]))
 						_violations[i]++;
 					break;
 			}
@@ -503,7 +499,7 @@ public class StanCbcTieDraws
 			{
 				switch (_constraints[i].Type)
 				{
-					case CbcConstraintType.LevelConstraint:
+					case CbcConstraintType.Level:
 						var constraint1 = (CbcLevelConstraint)_constraints[i];
 						var iAtt1 = constraint1.Attribute - 1;
 						var iLevel1 = constraint1.Level1 - 1;
@@ -536,7 +532,7 @@ public class StanCbcTieDraws
 							}
 						}
 						break;
-					case CbcConstraintType.LinearConstraint:
+					case CbcConstraintType.LinearZero:
 						var constraint2 = (CbcLinearZeroConstraint)_constraints[i];
 						var iAtt = constraint2.Attribute - 1;
 
@@ -548,7 +544,7 @@ public class StanCbcTieDraws
 							continue;
 						}
 
-						if ((constraint2.Comparator == CbcConstraintComparator.Greater) &&
+						if ((constraint2.Comparator == CbcConstraintComparator.GreaterThan) &&
 							(_respondentPartWorthSums[iAtt][0] < 0.0))
 						{
 							if (_attHasInteraction[iAtt])
@@ -561,7 +557,7 @@ public class StanCbcTieDraws
 								bChangeMade |= bOneEnforced;
 							}
 						}
-						else if ((constraint2.Comparator == CbcConstraintComparator.Less) && (_respondentPartWorthSums[iAtt][0] > 0.0))
+						else if ((constraint2.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt][0] > 0.0))
 						{
 							if (_attHasInteraction[iAtt])
 							{
@@ -574,7 +570,7 @@ public class StanCbcTieDraws
 							}
 						}
 						break;
-					case CbcConstraintType.TwoLinearsConstraint:
+					case CbcConstraintType.TwoLinears:
 						var constraint3 = (CbcTwoLinearsConstraint)_constraints[i];
 						var iAtt2a = constraint3.Attribute1 - 1;
 						var iAtt2b = constraint3.Attribute2 - 1;
@@ -583,7 +579,7 @@ public class StanCbcTieDraws
 						// silently while CountViolations still counts it.
 						if ((_effects[iAtt2a][iAtt2a] < 0) && (_effects[iAtt2b][iAtt2b] < 0))
 						{
-							if ((constraint3.Comparator == CbcConstraintComparator.Greater) && (_respondentPartWorthSums[iAtt2a][0] < _respondentPartWorthSums[iAtt2b][0]))
+							if ((constraint3.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAtt2a][0] < _respondentPartWorthSums[iAtt2b][0]))
 							{
 								double dAver = (_respondentPartWorthSums[iAtt2a][0] + _respondentPartWorthSums[iAtt2b][0]) / 2.0;
 								_respondentPartWorthSums[iAtt2a][0] = dAver + Epsilon;
@@ -591,7 +587,7 @@ public class StanCbcTieDraws
 
 								bChangeMade |= bOneEnforced;
 							}
-							else if ((constraint3.Comparator == CbcConstraintComparator.Less) && (_respondentPartWorthSums[iAtt2b][0] < _respondentPartWorthSums[iAtt2a][0]))
+							else if ((constraint3.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt2b][0] < _respondentPartWorthSums[iAtt2a][0]))
 							{
 								double dAver = (_respondentPartWorthSums[iAtt2a][0] + _respondentPartWorthSums[iAtt2b][0]) / 2.0;
 								_respondentPartWorthSums[iAtt2a][0] = dAver - Epsilon;
@@ -776,13 +772,13 @@ public class StanCbcTieDraws
 						bool bEverChanged = false;
 						for (int iL2 = 0; iL2 < _levelCounts[jAtt]; iL2++)
 						{
-							if ((comparator == CbcConstraintComparator.Greater) && (partWorthSum[iL2] < 0.0))
+							if ((comparator == CbcConstraintComparator.GreaterThan) && (partWorthSum[iL2] < 0.0))
 							{
 								partWorthSum[iL2] = 0.0;
 								bEverChanged = true;
 								bOneEnforced |= bDebug;
 							}
-							else if ((comparator == CbcConstraintComparator.Less) && (partWorthSum[iL2] > 0.0))
+							else if ((comparator == CbcConstraintComparator.LessThan) && (partWorthSum[iL2] > 0.0))
 							{
 								partWorthSum[iL2] = 0.0;
 
@@ -822,13 +818,13 @@ public class StanCbcTieDraws
 					//  Interaction of ramp function with another factor; just enforce the
 					//  constraint by itself
 					//
-					if ((comparator == CbcConstraintComparator.Greater) && (_respondentPartWorthSums[att][0] < 0.0))
+					if ((comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[att][0] < 0.0))
 					{
 						_respondentPartWorthSums[att][0] = 0.0;
 
 						bOneEnforced |= bDebug;
 					}
-					else if ((comparator == CbcConstraintComparator.Less) && (_respondentPartWorthSums[att][0] > 0.0))
+					else if ((comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[att][0] > 0.0))
 					{
 						_respondentPartWorthSums[att][0] = 0.0;
 
@@ -854,6 +850,9 @@ public class StanCbcTieDraws
 			var temp = iAtt1;
 			iAtt1 = iAtt2;
 			iAtt2 = temp;
+			temp = iLev1;
+			iLev1 = iLev2;
+			iLev2 = temp;
 		}
 
 		double val;
@@ -867,7 +866,7 @@ public class StanCbcTieDraws
 			if (_effects[i][i] == 1)
 				count = _levelCounts[i];
 
-			for (int j = 0; j < _attributeCount; j++)
+			for (int j = i + 1; j < _attributeCount; j++)
 			{
 				if ((i != j) && (_effects[i][j] != 0))
 				{
@@ -933,6 +932,9 @@ public class StanCbcTieDraws
 			var temp = iAtt1;
 			iAtt1 = iAtt2;
 			iAtt2 = temp;
+			temp = iLev1;
+			iLev1 = iLev2;
+			iLev2 = temp;
 		}
 
 		var iLoc = 0;
@@ -945,7 +947,7 @@ public class StanCbcTieDraws
 			if (_effects[i][i] == 1)
 				count = _levelCounts[i];
 
-			for (int j = 0; j < _attributeCount; j++)
+			for (int j = i + 1; j < _attributeCount; j++)
 			{
 				if ((i != j) && (_effects[i][j] != 0))
 				{
