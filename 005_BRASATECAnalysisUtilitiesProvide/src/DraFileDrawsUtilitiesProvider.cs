@@ -19,7 +19,7 @@ namespace BRASATEC.Analysis.Utilities.Providers.Draws.Dra
     public class DraFileDrawsUtilitiesProvider : IUtilityProviderFileInfo, IUtilityProviderInfo, IUtilityDrawsProvider, IDisposable
     {
         public string Name => "Legacy Draws";
-        public UtilityType UtilityType => UtilityType.Draw;
+        public UtilityType UtilityType => UtilityType.Draws;
         public bool SupportsFitStatistic => true;
         public string FileFilter => LegacyUtilityDrawFileReader.FileFilter;
         UtilityType IUtilityDrawsProvider.UtilityType => UtilityType;
@@ -117,9 +117,9 @@ namespace BRASATEC.Analysis.Utilities.Providers.Draws.Dra
                     // error.
                     _drawCount /= _offsets.Count;
 
-                    // The file is mapped read-only with its full length. A fresh Guid name keeps
-                    // two providers from sharing a map name.
-                    _mmf = MemoryMappedFile.CreateFromFile(_mmfFileName, FileMode.Open, Guid.NewGuid().ToString(), new FileInfo(_mmfFileName).Length, MemoryMappedFileAccess.Read);
+                    // The file is mapped read-only with its full length. The map has no name (named
+                    // maps are Windows-only), so two providers never share one.
+                    _mmf = MemoryMappedFile.CreateFromFile(_mmfFileName, FileMode.Open, null, new FileInfo(_mmfFileName).Length, MemoryMappedFileAccess.Read);
 
                     timer.Finish();
                 }

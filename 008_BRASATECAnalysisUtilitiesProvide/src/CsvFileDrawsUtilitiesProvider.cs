@@ -144,7 +144,7 @@ namespace BRASATEC.Analysis.Utilities.Providers.Draws.Csv
                     _drawCount = _drawCount / _offsets.Count;
 
                     // create the temp file accessor
-                    _mmf = MemoryMappedFile.CreateFromFile(_mmfFileName, FileMode.Open, Guid.NewGuid().ToString(), new FileInfo(_mmfFileName).Length, MemoryMappedFileAccess.Read);
+                    _mmf = MemoryMappedFile.CreateFromFile(_mmfFileName, FileMode.Open, null, new FileInfo(_mmfFileName).Length, MemoryMappedFileAccess.Read);
 
                     timer.Finish();
                 }

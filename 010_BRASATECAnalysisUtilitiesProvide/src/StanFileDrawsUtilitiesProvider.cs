@@ -91,7 +91,7 @@ namespace BRASATEC.Analysis.Utilities.Providers.Draws.Stan
                         bw.Close();
                         // The writer must be closed first so every record is flushed and the file
                         // length is final; the map is read-only and sized to the whole file.
-                        _mmf = MemoryMappedFile.CreateFromFile(_mmfFileName, FileMode.Open, Guid.NewGuid().ToString(), new FileInfo(_mmfFileName).Length, MemoryMappedFileAccess.Read);
+                        _mmf = MemoryMappedFile.CreateFromFile(_mmfFileName, FileMode.Open, null, new FileInfo(_mmfFileName).Length, MemoryMappedFileAccess.Read);
                         tt.Finish();
                     }
                 }
