@@ -798,10 +798,9 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
         /// <summary>
         /// Finds a term in the flat interaction row. The pair is ordered so the lower attribute
-        /// comes first. The first loop skips every block of a lower attribute with a higher partner. The second
-        /// loop skips the lower attribute's blocks with partners that fall between the two. The
-        /// levels are swapped along with the attributes. The offset logic must stay identical to
-        /// SetEffect.
+        /// comes first, its level with it. The first loop skips every block of a lower attribute
+        /// with a higher partner. The second loop skips the lower attribute's blocks with partners
+        /// that fall between the two. The offset logic must stay identical to SetEffect.
         /// </summary>
         private double GetEffect(int iAtt1, int iLev1, int iAtt2, int iLev2)
         {
