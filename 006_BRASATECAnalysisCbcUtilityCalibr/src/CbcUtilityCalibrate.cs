@@ -38,7 +38,7 @@ namespace BRASATEC.Analysis.Cbc.UtilityCalibration {
         if (progress != null) progress.Report(new ProgressUpdate((0), "Reading utility file...", null));
         ReadUtilityFile(hbuFileName);
 
-        if (_attributeCodingMethods.ContainsAny(AttributeCodingMethod.Actuals, AttributeCodingMethod.Dual, AttributeCodingMethod.DualActuals))
+        if (_attributeCodingMethods.ContainsAny(AttributeCodingMethod.LinearFunction, AttributeCodingMethod.StepFunction, AttributeCodingMethod.PriceSensitivity))
           throw new Exception("Calibration cannot be used with linear terms since the level values are not known.");
 
         if (progress != null) progress.Report(new ProgressUpdate((0), "Reading data file...", null));
@@ -108,10 +108,10 @@ namespace BRASATEC.Analysis.Cbc.UtilityCalibration {
         strInfo += $"\n\nPart worths have been calibrated for {_respondents.Count} respondents.";
       }
       catch (OperationCanceledException) {
-        return new OperationResult<string>(OperationResultStatus.Cancelled, null, null);
+        return new OperationResult<string>(OperationResultStatus.Canceled, null, null);
       }
       catch (Exception exc) {
-        return new OperationResult<string>(OperationResultStatus.Error, exc.Message, null);
+        return new OperationResult<string>(OperationResultStatus.Failed, exc.Message, null);
       }
 
       return new OperationResult<string>(OperationResultStatus.Success, null, strInfo);
@@ -160,7 +160,7 @@ namespace BRASATEC.Analysis.Cbc.UtilityCalibration {
         for (int index = 0; index < _attributeCount; index++) {
           // Linear attributes hold a single utility column, so the offsets must count one level
           // for them.
-          if (_attributeCodingMethods[index] == AttributeCodingMethod.Actuals || _attributeCodingMethods[index] == AttributeCodingMethod.Dual)
+          if (_attributeCodingMethods[index] == AttributeCodingMethod.LinearFunction || _attributeCodingMethods[index] == AttributeCodingMethod.StepFunction)
             _levelCounts[index] = 1;
         }
         int respNum = 0;

@@ -1,8 +1,10 @@
 using BRASATEC.Analysis.Utilities.Abstractions;
+using BRASATEC.Data.Abstractions;
 using BRASATEC.Data.Conjoint.Attributes.Abstractions;
 using BRASATEC.Data.Conjoint.Attributes.Core;
 using BRASATEC.Extensions.Core;
 using BRASATEC.Files.Readers.Conjoint.LegacyHbu;
+using Attribute = BRASATEC.Data.Conjoint.Attributes.Abstractions.Attribute;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -60,9 +62,9 @@ namespace BRASATEC.Analysis.Utilities.Providers.Individual.Hbu
                     // attribute.
                     switch (codedAttributeTypes[attIdx])
                     {
-                        case AttributeCodingMethod.Discrete:
+                        case AttributeCodingMethod.CategoricalCoding:
                             {
-                                model.Add(new Attribute(string.Format("Attribute{0}", attIdx + 1), AttributeRankOrder.NeitherHigherNorLower, false, VariableType.Character));
+                                model.Add(new Attribute(string.Format("Attribute{0}", attIdx + 1), AttributeRankOrder.NoOrder, false, VariableType.Character));
                                 // Set after Add so that the attribute at attIdx exists before its
                                 // coding method is recorded.
                                 model.AttributeCodingMethods[attIdx] = codedAttributeTypes[attIdx];
@@ -70,17 +72,17 @@ namespace BRASATEC.Analysis.Utilities.Providers.Individual.Hbu
                                     model[attIdx].Add(new AttributeLevel(varNames[varNameIdx++], levelIdx + 1));
                             }
                             break;
-                        case AttributeCodingMethod.Effects:
+                        case AttributeCodingMethod.LinearFunction:
                             {
-                                model.Add(new Attribute(varNames[varNameIdx++], AttributeRankOrder.NeitherHigherNorLower, false, VariableType.Character));
+                                model.Add(new Attribute(varNames[varNameIdx++], AttributeRankOrder.NoOrder, false, VariableType.Character));
                                 model.AttributeCodingMethods[attIdx] = codedAttributeTypes[attIdx];
                                 for (var levelIdx = 0; levelIdx < attributeLevelCounts[attIdx]; ++levelIdx)
                                     model[attIdx].Add(new AttributeLevel(string.Format("Level{0}", levelIdx + 1), levelIdx + 1));
                             }
                             break;
-                        case AttributeCodingMethod.ContinuousSlopeSummed:
+                        case AttributeCodingMethod.DotsumSensitivity:
                             {
-                                model.Add(new Attribute(string.Format("Attribute{0}", attIdx + 1), AttributeRankOrder.NeitherHigherNorLower, false, VariableType.Character));
+                                model.Add(new Attribute(string.Format("Attribute{0}", attIdx + 1), AttributeRankOrder.NoOrder, false, VariableType.Character));
                                 model.AttributeCodingMethods[attIdx] = codedAttributeTypes[attIdx];
                                 for (var levelIdx = 0; levelIdx < attributeLevelCounts[attIdx]; ++levelIdx)
                                     model[attIdx].Add(new AttributeLevel(string.Format("Level{0}", levelIdx + 1), levelIdx + 1));
