@@ -20,7 +20,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 		private CsvFileWriter _writer;
         private IAttributeModel _model;
         private ICbcChoiceTaskListItemList _taskfilterinfo;
-        private CbcChoiceTaskNoneOption _noneoption = CbcChoiceTaskNoneOption.None;
+        private CbcChoiceTaskNoneOption _noneoption = CbcChoiceTaskNoneOption.DoNotIncludeFeature;
 		private VariableCodingMethod _variablecoding = VariableCodingMethod.EffectsCoding;
 		private CbcBuildRespondentOptions _buildoptions;
 		private CbcChoiceTaskResponseType _responsetype;
@@ -62,7 +62,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 					List<string> headers = new List<string> { "Respondent", "Task", "Concept" };
 					// The none column is labelled only when IgnoreNone is not set and a none
 					// option is in use.
-					headers.AddRange(_model.GetCodedVariableLabels(!((_buildoptions & CbcBuildRespondentOptions.IgnoreNone) == CbcBuildRespondentOptions.IgnoreNone) && (_noneoption != CbcChoiceTaskNoneOption.None), false));
+					headers.AddRange(EffectsCodingHelpers.GetCodedVariableLabels(_model, !((_buildoptions & CbcBuildRespondentOptions.IgnoreNone) == CbcBuildRespondentOptions.IgnoreNone) && (_noneoption != CbcChoiceTaskNoneOption.DoNotIncludeFeature), false));
 					headers.Add("Y");
 
 					_writer.WriteRecord(headers.ToArray());

@@ -171,11 +171,11 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                     AttributeCodingMethod method = model.AttributeCodingMethods[a];
                     switch (method)
                     {
-                        case AttributeCodingMethod.DoesNotCode:
+                        case AttributeCodingMethod.DotsumSensitivity:
                             {
                                 continue;
                             }
-                        case AttributeCodingMethod.Categorical:
+                        case AttributeCodingMethod.CategoricalCoding:
                             {
                                 var x = BRASATEC.Data.VariableCoding.Core.VariableCoderFactory.That.Create(BRASATEC.Data.Abstractions.VariableType.Continuous, varcoding, model[a].GetLevelValues(), Double.Epsilon);
                                 // Level 0 means the attribute is absent from the concept. It gets
@@ -191,11 +191,11 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                                 }
                                 break;
                             }
-                        case AttributeCodingMethod.EffectsCoded:
+                        case AttributeCodingMethod.Ranking:
                             {
                                 throw new NotImplementedException();
                             }
-                        case AttributeCodingMethod.DummyCoded:
+                        case AttributeCodingMethod.LinearFunction:
                             {
                                 // Levels are 1-based in the data, and level 0 codes as 0.
                                 // Convert.ToInt32 rounds to the nearest whole number, so a value
@@ -204,7 +204,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                                 codes.Add(i > 0 ? model[a].GetLevelValue(i - 1, true) : 0);
                                 break;
                             }
-                        case AttributeCodingMethod.SemiContinuous:
+                        case AttributeCodingMethod.StepFunction:
                             {
                                 int i = Convert.ToInt32(conceptList[a]);
                                 // Uses the natural log of the level's value, so level values must
@@ -212,7 +212,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                                 codes.Add(i > 0 ? Math.Log(model[a][i - 1].Value) : 0);
                                 break;
                             }
-                        case AttributeCodingMethod.Continuous:
+                        case AttributeCodingMethod.PriceSensitivity:
                             // Continuous values go in as they are, without any coding.
                             codes.Add(conceptList[a]);
                             break;
@@ -226,13 +226,13 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                 {
                     AttributeInteraction interaction = model.Interactions[i];
 
-                    if ((model.AttributeCodingMethods[interaction.Attribute1] != AttributeCodingMethod.DoesNotCode) && (model.AttributeCodingMethods[interaction.Attribute2] != AttributeCodingMethod.DoesNotCode))
+                    if ((model.AttributeCodingMethods[interaction.Attribute1] != AttributeCodingMethod.DotsumSensitivity) && (model.AttributeCodingMethods[interaction.Attribute2] != AttributeCodingMethod.DotsumSensitivity))
                     {
                         double[] a1codes = null;
                         AttributeCodingMethod method = model.AttributeCodingMethods[interaction.Attribute1];
                         switch (method)
                         {
-                            case AttributeCodingMethod.Categorical:
+                            case AttributeCodingMethod.CategoricalCoding:
                                 {
                                     var x = BRASATEC.Data.VariableCoding.Core.VariableCoderFactory.That.Create(BRASATEC.Data.Abstractions.VariableType.Continuous, varcoding, model[interaction.Attribute1].GetLevelValues(), Double.Epsilon);
 
@@ -248,23 +248,23 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                                     break;
                                     
                                 }
-                            case AttributeCodingMethod.EffectsCoded:
+                            case AttributeCodingMethod.Ranking:
                                 {
                                     throw new NotImplementedException();
                                 }
-                            case AttributeCodingMethod.DummyCoded:
+                            case AttributeCodingMethod.LinearFunction:
                                 {
                                     int xx = Convert.ToInt32(conceptList[interaction.Attribute1]);
                                     a1codes = new double[] { xx > 0 ? model[interaction.Attribute1].GetLevelValue(xx - 1, true) : 0 };
                                     break;
                                 }
-                            case AttributeCodingMethod.SemiContinuous:
+                            case AttributeCodingMethod.StepFunction:
                                 {
                                     int xx = Convert.ToInt32(conceptList[interaction.Attribute1]);
                                     a1codes = new double[] { xx > 0 ? Math.Log(model[interaction.Attribute1][xx - 1].Value) : 0 };
                                     break;
                                 }
-                            case AttributeCodingMethod.Continuous:
+                            case AttributeCodingMethod.PriceSensitivity:
                                 {
                                     a1codes = new double[] { conceptList[interaction.Attribute1] };
                                     break;
@@ -275,7 +275,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                         method = model.AttributeCodingMethods[interaction.Attribute2];
                         switch (method)
                         {
-                            case AttributeCodingMethod.Categorical:
+                            case AttributeCodingMethod.CategoricalCoding:
                                 {
                                     var x = BRASATEC.Data.VariableCoding.Core.VariableCoderFactory.That.Create(BRASATEC.Data.Abstractions.VariableType.Continuous, varcoding, model[interaction.Attribute2].GetLevelValues(), Double.Epsilon);
 
@@ -291,23 +291,23 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                                     break;
 
                                 }
-                            case AttributeCodingMethod.EffectsCoded:
+                            case AttributeCodingMethod.Ranking:
                                 {
                                     throw new NotImplementedException();
                                 }
-                            case AttributeCodingMethod.DummyCoded:
+                            case AttributeCodingMethod.LinearFunction:
                                 {
                                     int xx = Convert.ToInt32(conceptList[interaction.Attribute2]);
                                     a2codes = new double[] { xx > 0 ? model[interaction.Attribute2].GetLevelValue(xx - 1, true) : 0 };
                                     break;
                                 }
-                            case AttributeCodingMethod.SemiContinuous:
+                            case AttributeCodingMethod.StepFunction:
                                 {
                                     int xx = Convert.ToInt32(conceptList[interaction.Attribute2]);
                                     a2codes = new double[] { xx > 0 ? Math.Log(model[interaction.Attribute2][xx - 1].Value) : 0 };
                                     break;
                                 }
-                            case AttributeCodingMethod.Continuous:
+                            case AttributeCodingMethod.PriceSensitivity:
                                 {
                                     a2codes = new double[] { conceptList[interaction.Attribute2] };
                                     break;

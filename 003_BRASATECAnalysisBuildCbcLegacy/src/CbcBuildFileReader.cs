@@ -4,8 +4,8 @@ using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Text;
 
-using Shared.OperationResult;
-using Shared.SpecializedCollections;
+using BRASATEC.Shared.OperationResult;
+using BRASATEC.Shared.SpecializedCollections;
 
 using BRASATEC.Analysis.Cbc.BucketCounter;
 using BRASATEC.Data.Cbc.Abstractions;
@@ -134,9 +134,9 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 
 			var fi = new FileInfo(fileName);
 			_fileLength = fi.Length;
-			// The map is read-only, sized to the whole file, and named with a fresh GUID, so
-			// separate readers never share a map name.
-			_mmf = MemoryMappedFile.CreateFromFile(fileName, FileMode.Open, Guid.NewGuid().ToString(), fi.Length, MemoryMappedFileAccess.Read);
+			// The map is read-only, sized to the whole file, and unnamed (named maps are
+			// Windows-only), so separate readers never share a map.
+			_mmf = MemoryMappedFile.CreateFromFile(fileName, FileMode.Open, null, fi.Length, MemoryMappedFileAccess.Read);
 
 			ReadBuildFileHeader();
 		}
@@ -230,33 +230,33 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 					// Get the coding method.
 					ushort nCodingMethod = va.ReadUInt16(nPos);
 					nPos += 2;
-					AttributeCodingMethod enumCodingMethod = AttributeCodingMethod.Categorical;
+					AttributeCodingMethod enumCodingMethod = AttributeCodingMethod.CategoricalCoding;
 					VariableType enumVariableType = VariableType.NominalPredefined;
 					// Unknown codes leave the Categorical / NominalPredefined defaults.
 					switch (nCodingMethod)
 					{
 						case 0:
-							enumCodingMethod = AttributeCodingMethod.Categorical;
+							enumCodingMethod = AttributeCodingMethod.CategoricalCoding;
 							enumVariableType = VariableType.NominalPredefined;
 							break;
 						case 1:
-							enumCodingMethod = AttributeCodingMethod.Linear;
+							enumCodingMethod = AttributeCodingMethod.LinearFunction;
 							enumVariableType = VariableType.Interval;
 							break;
 						case 2:
-							enumCodingMethod = AttributeCodingMethod.PartWorths;
+							enumCodingMethod = AttributeCodingMethod.DotsumSensitivity;
 							enumVariableType = VariableType.Counting;
 							break;
 						case 3:
-							enumCodingMethod = AttributeCodingMethod.FullProfile;
+							enumCodingMethod = AttributeCodingMethod.StepFunction;
 							enumVariableType = VariableType.NominalPredefined;
 							break;
 						case 4:
-							enumCodingMethod = AttributeCodingMethod.PriceFullProfile;
+							enumCodingMethod = AttributeCodingMethod.PriceSensitivity;
 							enumVariableType = VariableType.Interval;
 							break;
 						case 5:
-							enumCodingMethod = AttributeCodingMethod.Piecewise;
+							enumCodingMethod = AttributeCodingMethod.Ranking;
 							enumVariableType = VariableType.Interval;
 							break;
 					}
@@ -324,13 +324,13 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 				switch (noneOption)
 				{
 					case 0:
-						enumNone = CbcChoiceTaskNoneOption.Absolute;
+						enumNone = CbcChoiceTaskNoneOption.DoNotIncludeFeature;
 						break;
 					case 1:
-						enumNone = CbcChoiceTaskNoneOption.Relative;
+						enumNone = CbcChoiceTaskNoneOption.ConceptNone;
 						break;
 					case 2:
-						enumNone = CbcChoiceTaskNoneOption.Implied;
+						enumNone = CbcChoiceTaskNoneOption.IncludeFeatureAndDualResponse;
 						break;
 				}
 
@@ -345,10 +345,10 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 				switch (code)
 				{
 					case 0:
-						varcoding = VariableCodingMethod.Dummy;
+						varcoding = VariableCodingMethod.DummyTail;
 						break;
 					case 1:
-						varcoding = VariableCodingMethod.Effects;
+						varcoding = VariableCodingMethod.EffectsCoding;
 						break;
 					case 2:
 						varcoding = VariableCodingMethod.None;

@@ -64,7 +64,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 
             // The none parameter is counted only for an aggregate build (not Individual) whose
             // none option is not Exclude. This count goes to the deficiency test.
-            _variableCount = _attributeModel.GetCodedParameterCount(variableCoding, false, buildOptions.HasFlag(CbcBuildRespondentOptions.Individual) == false && noneOption != CbcChoiceTaskNoneOption.Exclude);
+            _variableCount = _attributeModel.GetCodedParameterCount(variableCoding, false, buildOptions.HasFlag(CbcBuildRespondentOptions.Individual) == false && noneOption != CbcChoiceTaskNoneOption.DoNotIncludeFeature);
             _bucketCounter = new CbcBucketCounter(responseType, noneOption, taskFilters, buildOptions);
 
             _respondentOffsets = new List<long>();
@@ -251,7 +251,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                 report.AppendLine();
                 report.Append(_bucketCounter.Report);
 
-                if (_attributeModel.AttributeCodingMethods.Values.Any(a => a == AttributeCodingMethod.Linear))
+                if (_attributeModel.AttributeCodingMethods.Values.Any(a => a == AttributeCodingMethod.LinearFunction))
                 {
                     report.AppendLine();
                     report.AppendLine("One or more attributes is using linear coding.  Level values in the design matrix have been zero-centered.");
@@ -291,7 +291,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                 _bucketCounter.ReportToGrid(reportGrid);
                 reportGrid.LineFeed();
 
-                if (_attributeModel.AttributeCodingMethods.Values.Any(a => a == AttributeCodingMethod.Linear))
+                if (_attributeModel.AttributeCodingMethods.Values.Any(a => a == AttributeCodingMethod.LinearFunction))
                 {
                     reportGrid.Write("One or more attributes is using linear coding.  Level values in the design matrix have been zero-centered.");
                     reportGrid.LineFeed(2);
@@ -401,35 +401,35 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                 // later field.
                 switch (_attributeModel[i].RankOrder)
                 {
-                    case AttributeRankOrder.None:
+                    case AttributeRankOrder.NoOrder:
                         _writer.Write(Convert.ToInt16(0));
                         break;
-                    case AttributeRankOrder.Alpha:
+                    case AttributeRankOrder.HighestIsBest:
                         _writer.Write(Convert.ToInt16(1));
                         break;
-                    case AttributeRankOrder.User:
+                    case AttributeRankOrder.LowestIsBest:
                         _writer.Write(Convert.ToInt16(2));
                         break;
                 }
 
                 switch (_attributeModel.AttributeCodingMethods[i])
                 {
-                    case AttributeCodingMethod.Categorical:
+                    case AttributeCodingMethod.CategoricalCoding:
                         _writer.Write((Int16)0);
                         break;
-                    case AttributeCodingMethod.Linear:
+                    case AttributeCodingMethod.LinearFunction:
                         _writer.Write((Int16)1);
                         break;
-                    case AttributeCodingMethod.AllEffect:
+                    case AttributeCodingMethod.DotsumSensitivity:
                         _writer.Write((Int16)2);
                         break;
-                    case AttributeCodingMethod.LogLinear:
+                    case AttributeCodingMethod.StepFunction:
                         _writer.Write((Int16)3);
                         break;
-                    case AttributeCodingMethod.EffectFromFirst:
+                    case AttributeCodingMethod.PriceSensitivity:
                         _writer.Write((Int16)4);
                         break;
-                    case AttributeCodingMethod.EffectFromLast:
+                    case AttributeCodingMethod.Ranking:
                         _writer.Write((Int16)5);
                         break;
                 }
@@ -454,13 +454,13 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 
             switch (_noneOption)
             {
-                case CbcChoiceTaskNoneOption.Exclude:
+                case CbcChoiceTaskNoneOption.DoNotIncludeFeature:
                     _writer.Write(Convert.ToInt16(0));
                     break;
-                case CbcChoiceTaskNoneOption.ForceAlwaysChoose:
+                case CbcChoiceTaskNoneOption.ConceptNone:
                     _writer.Write(Convert.ToInt16(1));
                     break;
-                case CbcChoiceTaskNoneOption.Include:
+                case CbcChoiceTaskNoneOption.IncludeFeatureAndDualResponse:
                     _writer.Write(Convert.ToInt16(2));
                     break;
             }
@@ -470,16 +470,16 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 
             switch (_variableCoding)
             {
-                case VariableCodingMethod.Linear:
+                case VariableCodingMethod.DummyTail:
                     _writer.Write(Convert.ToInt16(0));
                     break;
-                case VariableCodingMethod.Logarithmic:
+                case VariableCodingMethod.EffectsCoding:
                     _writer.Write(Convert.ToInt16(1));
                     break;
-                case VariableCodingMethod.Categorical:
+                case VariableCodingMethod.None:
                     _writer.Write(Convert.ToInt16(2));
                     break;
-                case VariableCodingMethod.Rank:
+                case VariableCodingMethod.DummyFull:
                     _writer.Write(Convert.ToInt16(3));
                     break;
             }
