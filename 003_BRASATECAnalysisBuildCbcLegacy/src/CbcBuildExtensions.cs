@@ -113,12 +113,12 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
             }
             // Negates the coded columns of every built task. With dual response the last column is
             // the none indicator and keeps its sign; for example, with 10 columns only the first 9
-            // are negated. The column count is read from the first task, so all tasks must share
-            // that width.
+            // are negated. A none treated as missing has no column. The column count is read from
+            // the first task, so all tasks must share that width.
             if (btasks.Count > 0 && ((options & CbcBuildRespondentOptions.TreatBestAsMissing) == CbcBuildRespondentOptions.TreatBestAsMissing))
             {
                 int columns = btasks[0].X.ColumnCount();
-                if (none == CbcChoiceTaskNoneOption.IncludeFeatureAndDualResponse)
+                if (none == CbcChoiceTaskNoneOption.IncludeFeatureAndDualResponse && (options & CbcBuildRespondentOptions.TreatNoneAsMissing) != CbcBuildRespondentOptions.TreatNoneAsMissing)
                 {
                     columns--;
                 }

@@ -63,8 +63,9 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
             _writer = new BinaryWriter(File.Create(fileName, 128 * 1024 * 1024, FileOptions.RandomAccess));
 
             // The none parameter is counted only for an aggregate build (not Individual) whose
-            // none option is not Exclude. This count goes to the deficiency test.
-            _variableCount = _attributeModel.GetCodedParameterCount(variableCoding, false, buildOptions.HasFlag(CbcBuildRespondentOptions.Individual) == false && noneOption != CbcChoiceTaskNoneOption.DoNotIncludeFeature);
+            // none option is not Exclude and whose none is not treated as missing (the tasks then
+            // have no none column). This count goes to the deficiency test.
+            _variableCount = _attributeModel.GetCodedParameterCount(variableCoding, false, buildOptions.HasFlag(CbcBuildRespondentOptions.Individual) == false && noneOption != CbcChoiceTaskNoneOption.DoNotIncludeFeature && !buildOptions.HasFlag(CbcBuildRespondentOptions.TreatNoneAsMissing));
             _bucketCounter = new CbcBucketCounter(responseType, noneOption, taskFilters, buildOptions);
 
             _respondentOffsets = new List<long>();

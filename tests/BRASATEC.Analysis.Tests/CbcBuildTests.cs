@@ -159,6 +159,11 @@ namespace BRASATEC.Analysis.Tests
             var worstOnly = Assert.Single(Build(bw, NoNone, BestWorst, CbcBuildRespondentOptions.TreatBestAsMissing));
             Assert.Equal(Negate(X3), worstOnly.X);
             Assert.Equal(new double[] { 0, 0, 1 }, worstOnly.Y);
+
+            // Under dual response the none column keeps its sign; once none is missing there is no
+            // none column, so every column is negated.
+            var dualWorst = Assert.Single(Build(bw, Dual, BestWorst, CbcBuildRespondentOptions.TreatBestAsMissing | CbcBuildRespondentOptions.TreatNoneAsMissing));
+            Assert.Equal(Negate(X3), dualWorst.X);
         }
 
         // ---- 2. CbcBuildFileWriter ----
@@ -320,6 +325,10 @@ namespace BRASATEC.Analysis.Tests
             WriteDesign(1, out var deficient, runTest: true);
             Assert.Equal(OperationResultStatus.Warning, deficient.Status);
             Assert.Equal("The design is deficient.", deficient.Message);
+
+            // With none treated as missing the tasks carry no none column, and the test must not look for one.
+            WriteDesign(2, out var noNone, ConceptNone, CbcBuildRespondentOptions.TreatNoneAsMissing, runTest: true);
+            Assert.Equal(OperationResultStatus.Success, noNone.Status);
         }
 
         // ---- 5. CbcBuildDesignExport ----
