@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BRASATEC.Data.Conjoint.Attributes.Abstractions;
 using BRASATEC.Data.VariableCoding.Abstractions;
+using BRASATEC.Data.VariableCoding.Core;
 
 namespace BRASATEC.Data.Conjoint.Attributes.Core.Extensions
 {
@@ -42,22 +43,9 @@ namespace BRASATEC.Data.Conjoint.Attributes.Core.Extensions
             switch (model.AttributeCodingMethods[attribute])
             {
                 case AttributeCodingMethod.CategoricalCoding:
-                    switch (method)
-                    {
-                        case VariableCodingMethod.EffectsCoding:
-                        case VariableCodingMethod.DummyTail:
-                            return hasExclusions ? n : n - 1;
-                        case VariableCodingMethod.DummyFull:
-                            return n;
-                        case VariableCodingMethod.PW:
-                            return n - 1;
-                        case VariableCodingMethod.Unit:
-                        case VariableCodingMethod.FPPW:
-                        case VariableCodingMethod.Covariate:
-                            return 1;
-                        default:
-                            return 0;
-                    }
+                    // The expanded layout keeps the level that effects and dummy coding leave out.
+                    bool keepsLevel = hasExclusions && (method == VariableCodingMethod.EffectsCoding || method == VariableCodingMethod.DummyTail);
+                    return keepsLevel ? n : VariableCoder.ParameterCount(method, n);
                 case AttributeCodingMethod.LinearFunction:
                 case AttributeCodingMethod.StepFunction:
                     return 1;

@@ -25,26 +25,27 @@ namespace BRASATEC.Data.VariableCoding.Core
         /// <summary>
         /// The number of values CodeValue returns.
         /// </summary>
-        public int CodedParameterCount
+        public int CodedParameterCount => ParameterCount(_method, _levelValues.Length);
+
+        /// <summary>
+        /// The number of columns the method codes a variable of n levels into.
+        /// </summary>
+        internal static int ParameterCount(VariableCodingMethod method, int n)
         {
-            get
+            switch (method)
             {
-                int n = _levelValues.Length;
-                switch (_method)
-                {
-                    case VariableCodingMethod.DummyTail:
-                    case VariableCodingMethod.EffectsCoding:
-                    case VariableCodingMethod.PW:
-                        return n - 1;
-                    case VariableCodingMethod.DummyFull:
-                        return n;
-                    case VariableCodingMethod.Unit:
-                    case VariableCodingMethod.FPPW:
-                    case VariableCodingMethod.Covariate:
-                        return 1;
-                    default:
-                        return 0;
-                }
+                case VariableCodingMethod.DummyTail:
+                case VariableCodingMethod.EffectsCoding:
+                case VariableCodingMethod.PW:
+                    return n - 1;
+                case VariableCodingMethod.DummyFull:
+                    return n;
+                case VariableCodingMethod.Unit:
+                case VariableCodingMethod.FPPW:
+                case VariableCodingMethod.Covariate:
+                    return 1;
+                default:
+                    return 0;
             }
         }
 
