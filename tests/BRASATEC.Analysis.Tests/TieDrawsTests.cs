@@ -121,19 +121,20 @@ namespace BRASATEC.Analysis.Tests
             // Interactions (0,1) and (2,3): the C x D terms follow the four A x B terms.
             var model = TestModels.New().AddCategorical("A", 2).AddCategorical("B", 2).AddCategorical("C", 2).AddCategorical("D", 3)
                 .Interact(0, 1).Interact(2, 3);
-            var constraints = new[] { new CbcLevelConstraint(3, 1, 2) };
+            // D's constraint reaches the C x D terms from the higher attribute of the pair.
+            var constraints = new[] { new CbcLevelConstraint(3, 1, 2), new CbcLevelConstraint(4, 1, 2) };
             var hbu = TestModels.TempFile("tied.hbu");
             var csv = TestModels.TempFile("tied.csv");
 
             OperationResult<string> result;
             if (stan)
             {
-                using var draws = StanDraws(new[] { 0, 0, -0.1, 0, 0, 0.4, 0, 0.3 });
+                using var draws = StanDraws(new[] { 0, 0, -0.1, -0.1, 0.1, 0.4, 0, 0.3 });
                 result = new StanCbcTieDraws(model, false, constraints).RunAsync(draws, hbu, csv, CultureInfo.InvariantCulture, null, CancellationToken.None).Result;
             }
             else
             {
-                using var draws = Draws(("1", 1, new[] { 0, 0, 0, 0, -0.1, 0.1, 0, 0, 0, 0.4, -0.4, -0.4, 0.4, 0, 0.3, -0.3, 0, -0.3, 0.3 }));
+                using var draws = Draws(("1", 1, new[] { 0, 0, 0, 0, -0.1, 0.1, -0.1, 0.1, 0, 0.4, -0.4, -0.4, 0.4, 0, 0.3, -0.3, 0, -0.3, 0.3 }));
                 result = new CbcTieDraws(model, false, constraints).RunAsync(draws, hbu, csv, CultureInfo.InvariantCulture, Progress, CancellationToken.None).Result;
             }
 
@@ -143,6 +144,10 @@ namespace BRASATEC.Analysis.Tests
             for (int d = 0; d < 3; d++)
             {
                 Assert.True(u[4] + u[13 + d] > u[5] + u[16 + d]);
+            }
+            for (int c = 0; c < 2; c++)
+            {
+                Assert.True(u[6] + u[13 + 3 * c] > u[7] + u[14 + 3 * c]);
             }
         }
 
