@@ -364,6 +364,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                     case AttributeCodingMethod.Ranking:
                         continue;
                     case AttributeCodingMethod.PriceSensitivity:
+                        _effects[i][i] = -1;
                         continue;
                     case AttributeCodingMethod.CategoricalCoding:
                         _effects[i][i] = +1;

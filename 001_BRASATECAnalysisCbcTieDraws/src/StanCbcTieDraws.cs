@@ -385,12 +385,12 @@ public class StanCbcTieDraws
 			{
 				case AttributeCodingMethod.DotsumSensitivity:
 				case AttributeCodingMethod.Ranking:
-				case AttributeCodingMethod.PriceSensitivity:
 					// nothing to do
 					break;
 				case AttributeCodingMethod.CategoricalCoding:
 					_effects[att1][att1] = 1;
 					break;
+				case AttributeCodingMethod.PriceSensitivity:
 				case AttributeCodingMethod.LinearFunction:
 				case AttributeCodingMethod.StepFunction:
 					_effects[att1][att1] = -1;

@@ -34,13 +34,13 @@ namespace BRASATEC.Analysis.Conjoint.Core
                 switch (model.AttributeCodingMethods[i])
                 {
                     case AttributeCodingMethod.DotsumSensitivity:
-                    case AttributeCodingMethod.PriceSensitivity:
                     case AttributeCodingMethod.Ranking:
                         // don't increment utility index since value may need then be added from another method.
                         continue;
 
                     case AttributeCodingMethod.LinearFunction:
                     case AttributeCodingMethod.StepFunction:
+                    case AttributeCodingMethod.PriceSensitivity:
                         daExpandedUtilities[iExpanded++] = adUtilities[iUtility++];
                         break;
 
@@ -71,7 +71,8 @@ namespace BRASATEC.Analysis.Conjoint.Core
 
                 int attribute1Levels = model[ai.Attribute1].Count;
                 if (model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.LinearFunction
-                    || model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.StepFunction)
+                    || model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.StepFunction
+                    || model.AttributeCodingMethods[ai.Attribute1] == AttributeCodingMethod.PriceSensitivity)
                 {
                     // A linear or price attribute has one slope value in an interaction rather
                     // than one value per level, so it counts as a single level.
@@ -80,7 +81,8 @@ namespace BRASATEC.Analysis.Conjoint.Core
 
                 int attribute2Levels = model[ai.Attribute2].Count;
                 if (model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.LinearFunction
-                    || model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.StepFunction)
+                    || model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.StepFunction
+                    || model.AttributeCodingMethods[ai.Attribute2] == AttributeCodingMethod.PriceSensitivity)
                 {
                     attribute2Levels = 1;
                 }

@@ -33,7 +33,6 @@ public static class EffectsCodingHelpers
                 // These methods contribute no main-effect parameters on expansion, so neither
                 // index moves.
                 case AttributeCodingMethod.Ranking:
-                case AttributeCodingMethod.PriceSensitivity:
                 case AttributeCodingMethod.DotsumSensitivity:
                     break;
                 // Effects coding stores Count-1 values; the last level is minus their sum, so
@@ -48,9 +47,10 @@ public static class EffectsCodingHelpers
                     }
                     adExpandedUtilities[iOutputIndex++] = dSum;
                     break;
+                case AttributeCodingMethod.PriceSensitivity:
                 case AttributeCodingMethod.StepFunction:
                 case AttributeCodingMethod.LinearFunction:
-                    // Step and linear attributes carry one value in both forms.
+                    // Price, step and linear attributes carry one value in both forms.
                     adExpandedUtilities[iOutputIndex++] = adUtilities[iInputIndex++];
                     break;
                 default:
@@ -71,9 +71,10 @@ public static class EffectsCodingHelpers
 
                 // if linear or a stepwise attribute, then there is only one utility value for this attribute
                 if (model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.StepFunction ||
-                    model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.LinearFunction)
+                    model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.LinearFunction ||
+                    model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.PriceSensitivity)
                 {
-                    // A step or linear side of an interaction contributes a single column,
+                    // A step, linear or price side of an interaction contributes a single column,
                     // whatever its level count.
                     iNLevel1 = 1;
                 }
@@ -83,7 +84,8 @@ public static class EffectsCodingHelpers
 
                 // if linear or a stepwise attribute, then there is only one utility value for this attribute
                 if (model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.StepFunction ||
-                    model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.LinearFunction)
+                    model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.LinearFunction ||
+                    model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.PriceSensitivity)
                 {
                     iNLevel2 = 1;
                 }
@@ -233,7 +235,7 @@ public static class EffectsCodingHelpers
                     iInputIndex++;
 
                     break;
-                // Unlike Expand, price sensitivity is read as one value here.
+                // Price sensitivity is read as one value, as Expand writes it.
                 case AttributeCodingMethod.PriceSensitivity:
                 case AttributeCodingMethod.StepFunction:
                 case AttributeCodingMethod.LinearFunction:

@@ -123,7 +123,8 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                         break;
                     case AttributeCodingMethod.LinearFunction:
                     case AttributeCodingMethod.StepFunction:
-                        // Linear and zero-anchored attributes take a single coefficient. The
+                    case AttributeCodingMethod.PriceSensitivity:
+                        // Linear, zero-anchored and price attributes take a single coefficient. The
                         // LinearZero and TwoLinears rules always read slot 0.
                         _respondentPartWorths[a][0] = adUtils[iIndex++];
                         break;

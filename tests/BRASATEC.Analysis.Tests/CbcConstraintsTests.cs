@@ -38,6 +38,16 @@ namespace BRASATEC.Analysis.Tests
         }
 
         [Fact]
+        public void DummyAlgorithmReadsAPriceAttributeAsOneValue()
+        {
+            var model = TestModels.New().AddCategorical("A", 3).Add("P", AttributeCodingMethod.PriceSensitivity, 5, 7);
+            var algorithm = CbcConstraintAlgorithmFactory.CreateConstraintAlgorithm(VariableCodingMethod.DummyTail, model, 3,
+                new[] { new CbcLinearZeroConstraint(2, CbcConstraintComparator.LessThan) });
+
+            Assert.Equal(new[] { 0.2, 0.1, -0.4 }, algorithm.Constrain(new[] { 0.2, 0.1, -0.4 }).Rounded());
+        }
+
+        [Fact]
         public void FactoryRefusesACodingWithoutAlgorithm()
         {
             Assert.Throws<CbcConstraintException>(() => CbcConstraintAlgorithmFactory.CreateConstraintAlgorithm(VariableCodingMethod.None, Model(), 4));

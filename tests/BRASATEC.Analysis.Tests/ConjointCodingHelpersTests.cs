@@ -92,6 +92,24 @@ namespace BRASATEC.Analysis.Tests
         }
 
         [Fact]
+        public void PriceSensitivityTakesOneSlotInEveryLayout()
+        {
+            // A price attribute interacting with A: A1 A2, B, C, P, A1xB A2xB, A1xP A2xP, none.
+            var model = Model().Add("P", AttributeCodingMethod.PriceSensitivity, 5, 7).Interact(0, 3);
+            var compact = new[] { 0.4, -0.1, 0.7, -0.2, 2.0, 0.3, 0.5, 0.6, -0.2, 1.5 };
+
+            var effects = EffectsCodingHelpers.Expand(compact, model, true);
+            var dummyTail = DummyTailCodingHelpers.Expand(compact, model, true);
+
+            Assert.Equal(new[] { 0.4, -0.1, -0.3, 0.7, -0.2, 2.0, 0.3, 0.5, -0.8, 0.6, -0.2, -0.4, 1.5 }, effects.Rounded());
+            Assert.Equal(new[] { 0.4, -0.1, 0, 0.7, -0.2, 2.0, 0.3, 0.5, 0, 0.6, -0.2, 0, 1.5 }, dummyTail);
+            Assert.Equal(compact, EffectsCodingHelpers.Compress(effects, model, true).Rounded());
+            Assert.Equal(compact, DummyTailCodingHelpers.Compress(dummyTail, model, true));
+            Assert.Equal(effects.Length, EffectsCodingHelpers.GetExpandedVariableLabels(model, true, false).Count);
+            Assert.Equal(dummyTail.Length, DummyTailCodingHelpers.GetExpandedVariableLabels(model, true, false).Count);
+        }
+
+        [Fact]
         public void ParameterIndexHelpersFindLevelsAndInteractionCellsInEitherOrder()
         {
             var model = TestModels.New()

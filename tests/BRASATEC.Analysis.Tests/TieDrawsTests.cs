@@ -151,6 +151,32 @@ namespace BRASATEC.Analysis.Tests
             }
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TieDrawsHoldAPriceAttributeAsOneValue(bool stan)
+        {
+            var model = TestModels.New().AddCategorical("A", 2).Add("P", AttributeCodingMethod.PriceSensitivity, 5, 7);
+            var constraints = new[] { new CbcLinearZeroConstraint(2, CbcConstraintComparator.LessThan) };
+            var hbu = TestModels.TempFile("tied.hbu");
+            var csv = TestModels.TempFile("tied.csv");
+
+            OperationResult<string> result;
+            if (stan)
+            {
+                using var draws = StanDraws(new[] { 0.2, 0.3 });
+                result = new StanCbcTieDraws(model, false, constraints).RunAsync(draws, hbu, csv, CultureInfo.InvariantCulture, null, CancellationToken.None).Result;
+            }
+            else
+            {
+                using var draws = Draws(("1", 1, new[] { 0.2, -0.2, 0.3 }));
+                result = new CbcTieDraws(model, false, constraints).RunAsync(draws, hbu, csv, CultureInfo.InvariantCulture, Progress, CancellationToken.None).Result;
+            }
+
+            Assert.Equal(OperationResultStatus.Success, result.Status);
+            Assert.Equal(new[] { 0.2, -0.2, 0 }, ReadHbu(hbu)[0].Rounded());
+        }
+
         [Fact]
         public void CbcTieDrawsRefusesAWrongUtilityCountAndStopsWhenCanceled()
         {

@@ -48,11 +48,10 @@ namespace BRASATEC.Data.Conjoint.Attributes.Core.Extensions
                     return keepsLevel ? n : VariableCoder.ParameterCount(method, n);
                 case AttributeCodingMethod.LinearFunction:
                 case AttributeCodingMethod.StepFunction:
+                case AttributeCodingMethod.PriceSensitivity:
                     return 1;
                 case AttributeCodingMethod.Ranking:
                     return method == VariableCodingMethod.DummyFull ? n : hasExclusions ? 0 : n - 1;
-                case AttributeCodingMethod.PriceSensitivity:
-                    return method == VariableCodingMethod.DummyFull ? 1 : hasExclusions ? 0 : 1;
                 default:
                     return 0;
             }
