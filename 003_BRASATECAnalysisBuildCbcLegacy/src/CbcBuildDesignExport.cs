@@ -83,11 +83,11 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 				{
 					for (int i = 0; i < br.Tasks[t].X.RowCount(); i++)
 					{
-						List<string> record = new List<string> { resp.ID, string.Format("{0}", t + 1), string.Format("{0}", i + 1) };
+						List<object> record = new List<object> { resp.ID, string.Format("{0}", t + 1), string.Format("{0}", i + 1) };
 						for (int k = 0; k < br.Tasks[t].X.ColumnCount(); k++)
-							record.Add(br.Tasks[t].X[i][k].ToString());
+							record.Add(br.Tasks[t].X[i][k]);
 
-						record.Add(br.Tasks[t].Y[i].ToString());
+						record.Add(br.Tasks[t].Y[i]);
 
 						_writer.WriteRecord(record);
 					}

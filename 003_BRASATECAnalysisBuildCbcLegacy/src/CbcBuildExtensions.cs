@@ -435,7 +435,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
             int worst = task.Responses.IndexOf(y => y == -1);
             var list = new List<CbcBuildRespondent.Task>();
             // The best task is built only when the best pick lies inside the concept range.
-            if (best < numConcepts)
+            if (best != -1 && best < numConcepts)
             {
                 var build = new CbcBuildRespondent.Task() { X = tXs.Count.AllocateMatrix<double>(tXs[0].Count()) };
                 for (int r = 0; r < tXs.Count; r++)
@@ -447,7 +447,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                 build.Y[best] = 1;
                 list.Add(build);
             }
-            if (worst < numConcepts)
+            if (worst != -1 && worst < numConcepts)
             {
                 // Under dual response, the trailing none row is left out of the worst task.
                 if (none == CbcChoiceTaskNoneOption.IncludeFeatureAndDualResponse)

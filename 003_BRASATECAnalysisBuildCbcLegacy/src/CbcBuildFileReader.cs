@@ -65,9 +65,9 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 						throw new Exception("The respondent data header was not found at the proper location.");
 					}
 
-					// Respondent records start at byte 16 of this section, after the label and two
-					// 4-byte fields.
-					return va.ReadInt32(12);
+					// The count follows the label; a reserved 4-byte field comes before the
+					// respondent records at byte 16 of this section.
+					return va.ReadInt32(8);
 				}
 			}
 		}
@@ -86,7 +86,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 				}
 
 				// This could go to the end of the file or the start of the respondent data
-				long lTheEnd = _respondentDataOffset;
+				long lTheEnd = _respondentDataOffset > _engineDataOffset ? _respondentDataOffset : _fileLength;
 				// The offset table, when it lies between the engine data and the respondent data,
 				// ends the engine section earlier.
 				if (_respOffsetOffset < lTheEnd && _respOffsetOffset > _engineDataOffset)
@@ -138,7 +138,16 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 			// Windows-only), so separate readers never share a map.
 			_mmf = MemoryMappedFile.CreateFromFile(fileName, FileMode.Open, null, fi.Length, MemoryMappedFileAccess.Read);
 
-			ReadBuildFileHeader();
+			try
+			{
+				ReadBuildFileHeader();
+			}
+			catch
+			{
+				// A file that is refused does not stay mapped until finalization.
+				Dispose();
+				throw;
+			}
 		}
 
 		/// <summary>

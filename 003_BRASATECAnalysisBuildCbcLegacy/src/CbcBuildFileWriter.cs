@@ -174,9 +174,13 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                 // Header slot 20 holds the RESPDATA offset.
                 _writer.Seek(20, SeekOrigin.Begin);
                 _writer.Write(_respondentDataOffset);
-                _writer.Seek(Convert.ToInt32(_respondentDataOffset + sizeof(long)), SeekOrigin.Begin);
-                _writer.Write(respondentDataLen);
-                _writer.Write(_respondentCount);
+                // Without a respondent no RESPDATA section was started, and there is nothing to patch.
+                if (_respondentDataOffset != 0)
+                {
+                    _writer.Seek(Convert.ToInt32(_respondentDataOffset + sizeof(long)), SeekOrigin.Begin);
+                    _writer.Write(respondentDataLen);
+                    _writer.Write(_respondentCount);
+                }
 
                 // Each header patch is followed by a seek back to the end, so the next section is
                 // appended and nothing is overwritten.

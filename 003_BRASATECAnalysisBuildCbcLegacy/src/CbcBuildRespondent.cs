@@ -52,7 +52,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                 ID = ID,
                 Weight = Weight,
                 Demographics = demogs,
-                Tasks = Tasks.Select(t => t.Clone()).ToArray()
+                Tasks = Tasks?.Select(t => t.Clone()).ToArray()
             };
         }
 
@@ -73,7 +73,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 
             size += sizeof(int);                                // Number of tasks
 
-            foreach (var task in Tasks)
+            foreach (var task in Tasks ?? Enumerable.Empty<Task>())
             {
                 size += sizeof(int) * 2;                        // Dimensions of X matrix
                 size += task.X.RowCount() * task.X.ColumnCount() * sizeof(double);

@@ -297,6 +297,27 @@ namespace BRASATEC.Analysis.Tests
             Assert.Equal("The build file contains an invalid header.", e.Message);
         }
 
+        [Fact]
+        public void FileReader_ReadsTheCountAndTrailingEngineDataOfAnOlderFile()
+        {
+            // Version 5.0: RESPDATA at 64 holds its count after the tag, ENGNDATA follows at 96.
+            var bytes = new byte[108];
+            Encoding.ASCII.GetBytes("CBCBUILD").CopyTo(bytes, 0);
+            BitConverter.GetBytes(0x00050000).CopyTo(bytes, 8);
+            BitConverter.GetBytes(64).CopyTo(bytes, 16);
+            BitConverter.GetBytes(96).CopyTo(bytes, 20);
+            Encoding.ASCII.GetBytes("RESPDATA").CopyTo(bytes, 64);
+            BitConverter.GetBytes(3).CopyTo(bytes, 72);
+            Encoding.ASCII.GetBytes("ENGNDATA").CopyTo(bytes, 96);
+            var file = TestModels.TempFile("old.cbc");
+            File.WriteAllBytes(file, bytes);
+
+            using var reader = new CbcBuildFileReader(file);
+
+            Assert.Equal(3, reader.RespondentCount);
+            Assert.Equal(bytes.Skip(96), reader.EngineSettings);
+        }
+
         // ---- 4. CbcBuildDeficiencyTest ----
 
         private static string WriteDesign(double bLevelOfSecondConcept, out OperationResult<CbcBuildFileWriterResultModel> end,
@@ -356,6 +377,20 @@ namespace BRASATEC.Analysis.Tests
                 "\"x,\"\"y\"\"\",1,1,-1,-1,1,0,1",
                 "\"x,\"\"y\"\"\",1,2,0,0,0,1,0",
             }, File.ReadAllLines(file));
+        }
+
+        [Fact]
+        public void DesignExport_FormatsValuesInTheGivenCulture()
+        {
+            var file = TestModels.TempFile("design.csv");
+            string message = null;
+            using (var export = new CbcBuildDesignExport(file, TestModels.New().Add("L", AttributeCodingMethod.LinearFunction, 1, 2), null, NoNone,
+                       CbcBuildRespondentOptions.None, VariableCodingMethod.EffectsCoding, Single, new CultureInfo("de-DE")))
+            {
+                Assert.True(export.AddRespondent(Resp("1", Task(new[] { new double[] { 1 }, new double[] { 2 } }, new double[] { 1, 3 })), ref message));
+            }
+
+            Assert.Equal(new[] { "Respondent;Task;Concept;L;Y", "1;1;1;-0,5;0,25", "1;1;2;0,5;0,75" }, File.ReadAllLines(file));
         }
 
         // ---- 6. CbcBuildStanExport ----
@@ -435,6 +470,11 @@ namespace BRASATEC.Analysis.Tests
             var clone = resp.Clone();
             clone.Demographics[0] = clone.Tasks[0].X[0][0] = clone.Tasks[0].Y[0] = 99;
             Assert.Equal((3.0, -1.0, 0.0), (resp.Demographics[0], resp.Tasks[0].X[0][0], resp.Tasks[0].Y[0]));
+
+            // A respondent without tasks, as Deserialize leaves one of zero tasks.
+            var empty = new CbcBuildRespondent { ID = "R2" };
+            Assert.Equal(22, empty.GetSerializedSize());
+            Assert.Null(empty.Clone().Tasks);
         }
     }
 }
