@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using BRASATEC.Extensions.Core;
 using BRASATEC.Shared.OperationResult;
@@ -87,11 +88,14 @@ namespace BRASATEC.Analysis.Cbc.UtilityCalibration {
             }
 
             double[] adUtilities = new double[resp.Utilities.Length];
+            int mainEffectCount = _levelCounts.Sum();
             for (int utilIndex = 0; utilIndex < resp.Utilities.Length; utilIndex++) {
               adUtilities[utilIndex] = resp.Utilities[utilIndex] * slope;
-              // Spreading the bias evenly over attributes adds exactly bias to any concept's
-              // summed utility, since each concept takes one level per attribute.
-              adUtilities[utilIndex] += bias / _attributeCount;
+              // Spreading the bias evenly over the attributes' main effects adds exactly bias to
+              // any concept's summed utility, since each concept takes one level per attribute;
+              // interaction and none cells take no share.
+              if (utilIndex < mainEffectCount)
+                adUtilities[utilIndex] += bias / _attributeCount;
             }
 
             // Default-concept and uncalibrated respondents are written with fit -1 so they stay

@@ -96,7 +96,7 @@ namespace BRASATEC.Analysis.Tests
         {
             // Respondent 1: concept sums -1, 0, 1 rated 1, 5, 3 (0, 1, 0.5 on 0..1): slope 0.25,
             // bias 0.5, r 0.5. Respondent 2: one concept; the defaults map sums -3 and 3 to 0.05
-            // and 0.95: slope 0.15, bias 0.5. The bias is spread over the two attributes.
+            // and 0.95: slope 0.15, bias 0.5. The bias is spread over the two attributes, not none.
             const string calibration = "1 3\n2 1 1\n1 1 5\n1 3 3\n2 1\n1 1 4\n";
             var (result, output) = Calibrate(TwoByThree(), calibration, true, CancellationToken.None,
                 new[] { 0.5, -0.5, -0.5, 0, 0.5, 0.2 }, new[] { 1.0, -1, 2, 0, -2, 0.4 });
@@ -106,10 +106,10 @@ namespace BRASATEC.Analysis.Tests
             Assert.Contains("calibrated for 2 respondents.", result.Value);
             var first = Get(output, "1");
             Assert.Equal(0.25, first.Fit, 12);
-            Assert.Equal(new[] { 0.375, 0.125, 0.125, 0.25, 0.375, 0.3 }, first.Utilities.Select(u => Math.Round(u, 12)));
+            Assert.Equal(new[] { 0.375, 0.125, 0.125, 0.25, 0.375, 0.05 }, first.Utilities.Select(u => Math.Round(u, 12)));
             var second = Get(output, "2");
             Assert.Equal(-1, second.Fit);
-            Assert.Equal(new[] { 0.4, 0.1, 0.55, 0.25, -0.05, 0.31 }, second.Utilities.Select(u => Math.Round(u, 12)));
+            Assert.Equal(new[] { 0.4, 0.1, 0.55, 0.25, -0.05, 0.06 }, second.Utilities.Select(u => Math.Round(u, 12)));
         }
 
         [Fact]
