@@ -124,13 +124,15 @@ namespace BRASATEC.Analysis.Utilities.Providers.Draws.Dra
                     timer.Finish();
                 }
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) { Dispose(); throw; }
             catch (IOException ioe)
             {
+                Dispose();
                 throw new IOException($"The file '{strFile}' could not be opened.  It may be open in another application.", ioe);
             }
             catch (Exception e)
             {
+                Dispose();
                 throw new Exception($"An error occurred reading the utility file.  The file may be corrupted or have non-numeric values (excluding the header row).\n\nMore information: {e.Message}");
             }
         }

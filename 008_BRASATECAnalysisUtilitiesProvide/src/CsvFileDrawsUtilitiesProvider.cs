@@ -151,16 +151,19 @@ namespace BRASATEC.Analysis.Utilities.Providers.Draws.Csv
             }
             catch (OperationCanceledException)
             {
+                Dispose();
                 // Rethrown unchanged so that the general handler below does not turn a
                 // cancellation into a read error.
                 throw;
             }
             catch (IOException ex)
             {
+                Dispose();
                 throw new IOException(string.Format("The file '{0}' could not be opened.  It may be open in another application.", strFile), ex);
             }
             catch (Exception ex)
             {
+                Dispose();
                 // The inner exception is not attached, so only its message survives.
                 throw new Exception(string.Format("An error occurred reading the utility file.  The file may be corrupted or have non-numeric values (excluding the header row).\n\nMore information: {0}", ex.Message));
             }

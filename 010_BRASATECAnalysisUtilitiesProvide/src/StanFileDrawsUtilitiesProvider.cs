@@ -98,16 +98,19 @@ namespace BRASATEC.Analysis.Utilities.Providers.Draws.Stan
             }
             catch (OperationCanceledException)
             {
+                Dispose();
                 // Rethrown unchanged so a cancellation is not wrapped by the general handler
                 // below.
                 throw;
             }
             catch (IOException ex)
             {
+                Dispose();
                 throw new IOException($"The file '{fileName}' could not be opened.  It may be open in another application.", ex);
             }
             catch (Exception ex)
             {
+                Dispose();
                 // The inner exception is not attached; only its message is carried into the new
                 // text.
                 throw new Exception($"An error occurred reading the utility file.  The file may be corrupted or have non-numeric values (excluding the header row).\n\nMore information: {ex.Message}");
@@ -143,7 +146,8 @@ namespace BRASATEC.Analysis.Utilities.Providers.Draws.Stan
         /// </value>
         public bool SupportsFitStatistic
         {
-            get { return true; }
+            // Every draw's fit is the placeholder -1, as the Stan file holds none.
+            get { return false; }
         }
 
         /// <summary>
