@@ -60,9 +60,9 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 					// Headers go out before the eligibility check, so they appear even when the
 					// first respondent is skipped.
 					List<string> headers = new List<string> { "Respondent", "Task", "Concept" };
-					// The none column is labelled only when IgnoreNone is not set and a none
-					// option is in use.
-					headers.AddRange(EffectsCodingHelpers.GetCodedVariableLabels(_model, !((_buildoptions & CbcBuildRespondentOptions.IgnoreNone) == CbcBuildRespondentOptions.IgnoreNone) && (_noneoption != CbcChoiceTaskNoneOption.DoNotIncludeFeature), false));
+					// The none column is labelled only when neither IgnoreNone nor TreatNoneAsMissing
+					// is set and a none option is in use.
+					headers.AddRange(EffectsCodingHelpers.GetCodedVariableLabels(_model, !((_buildoptions & CbcBuildRespondentOptions.IgnoreNone) == CbcBuildRespondentOptions.IgnoreNone) && (_noneoption != CbcChoiceTaskNoneOption.DoNotIncludeFeature) && !_buildoptions.HasFlag(CbcBuildRespondentOptions.TreatNoneAsMissing), false));
 					headers.Add("Y");
 
 					_writer.WriteRecord(headers.ToArray());

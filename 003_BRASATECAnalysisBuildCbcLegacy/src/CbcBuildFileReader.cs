@@ -362,6 +362,9 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 					case 2:
 						varcoding = VariableCodingMethod.None;
 						break;
+					case 3:
+						varcoding = VariableCodingMethod.DummyFull;
+						break;
 				}
 			}
 		}

@@ -88,8 +88,8 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
             try
             {
                 // The RESPDATA section starts at the first respondent, which is why its offset is
-                // taken here.
-                if (_respondentCount == 0)
+                // taken here, once even when that respondent is skipped.
+                if (_respondentDataOffset == 0)
                 {
                     _respondentDataOffset = _writer.BaseStream.Position;
                     WriteSectionHeader("RESPDATA");

@@ -233,10 +233,13 @@ namespace BRASATEC.Analysis.Tests
             model.AttributeCodingMethods[1] = AttributeCodingMethod.LinearFunction;
             model.Add("S", AttributeCodingMethod.StepFunction, 1, Math.E).Add("P", AttributeCodingMethod.PriceSensitivity, 5, 7)
                 .Add("D", AttributeCodingMethod.DotsumSensitivity, 1, 2).Interact(0, 1);
-            var task = Task(new[] { new double[] { 2, 3, 2, 7, 1 }, new double[] { 1, 1, 1, 5, 2 } }, new double[] { 1, 0 });
+            var concepts = new[] { new double[] { 2, 3, 2, 7, 1 }, new double[] { 1, 1, 1, 5, 2 } };
+            var task = Task(concepts, new double[] { 1, 0 });
             var file = TestModels.TempFile("read.cbc");
             using (var writer = Writer(file, model, Dual, engine: new byte[] { 9, 8, 7 }))
             {
+                // A skipped first respondent leaves nothing between the engine data and the respondents.
+                Assert.Equal(OperationResultStatus.Failed, writer.AddRespondent(Resp("R0", Task(concepts, new double[] { 0, 0 })), 1).Status);
                 foreach (var id in new[] { "R1", "R2" })
                 {
                     var resp = Resp(id, task);
@@ -284,6 +287,17 @@ namespace BRASATEC.Analysis.Tests
             reader.GetRespondent(0, ref weight, ref x2, ref y, ref taskWeights);
             Assert.Equal(new double[] { 1 }, taskWeights);
             Assert.Equal(5, x2.Single()[1, 4]);
+
+            var full = TestModels.TempFile("full.cbc");
+            using (var writer = new CbcBuildFileWriter(full, Model(), NoNone, VariableCodingMethod.DummyFull, true, null, Single, CbcBuildRespondentOptions.None, null))
+            {
+                writer.AddRespondent(Resp("1", Task(Concepts(1, 1, 2, 2), new double[] { 1, 0 })), 1);
+                writer.EndBuild(false, null, CancellationToken.None);
+            }
+            using var fullReader = new CbcBuildFileReader(full);
+            read = new AttributeModel();
+            fullReader.ReadProjectData(ref read, ref none, ref estimateNone, ref coding);
+            Assert.Equal(VariableCodingMethod.DummyFull, coding);
         }
 
         [Fact]
@@ -380,12 +394,12 @@ namespace BRASATEC.Analysis.Tests
         }
 
         [Fact]
-        public void DesignExport_FormatsValuesInTheGivenCulture()
+        public void DesignExport_FormatsValuesInTheGivenCultureAndLabelsNoMissingNone()
         {
             var file = TestModels.TempFile("design.csv");
             string message = null;
-            using (var export = new CbcBuildDesignExport(file, TestModels.New().Add("L", AttributeCodingMethod.LinearFunction, 1, 2), null, NoNone,
-                       CbcBuildRespondentOptions.None, VariableCodingMethod.EffectsCoding, Single, new CultureInfo("de-DE")))
+            using (var export = new CbcBuildDesignExport(file, TestModels.New().Add("L", AttributeCodingMethod.LinearFunction, 1, 2), null, ConceptNone,
+                       CbcBuildRespondentOptions.TreatNoneAsMissing, VariableCodingMethod.EffectsCoding, Single, new CultureInfo("de-DE")))
             {
                 Assert.True(export.AddRespondent(Resp("1", Task(new[] { new double[] { 1 }, new double[] { 2 } }, new double[] { 1, 3 })), ref message));
             }
