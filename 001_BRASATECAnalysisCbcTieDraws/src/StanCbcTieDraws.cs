@@ -109,7 +109,7 @@ public class StanCbcTieDraws
 			double[][] aadPartWorthSum = new double[_attributeCount + 1][];
 			for (int iAtt = 0; iAtt < _attributeCount; iAtt++)
 			{
-				// Diagonal of _effects: >0 effects coded (one value per level), <0 ramp/step (one
+				// Diagonal of _effects: >0 effects coded (one value per level), <0 ramp/step/price (one
 				// value), 0 no stored main effect.
 				if (_effects[iAtt][iAtt] > 0)
 				{
