@@ -67,6 +67,31 @@ namespace BRASATEC.Analysis.Tests
         }
 
         /// <summary>
+        /// Ties one draw of respondent 1, compact for StanCbcTieDraws or expanded for CbcTieDraws,
+        /// with no none utility, and returns the utilities written to the .hbu file.
+        /// </summary>
+        private static double[] TieDrawsOfOneRespondent(bool stan, IAttributeModel model, CbcConstraint[] constraints, double[] compact, double[] expanded)
+        {
+            var hbu = TestModels.TempFile("tied.hbu");
+            var csv = TestModels.TempFile("tied.csv");
+
+            OperationResult<string> result;
+            if (stan)
+            {
+                using var draws = StanDraws(compact);
+                result = new StanCbcTieDraws(model, false, constraints).RunAsync(draws, hbu, csv, CultureInfo.InvariantCulture, null, CancellationToken.None).Result;
+            }
+            else
+            {
+                using var draws = Draws(("1", 1, expanded));
+                result = new CbcTieDraws(model, false, constraints).RunAsync(draws, hbu, csv, CultureInfo.InvariantCulture, Progress, CancellationToken.None).Result;
+            }
+
+            Assert.Equal(OperationResultStatus.Success, result.Status);
+            return ReadHbu(hbu)[0];
+        }
+
+        /// <summary>
         /// A part-worth attribute of 3 levels interacting with a linear one, a second linear
         /// attribute, and none. The expanded draw: A1 A2 A3, B, C, A1xB A2xB A3xB, none.
         /// </summary>
@@ -123,23 +148,8 @@ namespace BRASATEC.Analysis.Tests
                 .Interact(0, 1).Interact(2, 3);
             // D's constraint reaches the C x D terms from the higher attribute of the pair.
             var constraints = new[] { new CbcLevelConstraint(3, 1, 2), new CbcLevelConstraint(4, 1, 2) };
-            var hbu = TestModels.TempFile("tied.hbu");
-            var csv = TestModels.TempFile("tied.csv");
-
-            OperationResult<string> result;
-            if (stan)
-            {
-                using var draws = StanDraws(new[] { 0, 0, -0.1, -0.1, 0.1, 0.4, 0, 0.3 });
-                result = new StanCbcTieDraws(model, false, constraints).RunAsync(draws, hbu, csv, CultureInfo.InvariantCulture, null, CancellationToken.None).Result;
-            }
-            else
-            {
-                using var draws = Draws(("1", 1, new[] { 0, 0, 0, 0, -0.1, 0.1, -0.1, 0.1, 0, 0.4, -0.4, -0.4, 0.4, 0, 0.3, -0.3, 0, -0.3, 0.3 }));
-                result = new CbcTieDraws(model, false, constraints).RunAsync(draws, hbu, csv, CultureInfo.InvariantCulture, Progress, CancellationToken.None).Result;
-            }
-
-            Assert.Equal(OperationResultStatus.Success, result.Status);
-            var u = ReadHbu(hbu)[0];
+            var u = TieDrawsOfOneRespondent(stan, model, constraints, new[] { 0, 0, -0.1, -0.1, 0.1, 0.4, 0, 0.3 },
+                new[] { 0, 0, 0, 0, -0.1, 0.1, -0.1, 0.1, 0, 0.4, -0.4, -0.4, 0.4, 0, 0.3, -0.3, 0, -0.3, 0.3 });
             Assert.Equal(new[] { 0.4, -0.4, -0.4, 0.4 }, u.Skip(9).Take(4).Rounded());
             for (int d = 0; d < 3; d++)
             {
@@ -158,23 +168,7 @@ namespace BRASATEC.Analysis.Tests
         {
             var model = TestModels.New().AddCategorical("A", 2).Add("P", AttributeCodingMethod.PriceSensitivity, 5, 7);
             var constraints = new[] { new CbcLinearZeroConstraint(2, CbcConstraintComparator.LessThan) };
-            var hbu = TestModels.TempFile("tied.hbu");
-            var csv = TestModels.TempFile("tied.csv");
-
-            OperationResult<string> result;
-            if (stan)
-            {
-                using var draws = StanDraws(new[] { 0.2, 0.3 });
-                result = new StanCbcTieDraws(model, false, constraints).RunAsync(draws, hbu, csv, CultureInfo.InvariantCulture, null, CancellationToken.None).Result;
-            }
-            else
-            {
-                using var draws = Draws(("1", 1, new[] { 0.2, -0.2, 0.3 }));
-                result = new CbcTieDraws(model, false, constraints).RunAsync(draws, hbu, csv, CultureInfo.InvariantCulture, Progress, CancellationToken.None).Result;
-            }
-
-            Assert.Equal(OperationResultStatus.Success, result.Status);
-            Assert.Equal(new[] { 0.2, -0.2, 0 }, ReadHbu(hbu)[0].Rounded());
+            Assert.Equal(new[] { 0.2, -0.2, 0 }, TieDrawsOfOneRespondent(stan, model, constraints, new[] { 0.2, 0.3 }, new[] { 0.2, -0.2, 0.3 }).Rounded());
         }
 
         [Fact]
