@@ -467,14 +467,14 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 					if (_dataFileVersion >= 0x00050700)
 					{
 						// Read all the x-vals in at once.
-						var temp = new float[nx];
+						var xRow = new float[nx];
 						for (int j = 0; j < m; ++j)
 						{
-							va.ReadArray(pos, temp, 0, nx);
+							va.ReadArray(pos, xRow, 0, nx);
 							pos += (nx * 4);
 							for (int k = 0; k < nx; k++)
 							{
-								x[i][j][k] = temp[k];
+								x[i][j][k] = xRow[k];
 							}
 
 							y[i][j] = va.ReadDouble(pos);
@@ -484,14 +484,14 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 					else
 					{
 						// Read all the x-vals in at once.
-						var temp = new double[nx];
+						var xRow = new double[nx];
 						for (int j = 0; j < m; ++j)
 						{
-							va.ReadArray(pos, temp, 0, nx);
+							va.ReadArray(pos, xRow, 0, nx);
 							pos += (nx * 8);
 							for (int k = 0; k < nx; k++)
 							{
-								x[i][j][k] = temp[k];
+								x[i][j][k] = xRow[k];
 							}
 
 							// Before 5.0 the choice is stored as a 32-bit integer.
