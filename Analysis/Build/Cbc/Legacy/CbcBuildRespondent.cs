@@ -161,14 +161,14 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
             else
                 Demographics = null;
 
-            var tasks = va.ReadInt32(offset);
+            var taskCount = va.ReadInt32(offset);
             offset += sizeof(int);
 
-            if (tasks > 0)
+            if (taskCount > 0)
             {
-                Tasks = new Task[tasks];
+                Tasks = new Task[taskCount];
 
-                for (int t = 0; t < tasks; t++)
+                for (int t = 0; t < taskCount; t++)
                 {
                     Tasks[t] = new Task();
 
