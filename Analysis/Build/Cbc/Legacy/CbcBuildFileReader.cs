@@ -949,7 +949,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 				}
 
 				_respOffsets.Clear();
-				var filepos = (uint)8;
+				uint filepos = 8;
 				// The table is a sequence of 64-bit offsets after the 8-byte label. Example: a
 				// 808-byte section holds 100 respondents.
 				int count = Convert.ToInt32(lLength - 8)/8;
