@@ -192,7 +192,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                     }
 
                     va.ReadArray(offset, Tasks[t].Y, 0, xRows);
-                    offset += Tasks[t].Y.Length * 8;
+                    offset += Tasks[t].Y.Length * sizeof(double);
                 }
             }
             else
