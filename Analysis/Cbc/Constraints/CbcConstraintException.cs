@@ -13,7 +13,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
         /// Inherited method to display existing exception message or custom message
         /// </summary>
         /// <param name="message">The message that describes the error.</param>
-        public CbcConstraintException(string? message = null) : base(message)
+        public CbcConstraintException(string message = null) : base(message)
         {
         }
     }
