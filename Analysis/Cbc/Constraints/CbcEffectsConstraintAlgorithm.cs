@@ -22,7 +22,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
         /// </summary>
         public override double[] Constrain(IEnumerable<CbcConstraint> constraints, double[] adUtils)
         {
-            const bool NOTHING_TO_CHECK = true;
+            const bool constrained = true;
             double[] adLocal;
             adLocal = (double[])adUtils.Clone();
             if (constraints != null && constraints.Any())
@@ -81,7 +81,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                                     double tempAvg = (GetEffect(adLocal, levCon.Attribute - 1, levCon.Level1 - 1) + GetEffect(adLocal, levCon.Attribute - 1, levCon.Level2 - 1)) / 2;
                                     SetEffect(adLocal, levCon.Attribute - 1, levCon.Level1 - 1, tempAvg + TyingOffsetValue);
                                     SetEffect(adLocal, levCon.Attribute - 1, levCon.Level2 - 1, tempAvg - TyingOffsetValue);
-                                    blModified |= NOTHING_TO_CHECK;
+                                    blModified |= constrained;
                                 }
                                 break;
                             case CbcConstraintType.LinearZero:
@@ -97,7 +97,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                                         // A linear slope on the wrong side of zero is clamped to
                                         // zero, not flipped.
                                         SetEffect(adLocal, linZCon.Attribute - 1, 0, 0);
-                                        blModified |= NOTHING_TO_CHECK;
+                                        blModified |= constrained;
                                     }
                                 }
                                 else if (linZCon.Comparator == CbcConstraintComparator.LessThan)
@@ -105,7 +105,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                                     if (GetEffect(adLocal, linZCon.Attribute - 1, 0) > 0)
                                     {
                                         SetEffect(adLocal, linZCon.Attribute - 1, 0, 0);
-                                        blModified |= NOTHING_TO_CHECK;
+                                        blModified |= constrained;
                                     }
                                 }
                                 break;
@@ -120,7 +120,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                                         double tempAvg2 = (GetEffect(adLocal, twoLin.Attribute1 - 1, 0) + GetEffect(adLocal, twoLin.Attribute2 - 1, 0)) / 2;
                                         SetEffect(adLocal, twoLin.Attribute1 - 1, 0, tempAvg2 + TyingOffsetValue);
                                         SetEffect(adLocal, twoLin.Attribute2 - 1, 0, tempAvg2 - TyingOffsetValue);
-                                        blModified |= NOTHING_TO_CHECK;
+                                        blModified |= constrained;
                                     }
                                 }
                                 else if (con.Comparator == CbcConstraintComparator.LessThan)
@@ -132,7 +132,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                                         double tempAvg2 = (GetEffect(adLocal, twoLin.Attribute1 - 1, 0) + GetEffect(adLocal, twoLin.Attribute2 - 1, 0)) / 2;
                                         SetEffect(adLocal, twoLin.Attribute1 - 1, 0, tempAvg2 - TyingOffsetValue);
                                         SetEffect(adLocal, twoLin.Attribute2 - 1, 0, tempAvg2 + TyingOffsetValue);
-                                        blModified |= NOTHING_TO_CHECK;
+                                        blModified |= constrained;
                                     }
                                 }
                                 break;
@@ -162,7 +162,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
         /// </summary>
         private bool ConstrainLevelsWithInteraction(CbcLevelConstraint con, ref double[] adUtils)
         {
-            const bool NOTHING_TO_CHECK = true;
+            const bool constrained = true;
 
             int levelCount = LevelCounts[con.Attribute - 1];
             bool modified = false;
@@ -202,7 +202,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                                 tempAvg = (sumEffects[con.Level1 - 1, i] + sumEffects[con.Level2 - 1, i]) / 2;
                                 sumEffects[con.Level1 - 1, i] = tempAvg + TyingOffsetValue;
                                 sumEffects[con.Level2 - 1, i] = tempAvg - TyingOffsetValue;
-                                calcModified = NOTHING_TO_CHECK;
+                                calcModified = constrained;
                                 modified = true;
                             }
                         }
@@ -254,7 +254,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                         double tempAvg = (mainEffect[con.Level1 - 1] + mainEffect[con.Level2 - 1]) / 2;
                         mainEffect[con.Level1 - 1] = tempAvg + TyingOffsetValue;
                         mainEffect[con.Level2 - 1] = tempAvg - TyingOffsetValue;
-                        modified = NOTHING_TO_CHECK;
+                        modified = constrained;
                     }
                 }
             }
@@ -268,7 +268,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
         /// </summary>
         private bool ConstrainLinearWithInteraction(CbcLinearZeroConstraint con, ref double[] adUtils)
         {
-            const bool NOTHING_TO_CHECK = true;
+            const bool constrained = true;
             
             bool modified = false;
             foreach (var interactingAtt in _attInteractions[con.Attribute - 1])
@@ -291,7 +291,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                             if (sumEffects[i] < 0)
                             {
                                 sumEffects[i] = 0;
-                                modified |= NOTHING_TO_CHECK;
+                                modified |= constrained;
                             }
                         }
                     }
@@ -302,7 +302,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                             if (sumEffects[i] > 0)
                             {
                                 sumEffects[i] = 0;
-                                modified |= NOTHING_TO_CHECK;
+                                modified |= constrained;
                             }
                         }
                     }
@@ -333,7 +333,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                         if (GetEffect(adUtils, con.Attribute - 1, 0) < 0)
                         {
                             SetEffect(adUtils, con.Attribute - 1, 0, 0);
-                            modified |= NOTHING_TO_CHECK;
+                            modified |= constrained;
                         }
                     }
                     else if (con.Comparator == CbcConstraintComparator.LessThan)
@@ -341,7 +341,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                         if (GetEffect(adUtils, con.Attribute - 1, 0) > 0)
                         {
                             SetEffect(adUtils, con.Attribute - 1, 0, 0);
-                            modified |= NOTHING_TO_CHECK;
+                            modified |= constrained;
                         }
                     }
                 }
