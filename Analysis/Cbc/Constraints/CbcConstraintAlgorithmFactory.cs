@@ -40,9 +40,9 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                 // One level count per attribute. The Constrain methods index this array by the
                 // same zero-based attribute index as the part-worth arrays.
                 cAlgorithm.LevelCounts = new int[attributeModel.Count];
-                for (int a = 0; a < attributeModel.Count; a++)
+                for (int iAtt = 0; iAtt < attributeModel.Count; iAtt++)
                 {
-                    cAlgorithm.LevelCounts[a] = attributeModel[a].Count;
+                    cAlgorithm.LevelCounts[iAtt] = attributeModel[iAtt].Count;
                 }
                 // The variable count is stored as given and never checked against the model here.
                 cAlgorithm.ParameterCount = variableCount;

@@ -26,9 +26,9 @@ namespace BRASATEC.Analysis.Cbc.Constraints
             {
                 // Constraint attribute numbers are one-based and interaction attributes are
                 // zero-based, hence the "- 1" in each comparison.
-                for (int a = 0; a < Model.Interactions.Count; a++)
+                for (int iInteraction = 0; iInteraction < Model.Interactions.Count; iInteraction++)
                 {
-                    AttributeInteraction cInteraction = Model.Interactions[a];
+                    AttributeInteraction cInteraction = Model.Interactions[iInteraction];
                     foreach (CbcConstraint con in Constraints)
                     {
                         bool bFoundContraintAttribute = false;
@@ -89,10 +89,10 @@ namespace BRASATEC.Analysis.Cbc.Constraints
             if (_respondentPartWorths == null)
             {
                 _respondentPartWorths = new double[AttributeCount][];
-                for (int a = 0; a < AttributeCount; a++)
+                for (int iAtt = 0; iAtt < AttributeCount; iAtt++)
                 {
                     // Dummy coding
-                    _respondentPartWorths[a] = new double[Model.GetCodedParameterCount(a, VariableCodingMethod.DummyTail, true)];
+                    _respondentPartWorths[iAtt] = new double[Model.GetCodedParameterCount(iAtt, VariableCodingMethod.DummyTail, true)];
                 }
             }
 
@@ -103,30 +103,30 @@ namespace BRASATEC.Analysis.Cbc.Constraints
 
             // dummy coding between 0..n-1 have utilities.  n - is always 0
             iIndex = 0;
-            for (int a = 0; a < AttributeCount; a++)
+            for (int iAtt = 0; iAtt < AttributeCount; iAtt++)
             {
-                switch (Model.AttributeCodingMethods[a])
+                switch (Model.AttributeCodingMethods[iAtt])
                 {
                     case AttributeCodingMethod.CategoricalCoding:
                         // Add aggregate levels codes as a level
-                        int b;
+                        int iLev;
                         // Dummy coding stores only n-1 estimates per Standard attribute. After the
-                        // loop, b equals n-1, which is the reference slot.
-                        for (b = 0; b < LevelCounts[a] - 1; b++)
+                        // loop, iLev equals n-1, which is the reference slot.
+                        for (iLev = 0; iLev < LevelCounts[iAtt] - 1; iLev++)
                         {
-                            _respondentPartWorths[a][b] = adUtils[iIndex++];
+                            _respondentPartWorths[iAtt][iLev] = adUtils[iIndex++];
                         }
                         // Setting the omitted level to 0 lets level constraints compare it
                         // directly with the estimated levels. For example, with estimates 0.4 and
                         // -0.2 for a three-level attribute, the values become 0.4, -0.2 and 0.
-                        _respondentPartWorths[a][b] = 0; // aggregate level codes get a zero on the dummy code level.
+                        _respondentPartWorths[iAtt][iLev] = 0; // aggregate level codes get a zero on the dummy code level.
                         break;
                     case AttributeCodingMethod.LinearFunction:
                     case AttributeCodingMethod.StepFunction:
                     case AttributeCodingMethod.PriceSensitivity:
                         // Linear, zero-anchored and price attributes take a single coefficient. The
                         // LinearZero and TwoLinears rules always read slot 0.
-                        _respondentPartWorths[a][0] = adUtils[iIndex++];
+                        _respondentPartWorths[iAtt][0] = adUtils[iIndex++];
                         break;
                     default:
                         break;
@@ -219,22 +219,22 @@ namespace BRASATEC.Analysis.Cbc.Constraints
             // reduce levels using dummy coding rules (subtract last level value from all others)
             double[] results = new double[adUtils.Length];
             iIndex = 0;
-            for (int a = 0; a < AttributeCount; a++)
+            for (int iAtt = 0; iAtt < AttributeCount; iAtt++)
             {
                 // Re-bases on the last level so the reference slot becomes 0 again. For example,
                 // values 0.5, 0.2 and 0.1 give outputs 0.4 and 0.1.
-                if (Model.GetCodedParameterCount(a, VariableCodingMethod.DummyTail, true) > 1)
+                if (Model.GetCodedParameterCount(iAtt, VariableCodingMethod.DummyTail, true) > 1)
                 {
-                    for (int b = 0; b < LevelCounts[a] - 1; b++)
+                    for (int iLev = 0; iLev < LevelCounts[iAtt] - 1; iLev++)
                     {
-                        results[iIndex++] = _respondentPartWorths[a][b] - _respondentPartWorths[a][LevelCounts[a] - 1];
+                        results[iIndex++] = _respondentPartWorths[iAtt][iLev] - _respondentPartWorths[iAtt][LevelCounts[iAtt] - 1];
                     }
                 }
-                else if (Model.GetCodedParameterCount(a, VariableCodingMethod.DummyTail, true) == 1)
+                else if (Model.GetCodedParameterCount(iAtt, VariableCodingMethod.DummyTail, true) == 1)
                 {
                     // A single-coefficient attribute has no reference level to subtract, so its
                     // value is copied unchanged.
-                    results[iIndex++] = _respondentPartWorths[a][0];
+                    results[iIndex++] = _respondentPartWorths[iAtt][0];
                 }
             }
 

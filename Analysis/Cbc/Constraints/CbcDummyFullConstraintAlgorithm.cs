@@ -25,9 +25,9 @@ namespace BRASATEC.Analysis.Cbc.Constraints
         {
             get
             {
-                for (int a = 0; a < Model.Interactions.Count; a++)
+                for (int iInteraction = 0; iInteraction < Model.Interactions.Count; iInteraction++)
                 {
-                    AttributeInteraction cInteraction = Model.Interactions[a];
+                    AttributeInteraction cInteraction = Model.Interactions[iInteraction];
                     foreach (CbcConstraint con in Constraints)
                     {
                         bool bFoundContraintAttribute = false;
@@ -84,30 +84,30 @@ namespace BRASATEC.Analysis.Cbc.Constraints
             if (_respondentPartWorths == null)
             {
                 _respondentPartWorths = new double[AttributeCount][];
-                for (int a = 0; a < AttributeCount; a++)
+                for (int iAtt = 0; iAtt < AttributeCount; iAtt++)
                 {
                     // Dummy Full coding
-                    _respondentPartWorths[a] = new double[Model.GetCodedParameterCount(a, VariableCodingMethod.DummyFull, false)];
+                    _respondentPartWorths[iAtt] = new double[Model.GetCodedParameterCount(iAtt, VariableCodingMethod.DummyFull, false)];
                 }
             }
 
             iIndex = 0;
-            for (int a = 0; a < AttributeCount; a++)
+            for (int iAtt = 0; iAtt < AttributeCount; iAtt++)
             {
                 // Attributes with a coded count of zero read nothing from adUtils, so the input
                 // index does not advance for them.
-                if (Model.GetCodedParameterCount(a, VariableCodingMethod.DummyFull, false) > 1)
+                if (Model.GetCodedParameterCount(iAtt, VariableCodingMethod.DummyFull, false) > 1)
                 {
-                    // Reads LevelCounts[a] values. This assumes the coded count equals the level
+                    // Reads LevelCounts[iAtt] values. This assumes the coded count equals the level
                     // count for any attribute with more than one parameter.
-                    for (int b = 0; b < LevelCounts[a]; b++)
+                    for (int iLev = 0; iLev < LevelCounts[iAtt]; iLev++)
                     {
-                        _respondentPartWorths[a][b] = adUtils[iIndex++];
+                        _respondentPartWorths[iAtt][iLev] = adUtils[iIndex++];
                     }
                 }
-                else if (Model.GetCodedParameterCount(a, VariableCodingMethod.DummyFull, false) != 0)
+                else if (Model.GetCodedParameterCount(iAtt, VariableCodingMethod.DummyFull, false) != 0)
                 {
-                    _respondentPartWorths[a][0] = adUtils[iIndex++];
+                    _respondentPartWorths[iAtt][0] = adUtils[iIndex++];
                 }
             }
 
@@ -189,22 +189,22 @@ namespace BRASATEC.Analysis.Cbc.Constraints
             // reduce levels using dummy coding rules (subtract last level value from all others)
             double[] results = new double[adUtils.Length];
             iIndex = 0;
-            for (int a = 0; a < AttributeCount; a++)
+            for (int iAtt = 0; iAtt < AttributeCount; iAtt++)
             {
                 // The count here includes the reference level, unlike the count used when the
                 // values were read. Only an attribute with more than one parameter is re-based.
-                if (Model.GetCodedParameterCount(a, VariableCodingMethod.DummyFull, true) > 1)
+                if (Model.GetCodedParameterCount(iAtt, VariableCodingMethod.DummyFull, true) > 1)
                 {
-                    for (int b = 0; b < LevelCounts[a] - 1; b++)
+                    for (int iLev = 0; iLev < LevelCounts[iAtt] - 1; iLev++)
                     {
                         // For example, values 1.0, 0.3 and 0.5 give outputs 0.5 and -0.2, so the
                         // last level becomes the implied 0.
-                        results[iIndex++] = _respondentPartWorths[a][b] - _respondentPartWorths[a][LevelCounts[a] - 1];
+                        results[iIndex++] = _respondentPartWorths[iAtt][iLev] - _respondentPartWorths[iAtt][LevelCounts[iAtt] - 1];
                     }
                 }
-                else if (Model.GetCodedParameterCount(a, VariableCodingMethod.DummyFull, true) == 1)
+                else if (Model.GetCodedParameterCount(iAtt, VariableCodingMethod.DummyFull, true) == 1)
                 {
-                    results[iIndex++] = _respondentPartWorths[a][0];
+                    results[iIndex++] = _respondentPartWorths[iAtt][0];
                 }
             }
 
