@@ -55,7 +55,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                 }
                 else
                 {
-                    cAlgorithm.Constraints = System.Array.Empty<CbcConstraint>();
+                    cAlgorithm.Constraints = Array.Empty<CbcConstraint>();
                 }
 
                 // The check runs once at creation. Constraints assigned later, or passed straight
