@@ -357,7 +357,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
         {
             double dValue = 0;
             int index = _indexHelper[iAtt, iLev];
-            if (index == -1)
+            if (index == EffectsParameterIndexHelper.ParameterIndexNotAvailable)
             {
                 // If you are trying to constraint the last level of the attribute, this is still OK because we can derive
                 // its value from the rest of the level effects for that attribute.
@@ -385,7 +385,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
         private void SetEffect(double[] adUtils, int iAtt, int iLev, double dValue)
         {
             int index = _indexHelper[iAtt, iLev];
-            if (index != -1)
+            if (index != EffectsParameterIndexHelper.ParameterIndexNotAvailable)
             {
                 adUtils[index] = dValue;
             }
@@ -399,7 +399,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
         {
             double dValue = 0;
             int index = _indexHelper[iAtt1, iLev1, iAtt2, iLev2];
-            if (index == -1)
+            if (index == EffectsParameterIndexHelper.ParameterIndexNotAvailable)
             {
                 if (Model.AttributeCodingMethods[iAtt1] == AttributeCodingMethod.LinearFunction ||
                     Model.AttributeCodingMethods[iAtt1] == AttributeCodingMethod.StepFunction ||
@@ -459,7 +459,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
         private void SetEffect(double[] adUtils, int iAtt1, int iLev1, int iAtt2, int iLev2, double dValue)
         {
             int index = _indexHelper[iAtt1, iLev1, iAtt2, iLev2];
-            if (index != -1)
+            if (index != EffectsParameterIndexHelper.ParameterIndexNotAvailable)
             {
                 adUtils[index] = dValue;
             }
