@@ -35,7 +35,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                     _attInteractions = new int[AttributeCount][];
                     for (int i = 0; i < AttributeCount; i++)
                     {
-                        List<int> att = new List<int>();
+                        List<int> interactingAtts = new List<int>();
                         for (int j = 0; j < AttributeCount; j++)
                         {
                             if (i == j)
@@ -46,19 +46,19 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                             if (Model.HasInteraction(i, j))
                             {
                                 _attHasInteraction[i] = true;
-                                att.Add(j);
+                                interactingAtts.Add(j);
                             }
                         }
-                        _attInteractions[i] = att.ToArray();
+                        _attInteractions[i] = interactingAtts.ToArray();
                     }
                     _indexHelper = new EffectsParameterIndexHelper(Model);
                     _initialized = true;
                 }
 
-                int iCount;
+                int iTries;
                 // Fixing one constraint can break another, so all constraints are swept again
                 // until a full pass changes nothing or MaxTries passes are used.
-                for (iCount = 0; iCount < MaxTries; iCount++)
+                for (iTries = 0; iTries < MaxTries; iTries++)
                 {
                     bool blModified = false;
                     foreach (var con in constraints)
@@ -117,9 +117,9 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                                     // compared, which is taken as the slope of a linear attribute.
                                     if (GetEffect(adLocal, twoLin.Attribute1 - 1, 0) < GetEffect(adLocal, twoLin.Attribute2 - 1, 0))
                                     {
-                                        double tempAvg2 = (GetEffect(adLocal, twoLin.Attribute1 - 1, 0) + GetEffect(adLocal, twoLin.Attribute2 - 1, 0)) / 2;
-                                        SetEffect(adLocal, twoLin.Attribute1 - 1, 0, tempAvg2 + TyingOffsetValue);
-                                        SetEffect(adLocal, twoLin.Attribute2 - 1, 0, tempAvg2 - TyingOffsetValue);
+                                        double tempAvg = (GetEffect(adLocal, twoLin.Attribute1 - 1, 0) + GetEffect(adLocal, twoLin.Attribute2 - 1, 0)) / 2;
+                                        SetEffect(adLocal, twoLin.Attribute1 - 1, 0, tempAvg + TyingOffsetValue);
+                                        SetEffect(adLocal, twoLin.Attribute2 - 1, 0, tempAvg - TyingOffsetValue);
                                         blModified |= constrained;
                                     }
                                 }
@@ -129,9 +129,9 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                                     // violation here means Attribute2 is the smaller one.
                                     if (GetEffect(adLocal, twoLin.Attribute2 - 1, 0) < GetEffect(adLocal, twoLin.Attribute1 - 1, 0))
                                     {
-                                        double tempAvg2 = (GetEffect(adLocal, twoLin.Attribute1 - 1, 0) + GetEffect(adLocal, twoLin.Attribute2 - 1, 0)) / 2;
-                                        SetEffect(adLocal, twoLin.Attribute1 - 1, 0, tempAvg2 - TyingOffsetValue);
-                                        SetEffect(adLocal, twoLin.Attribute2 - 1, 0, tempAvg2 + TyingOffsetValue);
+                                        double tempAvg = (GetEffect(adLocal, twoLin.Attribute1 - 1, 0) + GetEffect(adLocal, twoLin.Attribute2 - 1, 0)) / 2;
+                                        SetEffect(adLocal, twoLin.Attribute1 - 1, 0, tempAvg - TyingOffsetValue);
+                                        SetEffect(adLocal, twoLin.Attribute2 - 1, 0, tempAvg + TyingOffsetValue);
                                         blModified |= constrained;
                                     }
                                 }
@@ -147,7 +147,7 @@ namespace BRASATEC.Analysis.Cbc.Constraints
                 }
                 // Reaching here means even the last pass changed something, so the result is
                 // rejected rather than returned partly constrained.
-                if (iCount == MaxTries)
+                if (iTries == MaxTries)
                 {
                     throw new CbcConstraintException("The constraints could not be satisfied.  Try using fewer constraints.");
                 }
