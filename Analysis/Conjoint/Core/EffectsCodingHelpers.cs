@@ -62,17 +62,17 @@ public static class EffectsCodingHelpers
         // handle interactions
         for (int iB = 0; iB < model.Interactions.Count; iB++)
         {
-            AttributeInteraction oAtt = model.Interactions[iB];
+            AttributeInteraction oInteraction = model.Interactions[iB];
 
-            if (!oAtt.IsInteractionExcluded(model))
+            if (!oInteraction.IsInteractionExcluded(model))
             {
                 // get number of levels for attributre 1
-                int iNLevel1 = model[oAtt.Attribute1].Count;
+                int iNLevel1 = model[oInteraction.Attribute1].Count;
 
                 // if linear or a stepwise attribute, then there is only one utility value for this attribute
-                if (model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.StepFunction ||
-                    model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.LinearFunction ||
-                    model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.PriceSensitivity)
+                if (model.AttributeCodingMethods[oInteraction.Attribute1] == AttributeCodingMethod.StepFunction ||
+                    model.AttributeCodingMethods[oInteraction.Attribute1] == AttributeCodingMethod.LinearFunction ||
+                    model.AttributeCodingMethods[oInteraction.Attribute1] == AttributeCodingMethod.PriceSensitivity)
                 {
                     // A step, linear or price side of an interaction contributes a single column,
                     // whatever its level count.
@@ -80,12 +80,12 @@ public static class EffectsCodingHelpers
                 }
 
                 // get number of levels for attributre 2
-                int iNLevel2 = model[oAtt.Attribute2].Count;
+                int iNLevel2 = model[oInteraction.Attribute2].Count;
 
                 // if linear or a stepwise attribute, then there is only one utility value for this attribute
-                if (model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.StepFunction ||
-                    model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.LinearFunction ||
-                    model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.PriceSensitivity)
+                if (model.AttributeCodingMethods[oInteraction.Attribute2] == AttributeCodingMethod.StepFunction ||
+                    model.AttributeCodingMethods[oInteraction.Attribute2] == AttributeCodingMethod.LinearFunction ||
+                    model.AttributeCodingMethods[oInteraction.Attribute2] == AttributeCodingMethod.PriceSensitivity)
                 {
                     iNLevel2 = 1;
                 }
@@ -105,12 +105,12 @@ public static class EffectsCodingHelpers
                         // The last level of a categorical side is not stored; its slot is left at
                         // zero here and filled from sums below. Skipping it still advances
                         // iOutputIndex so the grid stays rectangular.
-                        if (model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.CategoricalCoding && (iL1 == iNLevel1 - 1))
+                        if (model.AttributeCodingMethods[oInteraction.Attribute1] == AttributeCodingMethod.CategoricalCoding && (iL1 == iNLevel1 - 1))
                         {
                             bEncode = false;
                         }
 
-                        if (model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.CategoricalCoding && (iL2 == iNLevel2 - 1))
+                        if (model.AttributeCodingMethods[oInteraction.Attribute2] == AttributeCodingMethod.CategoricalCoding && (iL2 == iNLevel2 - 1))
                         {
                             bEncode = false;
                         }
@@ -146,8 +146,8 @@ public static class EffectsCodingHelpers
 
                 // write out encoded values
                 iOutputIndex = iStartOutputIndex;
-                if (model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.CategoricalCoding &&
-                    model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.CategoricalCoding)
+                if (model.AttributeCodingMethods[oInteraction.Attribute1] == AttributeCodingMethod.CategoricalCoding &&
+                    model.AttributeCodingMethods[oInteraction.Attribute2] == AttributeCodingMethod.CategoricalCoding)
                 {
                     // In the categorical-by-categorical case the last column gets the row
                     // negatives, the last row the column negatives, and the corner the total.
@@ -176,7 +176,7 @@ public static class EffectsCodingHelpers
                         }
                     }
                 }
-                else if (model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.CategoricalCoding)
+                else if (model.AttributeCodingMethods[oInteraction.Attribute2] == AttributeCodingMethod.CategoricalCoding)
                 {
                     // write out sum vector at the end of every attribute
                     adExpandedUtilities[iOutputIndex + iNLevel2 - 1] = dSumOfSquaresSumsOverFirstAttribute[0];
@@ -185,7 +185,7 @@ public static class EffectsCodingHelpers
                     // block, restoring the position after the grid.
                     iOutputIndex += iNLevel2;
                 }
-                else if (model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.CategoricalCoding)
+                else if (model.AttributeCodingMethods[oInteraction.Attribute1] == AttributeCodingMethod.CategoricalCoding)
                 {
                     // write out sum vector at the end of every attribute
                     adExpandedUtilities[iOutputIndex + iNLevel1 - 1] = dSumOfSquaresSumsOverSecondAttribute[0];
@@ -250,18 +250,18 @@ public static class EffectsCodingHelpers
         // handle interactions
         for (int iB = 0; iB < model.Interactions.Count; iB++)
         {
-            var oAtt = model.Interactions[iB];
+            var oInteraction = model.Interactions[iB];
 
-            if (!oAtt.IsInteractionExcluded(model))
+            if (!oInteraction.IsInteractionExcluded(model))
             {
                 // generate expanded utilities by offseting them off every other item using the effects encoding scheme
-                if (model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.CategoricalCoding &&
-                    model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.CategoricalCoding)
+                if (model.AttributeCodingMethods[oInteraction.Attribute1] == AttributeCodingMethod.CategoricalCoding &&
+                    model.AttributeCodingMethods[oInteraction.Attribute2] == AttributeCodingMethod.CategoricalCoding)
                 {
                     // don't encode most negative interaction
-                    for (int iL1 = 0; iL1 < model[oAtt.Attribute1].Count - 1; iL1++)
+                    for (int iL1 = 0; iL1 < model[oInteraction.Attribute1].Count - 1; iL1++)
                     {
-                        for (int iL2 = 0; iL2 < model[oAtt.Attribute2].Count - 1; iL2++)
+                        for (int iL2 = 0; iL2 < model[oInteraction.Attribute2].Count - 1; iL2++)
                         {
                             adUtilities.Add(adExpandedUtilities[iInputIndex++]);
                         }
@@ -271,11 +271,11 @@ public static class EffectsCodingHelpers
                     }
 
                     // Skips the whole derived last row.
-                    iInputIndex += model[oAtt.Attribute2].Count;
+                    iInputIndex += model[oInteraction.Attribute2].Count;
                 }
-                else if (model.AttributeCodingMethods[oAtt.Attribute1] == AttributeCodingMethod.CategoricalCoding)
+                else if (model.AttributeCodingMethods[oInteraction.Attribute1] == AttributeCodingMethod.CategoricalCoding)
                 {
-                    for (int iLoop = 0; iLoop < model[oAtt.Attribute1].Count - 1; iLoop++)
+                    for (int iLoop = 0; iLoop < model[oInteraction.Attribute1].Count - 1; iLoop++)
                     {
                         adUtilities.Add(adExpandedUtilities[iInputIndex++]);
                     }
@@ -283,9 +283,9 @@ public static class EffectsCodingHelpers
                     // extra item at the end
                     iInputIndex++;
                 }
-                else if (model.AttributeCodingMethods[oAtt.Attribute2] == AttributeCodingMethod.CategoricalCoding)
+                else if (model.AttributeCodingMethods[oInteraction.Attribute2] == AttributeCodingMethod.CategoricalCoding)
                 {
-                    for (int iLoop = 0; iLoop < model[oAtt.Attribute2].Count - 1; iLoop++)
+                    for (int iLoop = 0; iLoop < model[oInteraction.Attribute2].Count - 1; iLoop++)
                     {
                         adUtilities.Add(adExpandedUtilities[iInputIndex++]);
                     }
@@ -361,40 +361,40 @@ public static class EffectsCodingHelpers
         // handle interactions
         for (int iB = 0; iB < model.Interactions.Count; iB++)
         {
-            var oAtt = model.Interactions[iB];
+            var oInteraction = model.Interactions[iB];
 
-            if (!oAtt.IsInteractionExcluded(model))
+            if (!oInteraction.IsInteractionExcluded(model))
             {
                 // An expanded count above 1 means that side contributes one label per level;
                 // otherwise only the attribute label is used.
-                if (model.GetCodedParameterCount(oAtt.Attribute1, VariableCodingMethod.EffectsCoding, true) > 1 &&
-                    model.GetCodedParameterCount(oAtt.Attribute2, VariableCodingMethod.EffectsCoding, true) > 1)
+                if (model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, true) > 1 &&
+                    model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, true) > 1)
                 {
-                    for (int iAtt1 = 0; iAtt1 < model[oAtt.Attribute1].Count; iAtt1++)
+                    for (int iAtt1 = 0; iAtt1 < model[oInteraction.Attribute1].Count; iAtt1++)
                     {
-                        for (int iAtt2 = 0; iAtt2 < model[oAtt.Attribute2].Count; iAtt2++)
+                        for (int iAtt2 = 0; iAtt2 < model[oInteraction.Attribute2].Count; iAtt2++)
                         {
-                            astrLabels.Add($"{model[oAtt.Attribute1][iAtt1].Label} x {model[oAtt.Attribute2][iAtt2].Label}");
+                            astrLabels.Add($"{model[oInteraction.Attribute1][iAtt1].Label} x {model[oInteraction.Attribute2][iAtt2].Label}");
                         }
                     }
                 }
-                else if (model.GetCodedParameterCount(oAtt.Attribute1, VariableCodingMethod.EffectsCoding, true) > 1)
+                else if (model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, true) > 1)
                 {
-                    for (int iAtt1 = 0; iAtt1 < model[oAtt.Attribute1].Count; iAtt1++)
+                    for (int iAtt1 = 0; iAtt1 < model[oInteraction.Attribute1].Count; iAtt1++)
                     {
-                        astrLabels.Add($"{model[oAtt.Attribute1][iAtt1].Label} x {model[oAtt.Attribute2].Label}");
+                        astrLabels.Add($"{model[oInteraction.Attribute1][iAtt1].Label} x {model[oInteraction.Attribute2].Label}");
                     }
                 }
-                else if (model.GetCodedParameterCount(oAtt.Attribute2, VariableCodingMethod.EffectsCoding, true) > 1)
+                else if (model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, true) > 1)
                 {
-                    for (int iAtt2 = 0; iAtt2 < model[oAtt.Attribute2].Count; iAtt2++)
+                    for (int iAtt2 = 0; iAtt2 < model[oInteraction.Attribute2].Count; iAtt2++)
                     {
-                        astrLabels.Add($"{model[oAtt.Attribute1].Label} x {model[oAtt.Attribute2][iAtt2].Label}");
+                        astrLabels.Add($"{model[oInteraction.Attribute1].Label} x {model[oInteraction.Attribute2][iAtt2].Label}");
                     }
                 }
                 else
                 {
-                    astrLabels.Add($"{model[oAtt.Attribute1].Label} x {model[oAtt.Attribute2].Label}");
+                    astrLabels.Add($"{model[oInteraction.Attribute1].Label} x {model[oInteraction.Attribute2].Label}");
                 }
             }
         }
@@ -474,40 +474,40 @@ public static class EffectsCodingHelpers
         // handle interactions
         for (int iB = 0; iB < model.Interactions.Count; iB++)
         {
-            var oAtt = model.Interactions[iB];
+            var oInteraction = model.Interactions[iB];
 
-            if (!oAtt.IsInteractionExcluded(model))
+            if (!oInteraction.IsInteractionExcluded(model))
             {
-                if (model.GetCodedParameterCount(oAtt.Attribute1, VariableCodingMethod.EffectsCoding, true) > 1 &&
-                    model.GetCodedParameterCount(oAtt.Attribute2, VariableCodingMethod.EffectsCoding, true) > 1)
+                if (model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, true) > 1 &&
+                    model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, true) > 1)
                 {
                     // The compact count (false) drops the derived level, so only stored
                     // interaction cells are named.
-                    for (int iAtt1 = 0; iAtt1 < model.GetCodedParameterCount(oAtt.Attribute1, VariableCodingMethod.EffectsCoding, false); iAtt1++)
+                    for (int iAtt1 = 0; iAtt1 < model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, false); iAtt1++)
                     {
-                        for (int iAtt2 = 0; iAtt2 < model.GetCodedParameterCount(oAtt.Attribute2, VariableCodingMethod.EffectsCoding, false); iAtt2++)
+                        for (int iAtt2 = 0; iAtt2 < model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, false); iAtt2++)
                         {
-                            astrLabels.Add($"{model[oAtt.Attribute1][iAtt1].Label} x {model[oAtt.Attribute2][iAtt2].Label}");
+                            astrLabels.Add($"{model[oInteraction.Attribute1][iAtt1].Label} x {model[oInteraction.Attribute2][iAtt2].Label}");
                         }
                     }
                 }
-                else if (model.GetCodedParameterCount(oAtt.Attribute1, VariableCodingMethod.EffectsCoding, true) > 1)
+                else if (model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, true) > 1)
                 {
-                    for (int iAtt1 = 0; iAtt1 < model.GetCodedParameterCount(oAtt.Attribute1, VariableCodingMethod.EffectsCoding, false); iAtt1++)
+                    for (int iAtt1 = 0; iAtt1 < model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, false); iAtt1++)
                     {
-                        astrLabels.Add($"{model[oAtt.Attribute1][iAtt1].Label} x {model[oAtt.Attribute2].Label}");
+                        astrLabels.Add($"{model[oInteraction.Attribute1][iAtt1].Label} x {model[oInteraction.Attribute2].Label}");
                     }
                 }
-                else if (model.GetCodedParameterCount(oAtt.Attribute2, VariableCodingMethod.EffectsCoding, true) > 1)
+                else if (model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, true) > 1)
                 {
-                    for (int iAtt2 = 0; iAtt2 < model.GetCodedParameterCount(oAtt.Attribute2, VariableCodingMethod.EffectsCoding, false); iAtt2++)
+                    for (int iAtt2 = 0; iAtt2 < model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, false); iAtt2++)
                     {
-                        astrLabels.Add($"{model[oAtt.Attribute1].Label} x {model[oAtt.Attribute2][iAtt2].Label}");
+                        astrLabels.Add($"{model[oInteraction.Attribute1].Label} x {model[oInteraction.Attribute2][iAtt2].Label}");
                     }
                 }
                 else
                 {
-                    astrLabels.Add($"{model[oAtt.Attribute1].Label} x {model[oAtt.Attribute2].Label}");
+                    astrLabels.Add($"{model[oInteraction.Attribute1].Label} x {model[oInteraction.Attribute2].Label}");
                 }
             }
         }

@@ -61,15 +61,15 @@ public class EffectsParameterIndexHelper
         _interactionEffects = new Dictionary<(Int32 att1, Int32 lev1, Int32 att2, Int32 lev2), Int32>();
         // Interaction indices continue after all main effects, with the first attribute's level in
         // the outer loop. Excluded interactions are not skipped here.
-        foreach (var oAtt in _model.Interactions)
+        foreach (var oInteraction in _model.Interactions)
         {
-            var n1 = model.GetCodedParameterCount(oAtt.Attribute1, VariableCodingMethod.EffectsCoding, false);
-            var n2 = model.GetCodedParameterCount(oAtt.Attribute2, VariableCodingMethod.EffectsCoding, false);
+            var n1 = model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, false);
+            var n2 = model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, false);
 
             for (var i = 0; i < n1; i++)
             {
                 for (var j = 0; j < n2; j++)
-                    _interactionEffects[(oAtt.Attribute1, i, oAtt.Attribute2, j)] = iIndex++;
+                    _interactionEffects[(oInteraction.Attribute1, i, oInteraction.Attribute2, j)] = iIndex++;
             }
         }
     }
