@@ -26,9 +26,9 @@ public static class EffectsCodingHelpers
         int iInputIndex = 0;
         int iOutputIndex = 0;
 
-        for (int iB = 0; iB < model.Count; iB++)
+        for (int iAtt = 0; iAtt < model.Count; iAtt++)
         {
-            switch (model.AttributeCodingMethods[iB])
+            switch (model.AttributeCodingMethods[iAtt])
             {
                 // These methods contribute no main-effect parameters on expansion, so neither
                 // index moves.
@@ -39,7 +39,7 @@ public static class EffectsCodingHelpers
                 // levels sum to zero. Example: stored 0.4 and -0.1 give a third level of -0.3.
                 case AttributeCodingMethod.CategoricalCoding:
                     Double dSum = 0;
-                    for (int iLoop = 0; iLoop < model[iB].Count - 1; iLoop++)
+                    for (int iLevel = 0; iLevel < model[iAtt].Count - 1; iLevel++)
                     {
                         adExpandedUtilities[iOutputIndex] = adUtilities[iInputIndex];
                         dSum -= adUtilities[iInputIndex++];
@@ -60,9 +60,9 @@ public static class EffectsCodingHelpers
         }
 
         // handle interactions
-        for (int iB = 0; iB < model.Interactions.Count; iB++)
+        for (int iInteraction = 0; iInteraction < model.Interactions.Count; iInteraction++)
         {
-            AttributeInteraction oInteraction = model.Interactions[iB];
+            AttributeInteraction oInteraction = model.Interactions[iInteraction];
 
             if (!oInteraction.IsInteractionExcluded(model))
             {
@@ -218,15 +218,15 @@ public static class EffectsCodingHelpers
 
         int iInputIndex = 0;
 
-        for (int iB = 0; iB < model.Count; iB++)
+        for (int iAtt = 0; iAtt < model.Count; iAtt++)
         {
-            switch (model.AttributeCodingMethods[iB])
+            switch (model.AttributeCodingMethods[iAtt])
             {
                 case AttributeCodingMethod.Ranking:
                 case AttributeCodingMethod.DotsumSensitivity:
                     break;
                 case AttributeCodingMethod.CategoricalCoding:
-                    for (int iLoop = 0; iLoop < model[iB].Count - 1; iLoop++)
+                    for (int iLevel = 0; iLevel < model[iAtt].Count - 1; iLevel++)
                     {
                         adUtilities.Add(adExpandedUtilities[iInputIndex++]);
                     }
@@ -248,9 +248,9 @@ public static class EffectsCodingHelpers
         }
 
         // handle interactions
-        for (int iB = 0; iB < model.Interactions.Count; iB++)
+        for (int iInteraction = 0; iInteraction < model.Interactions.Count; iInteraction++)
         {
-            var oInteraction = model.Interactions[iB];
+            var oInteraction = model.Interactions[iInteraction];
 
             if (!oInteraction.IsInteractionExcluded(model))
             {
@@ -275,7 +275,7 @@ public static class EffectsCodingHelpers
                 }
                 else if (model.AttributeCodingMethods[oInteraction.Attribute1] == AttributeCodingMethod.CategoricalCoding)
                 {
-                    for (int iLoop = 0; iLoop < model[oInteraction.Attribute1].Count - 1; iLoop++)
+                    for (int iLevel = 0; iLevel < model[oInteraction.Attribute1].Count - 1; iLevel++)
                     {
                         adUtilities.Add(adExpandedUtilities[iInputIndex++]);
                     }
@@ -285,7 +285,7 @@ public static class EffectsCodingHelpers
                 }
                 else if (model.AttributeCodingMethods[oInteraction.Attribute2] == AttributeCodingMethod.CategoricalCoding)
                 {
-                    for (int iLoop = 0; iLoop < model[oInteraction.Attribute2].Count - 1; iLoop++)
+                    for (int iLevel = 0; iLevel < model[oInteraction.Attribute2].Count - 1; iLevel++)
                     {
                         adUtilities.Add(adExpandedUtilities[iInputIndex++]);
                     }
@@ -317,24 +317,24 @@ public static class EffectsCodingHelpers
     {
         var astrLabels = new List<String>();
 
-        for (int iB = 0; iB < model.Count; iB++)
+        for (int iAtt = 0; iAtt < model.Count; iAtt++)
         {
-            switch (model.AttributeCodingMethods[iB])
+            switch (model.AttributeCodingMethods[iAtt])
             {
                 case AttributeCodingMethod.DotsumSensitivity:
                     break;
                 case AttributeCodingMethod.CategoricalCoding:
                 // Ranking is labelled per level here though Expand gives it no slots.
                 case AttributeCodingMethod.Ranking:
-                    for (int iLoop = 0; iLoop < model[iB].Count; iLoop++)
+                    for (int iLevel = 0; iLevel < model[iAtt].Count; iLevel++)
                     {
                         if (bIncludeIndices)
                         {
-                            astrLabels.Add($"{iB + 1} {iLoop + 1} {model[iB][iLoop].Label}");
+                            astrLabels.Add($"{iAtt + 1} {iLevel + 1} {model[iAtt][iLevel].Label}");
                         }
                         else
                         {
-                            astrLabels.Add(model[iB][iLoop].Label);
+                            astrLabels.Add(model[iAtt][iLevel].Label);
                         }
                     }
 
@@ -344,11 +344,11 @@ public static class EffectsCodingHelpers
                 case AttributeCodingMethod.LinearFunction:
                     if (bIncludeIndices)
                     {
-                        astrLabels.Add($"{iB + 1} 1 {model[iB].Label}");
+                        astrLabels.Add($"{iAtt + 1} 1 {model[iAtt].Label}");
                     }
                     else
                     {
-                        astrLabels.Add(model[iB].Label);
+                        astrLabels.Add(model[iAtt].Label);
                     }
 
                     break;
@@ -359,9 +359,9 @@ public static class EffectsCodingHelpers
         }
 
         // handle interactions
-        for (int iB = 0; iB < model.Interactions.Count; iB++)
+        for (int iInteraction = 0; iInteraction < model.Interactions.Count; iInteraction++)
         {
-            var oInteraction = model.Interactions[iB];
+            var oInteraction = model.Interactions[iInteraction];
 
             if (!oInteraction.IsInteractionExcluded(model))
             {
@@ -415,23 +415,23 @@ public static class EffectsCodingHelpers
     {
         var astrLabels = new List<String>();
 
-        for (int iB = 0; iB < model.Count; iB++)
+        for (int iAtt = 0; iAtt < model.Count; iAtt++)
         {
-            switch (model.AttributeCodingMethods[iB])
+            switch (model.AttributeCodingMethods[iAtt])
             {
                 case AttributeCodingMethod.DotsumSensitivity:
                     break;
                 case AttributeCodingMethod.CategoricalCoding:
                     // last item is lost due to encoding
-                    for (int iLoop = 0; iLoop < model[iB].Count - 1; iLoop++)
+                    for (int iLevel = 0; iLevel < model[iAtt].Count - 1; iLevel++)
                     {
                         if (bIncludeIndices)
                         {
-                            astrLabels.Add($"{iB + 1} {iLoop + 1} {model[iB][iLoop].Label}");
+                            astrLabels.Add($"{iAtt + 1} {iLevel + 1} {model[iAtt][iLevel].Label}");
                         }
                         else
                         {
-                            astrLabels.Add(model[iB][iLoop].Label);
+                            astrLabels.Add(model[iAtt][iLevel].Label);
                         }
                     }
 
@@ -439,15 +439,15 @@ public static class EffectsCodingHelpers
 
                 // Ranking is labelled as Count-1 numbered steps instead of levels.
                 case AttributeCodingMethod.Ranking:
-                    for (int iLoop = 0; iLoop < model[iB].Count - 1; iLoop++)
+                    for (int iLevel = 0; iLevel < model[iAtt].Count - 1; iLevel++)
                     {
                         if (bIncludeIndices)
                         {
-                            astrLabels.Add($"{iB + 1} {iLoop + 1} {model[iB].Label}_Step{iLoop + 1}");
+                            astrLabels.Add($"{iAtt + 1} {iLevel + 1} {model[iAtt].Label}_Step{iLevel + 1}");
                         }
                         else
                         {
-                            astrLabels.Add($"{model[iB].Label}_Step{iLoop + 1}");
+                            astrLabels.Add($"{model[iAtt].Label}_Step{iLevel + 1}");
                         }
                     }
 
@@ -457,11 +457,11 @@ public static class EffectsCodingHelpers
                 case AttributeCodingMethod.LinearFunction:
                     if (bIncludeIndices)
                     {
-                        astrLabels.Add($"{iB + 1} 1 {model[iB].Label}");
+                        astrLabels.Add($"{iAtt + 1} 1 {model[iAtt].Label}");
                     }
                     else
                     {
-                        astrLabels.Add(model[iB].Label);
+                        astrLabels.Add(model[iAtt].Label);
                     }
 
                     break;
@@ -472,9 +472,9 @@ public static class EffectsCodingHelpers
         }
 
         // handle interactions
-        for (int iB = 0; iB < model.Interactions.Count; iB++)
+        for (int iInteraction = 0; iInteraction < model.Interactions.Count; iInteraction++)
         {
-            var oInteraction = model.Interactions[iB];
+            var oInteraction = model.Interactions[iInteraction];
 
             if (!oInteraction.IsInteractionExcluded(model))
             {

@@ -30,9 +30,9 @@ public class EffectsParameterIndexHelper
         var iIndex = 0;
         _mainEffects = new Dictionary<(Int32 att, Int32 lev), Int32>();
 
-        for (var iB = 0; iB < _model.Count; iB++)
+        for (var iAtt = 0; iAtt < _model.Count; iAtt++)
         {
-            switch (_model.AttributeCodingMethods[iB])
+            switch (_model.AttributeCodingMethods[iAtt])
             {
                 case AttributeCodingMethod.DotsumSensitivity:
                     break;
@@ -40,16 +40,16 @@ public class EffectsParameterIndexHelper
                 case AttributeCodingMethod.Ranking:
                     // The last level gets no key because its value is derived, so a lookup returns
                     // ParameterIndexNotAvailable.
-                    for (var iLoop = 0; iLoop < _model[iB].Count - 1; iLoop++)
+                    for (var iLevel = 0; iLevel < _model[iAtt].Count - 1; iLevel++)
                     {
-                        _mainEffects[(iB, iLoop)] = iIndex++;
+                        _mainEffects[(iAtt, iLevel)] = iIndex++;
                     }
                     break;
                 case AttributeCodingMethod.PriceSensitivity:
                 case AttributeCodingMethod.StepFunction:
                 case AttributeCodingMethod.LinearFunction:
                     // Single-parameter attributes are keyed only on level 0.
-                    _mainEffects[(iB, 0)] = iIndex++;
+                    _mainEffects[(iAtt, 0)] = iIndex++;
                     break;
                 default:
                     Debug.Assert(false);
