@@ -370,26 +370,26 @@ public static class EffectsCodingHelpers
                 if (model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, true) > 1 &&
                     model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, true) > 1)
                 {
-                    for (int iAtt1 = 0; iAtt1 < model[oInteraction.Attribute1].Count; iAtt1++)
+                    for (int iL1 = 0; iL1 < model[oInteraction.Attribute1].Count; iL1++)
                     {
-                        for (int iAtt2 = 0; iAtt2 < model[oInteraction.Attribute2].Count; iAtt2++)
+                        for (int iL2 = 0; iL2 < model[oInteraction.Attribute2].Count; iL2++)
                         {
-                            astrLabels.Add($"{model[oInteraction.Attribute1][iAtt1].Label} x {model[oInteraction.Attribute2][iAtt2].Label}");
+                            astrLabels.Add($"{model[oInteraction.Attribute1][iL1].Label} x {model[oInteraction.Attribute2][iL2].Label}");
                         }
                     }
                 }
                 else if (model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, true) > 1)
                 {
-                    for (int iAtt1 = 0; iAtt1 < model[oInteraction.Attribute1].Count; iAtt1++)
+                    for (int iL1 = 0; iL1 < model[oInteraction.Attribute1].Count; iL1++)
                     {
-                        astrLabels.Add($"{model[oInteraction.Attribute1][iAtt1].Label} x {model[oInteraction.Attribute2].Label}");
+                        astrLabels.Add($"{model[oInteraction.Attribute1][iL1].Label} x {model[oInteraction.Attribute2].Label}");
                     }
                 }
                 else if (model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, true) > 1)
                 {
-                    for (int iAtt2 = 0; iAtt2 < model[oInteraction.Attribute2].Count; iAtt2++)
+                    for (int iL2 = 0; iL2 < model[oInteraction.Attribute2].Count; iL2++)
                     {
-                        astrLabels.Add($"{model[oInteraction.Attribute1].Label} x {model[oInteraction.Attribute2][iAtt2].Label}");
+                        astrLabels.Add($"{model[oInteraction.Attribute1].Label} x {model[oInteraction.Attribute2][iL2].Label}");
                     }
                 }
                 else
@@ -483,26 +483,26 @@ public static class EffectsCodingHelpers
                 {
                     // The compact count (false) drops the derived level, so only stored
                     // interaction cells are named.
-                    for (int iAtt1 = 0; iAtt1 < model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, false); iAtt1++)
+                    for (int iL1 = 0; iL1 < model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, false); iL1++)
                     {
-                        for (int iAtt2 = 0; iAtt2 < model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, false); iAtt2++)
+                        for (int iL2 = 0; iL2 < model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, false); iL2++)
                         {
-                            astrLabels.Add($"{model[oInteraction.Attribute1][iAtt1].Label} x {model[oInteraction.Attribute2][iAtt2].Label}");
+                            astrLabels.Add($"{model[oInteraction.Attribute1][iL1].Label} x {model[oInteraction.Attribute2][iL2].Label}");
                         }
                     }
                 }
                 else if (model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, true) > 1)
                 {
-                    for (int iAtt1 = 0; iAtt1 < model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, false); iAtt1++)
+                    for (int iL1 = 0; iL1 < model.GetCodedParameterCount(oInteraction.Attribute1, VariableCodingMethod.EffectsCoding, false); iL1++)
                     {
-                        astrLabels.Add($"{model[oInteraction.Attribute1][iAtt1].Label} x {model[oInteraction.Attribute2].Label}");
+                        astrLabels.Add($"{model[oInteraction.Attribute1][iL1].Label} x {model[oInteraction.Attribute2].Label}");
                     }
                 }
                 else if (model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, true) > 1)
                 {
-                    for (int iAtt2 = 0; iAtt2 < model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, false); iAtt2++)
+                    for (int iL2 = 0; iL2 < model.GetCodedParameterCount(oInteraction.Attribute2, VariableCodingMethod.EffectsCoding, false); iL2++)
                     {
-                        astrLabels.Add($"{model[oInteraction.Attribute1].Label} x {model[oInteraction.Attribute2][iAtt2].Label}");
+                        astrLabels.Add($"{model[oInteraction.Attribute1].Label} x {model[oInteraction.Attribute2][iL2].Label}");
                     }
                 }
                 else
