@@ -125,8 +125,8 @@ public static class EffectsCodingHelpers
                 }
 
                 // now generate expanded utilities by offseting them off every other item using the effects encoding scheme
-                Double[] dSumOfSquaresSumsOverFirstAttribute = new double[iNLevel1];
-                Double[] dSumOfSquaresSumsOverSecondAttribute = new double[iNLevel2];
+                Double[] adNegativeRowSums = new double[iNLevel1];
+                Double[] adNegativeColumnSums = new double[iNLevel2];
                 // The total is the plain sum of stored cells, which equals the corner cell that
                 // makes both its row and its column sum to zero.
                 Double dTotalSum = 0;
@@ -136,8 +136,8 @@ public static class EffectsCodingHelpers
                 {
                     for (int iL2 = 0; iL2 < iNLevel2; iL2++)
                     {
-                        dSumOfSquaresSumsOverFirstAttribute[iL1] -= adExpandedUtilities[iOutputIndex];
-                        dSumOfSquaresSumsOverSecondAttribute[iL2] -= adExpandedUtilities[iOutputIndex];
+                        adNegativeRowSums[iL1] -= adExpandedUtilities[iOutputIndex];
+                        adNegativeColumnSums[iL2] -= adExpandedUtilities[iOutputIndex];
                         dTotalSum += adExpandedUtilities[iOutputIndex];
 
                         iOutputIndex++;
@@ -165,11 +165,11 @@ public static class EffectsCodingHelpers
                             }
                             else if (iL2 == iL2Sum)
                             {
-                                adExpandedUtilities[iOutputIndex] = dSumOfSquaresSumsOverFirstAttribute[iL1];
+                                adExpandedUtilities[iOutputIndex] = adNegativeRowSums[iL1];
                             }
                             else if (iL1 == iL1Sum)
                             {
-                                adExpandedUtilities[iOutputIndex] = dSumOfSquaresSumsOverSecondAttribute[iL2];
+                                adExpandedUtilities[iOutputIndex] = adNegativeColumnSums[iL2];
                             }
 
                             iOutputIndex++;
@@ -179,7 +179,7 @@ public static class EffectsCodingHelpers
                 else if (model.AttributeCodingMethods[oInteraction.Attribute2] == AttributeCodingMethod.CategoricalCoding)
                 {
                     // write out sum vector at the end of every attribute
-                    adExpandedUtilities[iOutputIndex + iNLevel2 - 1] = dSumOfSquaresSumsOverFirstAttribute[0];
+                    adExpandedUtilities[iOutputIndex + iNLevel2 - 1] = adNegativeRowSums[0];
                     // With one side single-column there is only one row or column, so index 0 of
                     // the other accumulator holds the whole negative sum. This advances by one
                     // block, restoring the position after the grid.
@@ -188,7 +188,7 @@ public static class EffectsCodingHelpers
                 else if (model.AttributeCodingMethods[oInteraction.Attribute1] == AttributeCodingMethod.CategoricalCoding)
                 {
                     // write out sum vector at the end of every attribute
-                    adExpandedUtilities[iOutputIndex + iNLevel1 - 1] = dSumOfSquaresSumsOverSecondAttribute[0];
+                    adExpandedUtilities[iOutputIndex + iNLevel1 - 1] = adNegativeColumnSums[0];
                     iOutputIndex += iNLevel1;
                 }
                 else
