@@ -224,23 +224,23 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                                 // Each output value is the mean over draws of the repaired value.
                                 // For example, repaired draws of 1.0, 0.5 and 0.0 give 0.5. If
                                 // DrawCount is zero, the division gives NaN.
-                                adWorthUtils.Add(aadPartWorthSum[i][j] / Convert.ToDouble(iDrawsPerResp));
+                                adWorthUtils.Add(aadPartWorthSum[i][j] / iDrawsPerResp);
                             }
                         }
                         else if (_effects[i][i] < 0)
                         {
-                            adWorthUtils.Add(aadPartWorthSum[i][0] / Convert.ToDouble(iDrawsPerResp));
+                            adWorthUtils.Add(aadPartWorthSum[i][0] / iDrawsPerResp);
                         }
                     }
 
                     for (var i = 0; i < _totalInteractionTerms; i++)
                     {
-                        adWorthUtils.Add(aadPartWorthSum[_attributeCount][i] / Convert.ToDouble(iDrawsPerResp));
+                        adWorthUtils.Add(aadPartWorthSum[_attributeCount][i] / iDrawsPerResp);
                     }
 
                     if (_hasNoneUtility)
                     {
-                        adWorthUtils.Add(dNoneUtilSum / Convert.ToDouble(iDrawsPerResp));
+                        adWorthUtils.Add(dNoneUtilSum / iDrawsPerResp);
                     }
 
                     newhbu.WriteRespondent(iRespNum, dFit, _hasNoneUtility, adWorthUtils.ToArray());
@@ -254,7 +254,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
                     newcsv.WriteRecord(records);
                     respondentsCompleted++;
-                    progress.Report(new ProgressUpdate(Convert.ToDouble(respondentsCompleted) / Convert.ToDouble(respIds.Length), $"Processing respondent {iRespNum}..."));
+                    progress.Report(new ProgressUpdate(Convert.ToDouble(respondentsCompleted) / respIds.Length, $"Processing respondent {iRespNum}..."));
                     // Cancellation is checked only after a respondent is fully written, so both
                     // files always end on a complete respondent.
                     cancellationToken.ThrowIfCancellationRequested();
@@ -272,7 +272,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                         // This is the percent of draws, across all respondents, in which the
                         // constraint was broken. For example, 30 violations over 10 respondents
                         // with 20 draws each gives 30/10/20*100 = 15.0.
-                        var constraintPercent = _violations[i] / Convert.ToDouble(respondentsCompleted) / Convert.ToDouble(iDrawsPerResp) * 100;
+                        var constraintPercent = _violations[i] / Convert.ToDouble(respondentsCompleted) / iDrawsPerResp * 100;
                         switch (_constraints[i].Type)
                         {
                             case CbcConstraintType.Level:
@@ -303,7 +303,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                     {
                         // This is the overall violation rate across all constraints. The product
                         // guard prevents a 0/0 result when there are no respondents or no draws.
-                        dAverageOverall = 100.0 * Convert.ToDouble(totalViolations) / Convert.ToDouble(_constraints.Count * respondentsCompleted * iDrawsPerResp);
+                        dAverageOverall = 100.0 * totalViolations / (_constraints.Count * respondentsCompleted * iDrawsPerResp);
                     }
 
                     var averagePer = 0.0;
@@ -311,7 +311,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                     {
                         // This is the mean number of violations per draw summed over all
                         // constraints. For example, 30 violations over 200 draws gives 0.15.
-                        averagePer = Convert.ToDouble(totalViolations) / Convert.ToDouble(respondentsCompleted) / Convert.ToDouble(iDrawsPerResp);
+                        averagePer = Convert.ToDouble(totalViolations) / respondentsCompleted / iDrawsPerResp;
                     }
 
                     strResults += $"\n\nAverage Percent  = {dAverageOverall,7:F2}\nAverage per Draw = {averagePer,7:F2}";
@@ -669,7 +669,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                         {
                             dMean += adWorth[i1][j1];
                         }
-                        _respondentPartWorthSums[att][i1] = dMean / Convert.ToDouble(_levelCounts[i]);
+                        _respondentPartWorthSums[att][i1] = dMean / _levelCounts[i];
                     }
 
                     for (var j1 = 0; j1 < _levelCounts[i]; j1++)
@@ -679,7 +679,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                         {
                             dMean += adWorth[i1][j1];
                         }
-                        _respondentPartWorthSums[i][j1] = dMean / Convert.ToDouble(_levelCounts[att]);
+                        _respondentPartWorthSums[i][j1] = dMean / _levelCounts[att];
                     }
 
                     for (var i1 = 0; i1 < _levelCounts[att]; i1++)
@@ -774,7 +774,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                         dMean += adWorth[j];
                     }
 
-                    dMean /= Convert.ToDouble(_levelCounts[i]);
+                    dMean /= _levelCounts[i];
                     _respondentPartWorthSums[att][0] = dMean;
                     for (var j = 0; j < _levelCounts[i]; j++)
                     {

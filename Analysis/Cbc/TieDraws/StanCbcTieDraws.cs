@@ -237,21 +237,21 @@ public class StanCbcTieDraws
 						{
 							// Dividing by the draw count turns sums into means. Example: a sum of
 							// 12.0 over 4 draws writes 3.0.
-							results.Add(aadPartWorthSum[iAtt][iLevel] / Convert.ToDouble(iDrawsPerResp));
+							results.Add(aadPartWorthSum[iAtt][iLevel] / iDrawsPerResp);
 						}
 					}
 					else if (_effects[iAtt][iAtt] < 0)
 					{
-						results.Add(aadPartWorthSum[iAtt][0] / Convert.ToDouble(iDrawsPerResp));
+						results.Add(aadPartWorthSum[iAtt][0] / iDrawsPerResp);
 					}
 				}
 				for (int i = 0; i < _totalInteractionTerms; i++)
 				{
-					results.Add(aadPartWorthSum[_attributeCount][i] / Convert.ToDouble(iDrawsPerResp));
+					results.Add(aadPartWorthSum[_attributeCount][i] / iDrawsPerResp);
 				}
 				if (_hasNoneUtility)
 				{
-					results.Add(dNoneUtilSum / Convert.ToDouble(iDrawsPerResp));
+					results.Add(dNoneUtilSum / iDrawsPerResp);
 				}
 
 				//
@@ -273,7 +273,7 @@ public class StanCbcTieDraws
 				// progress
 				respondentsCompleted += 1;
 				// Progress is a 0..1 fraction. Example: 25 of 100 respondents reports 0.25.
-				progress?.Report(new ProgressUpdate(Convert.ToDouble(respondentsCompleted) / Convert.ToDouble(respIds.Length), string.Format("Processing respondent {0}...", iRespNum), null));
+				progress?.Report(new ProgressUpdate(Convert.ToDouble(respondentsCompleted) / respIds.Length, string.Format("Processing respondent {0}...", iRespNum), null));
 
 				// cancellation
 				cancellationToken.ThrowIfCancellationRequested();
@@ -295,7 +295,7 @@ public class StanCbcTieDraws
 					// Percent of all respondent-draws that broke this constraint. Example: 50
 					// violations over 10 respondents × 100 draws gives 5.0. With no respondents
 					// this divides by zero and yields NaN or infinity.
-					double dPct = _violations[i] / Convert.ToDouble(respondentsCompleted) / Convert.ToDouble(iDrawsPerResp) * 100.0;
+					double dPct = _violations[i] / Convert.ToDouble(respondentsCompleted) / iDrawsPerResp * 100.0;
 					switch (_constraints[i].Type)
 					{
 						case CbcConstraintType.Level:
@@ -318,12 +318,12 @@ public class StanCbcTieDraws
 				// The guard avoids dividing by zero when there are no respondents or no draws.
 				if ((_constraints.Count * respondentsCompleted * iDrawsPerResp) > 0)
 				{
-					dAverTot = 100.0 * Convert.ToDouble(iTotViolations) / Convert.ToDouble(_constraints.Count * respondentsCompleted * iDrawsPerResp);
+					dAverTot = 100.0 * iTotViolations / (_constraints.Count * respondentsCompleted * iDrawsPerResp);
 				}
 				double dAverRep = 0.0;
 				if ((respondentsCompleted > 0) && (iDrawsPerResp > 0))
 				{
-					dAverRep = Convert.ToDouble(iTotViolations) / Convert.ToDouble(respondentsCompleted) / Convert.ToDouble(iDrawsPerResp);
+					dAverRep = Convert.ToDouble(iTotViolations) / respondentsCompleted / iDrawsPerResp;
 				}
 
 				strResults += string.Format("\n\nAverage Percent  = {0,7:F2}" +
@@ -691,7 +691,7 @@ public class StanCbcTieDraws
 						}
 						// The row mean becomes the new main effect of att. The column mean becomes
 						// iAtt's. The remainder becomes the interaction term.
-						_respondentPartWorthSums[att][iL] = sum / Convert.ToDouble(_levelCounts[iAtt]);
+						_respondentPartWorthSums[att][iL] = sum / _levelCounts[iAtt];
 					}
 
 					for (int iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
@@ -701,7 +701,7 @@ public class StanCbcTieDraws
 						{
 							sum += partWorth[iL][iL2];
 						}
-						_respondentPartWorthSums[iAtt][iL2] = sum / Convert.ToDouble(_levelCounts[att]);
+						_respondentPartWorthSums[iAtt][iL2] = sum / _levelCounts[att];
 					}
 
 					//
@@ -802,7 +802,7 @@ public class StanCbcTieDraws
 					{
 						dAverage += partWorthSum[i];
 					}
-					dAverage = dAverage / Convert.ToDouble(_levelCounts[jAtt]);
+					dAverage = dAverage / _levelCounts[jAtt];
 					// Deviations from this mean sum to zero across the partner's levels. Example:
 					// clamped 0, 0.5, 1.0 give mean 0.5 and terms -0.5, 0, 0.5.
 					_respondentPartWorthSums[att][0] = dAverage;
