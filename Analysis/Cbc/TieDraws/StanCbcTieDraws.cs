@@ -164,7 +164,7 @@ public class StanCbcTieDraws
 
 					// The expanded row must follow the order read below: main effects per
 					// attribute, then interaction terms, then the None utility.
-					var row = BRASATEC.Analysis.Conjoint.Core.EffectsCodingHelpers.Expand(record.Utilities, _attributeModel, _hasNoneUtility);
+					var row = EffectsCodingHelpers.Expand(record.Utilities, _attributeModel, _hasNoneUtility);
 					// Fit is not averaged; the value from the last draw is written.
 					dRLH = record.Fit;
 
