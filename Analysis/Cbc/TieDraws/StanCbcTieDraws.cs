@@ -136,8 +136,7 @@ public class StanCbcTieDraws
 			// Respondent Loop
 			//
 			int respondentsCompleted = 0;
-			var ids = await draws.GetRespondentIdsAsync(cancellationToken).ConfigureAwait(false);
-			var respIds = ids.AsArray();
+			var respIds = (await draws.GetRespondentIdsAsync(cancellationToken).ConfigureAwait(false)).AsArray();
 
 			foreach (var id in respIds)
 			{
