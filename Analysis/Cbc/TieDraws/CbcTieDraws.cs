@@ -157,30 +157,30 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                         dFit = record.Fit;
 
                         // copy the part worths that we care about
-                        var q = 0;
+                        var iLoc = 0;
                         for (var i = 0; i < _attributeCount; i++)
                         {
                             if (_effects[i][i] > 0)
                             {
                                 for (var j = 0; j < _levelCounts[i]; j++)
                                 {
-                                    _respondentPartWorthSums[i][j] = record.Utilities[q++];
+                                    _respondentPartWorthSums[i][j] = record.Utilities[iLoc++];
                                 }
                             }
                             else if (_effects[i][i] < 0)
                             {
-                                _respondentPartWorthSums[i][0] = record.Utilities[q++];
+                                _respondentPartWorthSums[i][0] = record.Utilities[iLoc++];
                             }
                         }
 
                         for (var i = 0; i < _totalInteractionTerms; i++)
                         {
-                            _respondentPartWorthSums[_attributeCount][i] = record.Utilities[q++];
+                            _respondentPartWorthSums[_attributeCount][i] = record.Utilities[iLoc++];
                         }
 
                         if (_hasNoneUtility)
                         {
-                            dNoneUtil = record.Utilities[q++];
+                            dNoneUtil = record.Utilities[iLoc++];
                         }
 
                         // count and possibly fix the constraint violations
@@ -816,7 +816,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
             }
 
             double dVal;
-            var i = 0;
+            var iLoc = 0;
             for (var j = 0; j < iAtt1; j++)
             {
                 var iNumItemLevels = 1;
@@ -839,11 +839,11 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
                     if (_effects[k][k] == 1)
                     {
-                        i += iNumItemLevels * _levelCounts[k];
+                        iLoc += iNumItemLevels * _levelCounts[k];
                     }
                     else if (_effects[k][k] < 0)
                     {
-                        i += iNumItemLevels;
+                        iLoc += iNumItemLevels;
                     }
                 }
             }
@@ -857,19 +857,19 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
                 if (_effects[iAtt1][iAtt1] > 0 && _effects[j][j] > 0)
                 {
-                    i += _levelCounts[iAtt1] * _levelCounts[j];
+                    iLoc += _levelCounts[iAtt1] * _levelCounts[j];
                 }
                 else if (_effects[iAtt1][iAtt1] > 0 && _effects[j][j] < 0)
                 {
-                    i += _levelCounts[iAtt1];
+                    iLoc += _levelCounts[iAtt1];
                 }
                 else if (_effects[iAtt1][iAtt1] < 0 && _effects[j][j] > 0)
                 {
-                    i += _levelCounts[j];
+                    iLoc += _levelCounts[j];
                 }
                 else
                 {
-                    i++;
+                    iLoc++;
                 }
             }
 
@@ -878,15 +878,15 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 // When the lower attribute is single-value, only the partner's level selects the
                 // term. In the +1 by +1 case, terms are stored row-major by the lower attribute's
                 // level.
-                dVal = _respondentPartWorthSums[_attributeCount][i + iLev2];
+                dVal = _respondentPartWorthSums[_attributeCount][iLoc + iLev2];
             }
             else if (_effects[iAtt2][iAtt2] < 0)
             {
-                dVal = _respondentPartWorthSums[_attributeCount][i + iLev1];
+                dVal = _respondentPartWorthSums[_attributeCount][iLoc + iLev1];
             }
             else
             {
-                dVal = _respondentPartWorthSums[_attributeCount][i + iLev1 * _levelCounts[iAtt2] + iLev2];
+                dVal = _respondentPartWorthSums[_attributeCount][iLoc + iLev1 * _levelCounts[iAtt2] + iLev2];
             }
 
             return dVal;
@@ -908,7 +908,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 iLev2 = iTemp;
             }
 
-            var i = 0;
+            var iLoc = 0;
             for (var j = 0; j < iAtt1; j++)
             {
                 var iNumItemLevels = 1;
@@ -931,11 +931,11 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
                     if (_effects[k][k] == 1)
                     {
-                        i += iNumItemLevels * _levelCounts[k];
+                        iLoc += iNumItemLevels * _levelCounts[k];
                     }
                     else if (_effects[k][k] < 0)
                     {
-                        i += iNumItemLevels;
+                        iLoc += iNumItemLevels;
                     }
                 }
             }
@@ -949,35 +949,35 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
                 if (_effects[iAtt1][iAtt1] > 0 && _effects[j][j] > 0)
                 {
-                    i += _levelCounts[iAtt1] * _levelCounts[j];
+                    iLoc += _levelCounts[iAtt1] * _levelCounts[j];
                 }
                 else if (_effects[iAtt1][iAtt1] > 0 && _effects[j][j] < 0)
                 {
-                    i += _levelCounts[iAtt1];
+                    iLoc += _levelCounts[iAtt1];
                 }
                 else if (_effects[iAtt1][iAtt1] < 0 && _effects[j][j] > 0)
                 {
-                    i += _levelCounts[j];
+                    iLoc += _levelCounts[j];
                 }
                 else
                 {
-                    i++;
+                    iLoc++;
                 }
             }
 
             if (_effects[iAtt1][iAtt1] < 0)
             {
-                _respondentPartWorthSums[_attributeCount][i + iLev2] = dVal;
+                _respondentPartWorthSums[_attributeCount][iLoc + iLev2] = dVal;
                 return;
             }
 
             if (_effects[iAtt2][iAtt2] < 0)
             {
-                _respondentPartWorthSums[_attributeCount][i + iLev1] = dVal;
+                _respondentPartWorthSums[_attributeCount][iLoc + iLev1] = dVal;
                 return;
             }
 
-            _respondentPartWorthSums[_attributeCount][i + iLev1 * _levelCounts[iAtt2] + iLev2] = dVal;
+            _respondentPartWorthSums[_attributeCount][iLoc + iLev1 * _levelCounts[iAtt2] + iLev2] = dVal;
         }
     }
 }
