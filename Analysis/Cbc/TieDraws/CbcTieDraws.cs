@@ -604,31 +604,31 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
         private void ConstrainLevelsWithInteraction(int att, int level1, int level2, ref bool bOneEnforced)
         {
             const bool bDoConstrain = true;
-            for (var i = 0; i < _attributeCount; i++)
+            for (var iAtt = 0; iAtt < _attributeCount; iAtt++)
             {
-                if (i == att)
+                if (iAtt == att)
                 {
                     continue;
                 }
 
-                if (_effects[att][i] == 0)
+                if (_effects[att][iAtt] == 0)
                 {
                     continue;
                 }
 
-                if (_effects[i][i] > 0)
+                if (_effects[iAtt][iAtt] > 0)
                 {
                     // The table is levels of att by levels of partner. Each cell is the full
                     // utility of that level pair.
                     var adWorth = new double[_levelCounts[att]][];
-                    for (var j = 0; j < _levelCounts[att]; j++)
+                    for (var iL = 0; iL < _levelCounts[att]; iL++)
                     {
-                        adWorth[j] = new double[_levelCounts[i]];
-                        for (var k = 0; k < _levelCounts[i]; k++)
+                        adWorth[iL] = new double[_levelCounts[iAtt]];
+                        for (var iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
                         {
-                            adWorth[j][k] = GetEffect(att, j, i, k);
-                            adWorth[j][k] += _respondentPartWorthSums[att][j];
-                            adWorth[j][k] += _respondentPartWorthSums[i][k];
+                            adWorth[iL][iL2] = GetEffect(att, iL, iAtt, iL2);
+                            adWorth[iL][iL2] += _respondentPartWorthSums[att][iL];
+                            adWorth[iL][iL2] += _respondentPartWorthSums[iAtt][iL2];
                         }
                     }
 
@@ -636,13 +636,13 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                     for (iTry = 0; iTry < MaxTries; iTry++)
                     {
                         var bEnforceThis = false;
-                        for (var l = 0; l < _levelCounts[i]; l++)
+                        for (var iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
                         {
-                            if (adWorth[level1][l] < adWorth[level2][l])
+                            if (adWorth[level1][iL2] < adWorth[level2][iL2])
                             {
-                                var dMean = (adWorth[level1][l] + adWorth[level2][l]) / 2.0;
-                                adWorth[level1][l] = dMean + 0.0001;
-                                adWorth[level2][l] = dMean - 0.0001;
+                                var dMean = (adWorth[level1][iL2] + adWorth[level2][iL2]) / 2.0;
+                                adWorth[level1][iL2] = dMean + 0.0001;
+                                adWorth[level2][iL2] = dMean - 0.0001;
                                 bEnforceThis = true;
                                 bOneEnforced = bOneEnforced || bDoConstrain;
                             }
@@ -662,32 +662,32 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                     // The row means become the new main effects of att, and the column means
                     // become the new partner main effects. The remainders, stored as interactions,
                     // then add back exactly to each cell total.
-                    for (var i1 = 0; i1 < _levelCounts[att]; i1++)
+                    for (var iL = 0; iL < _levelCounts[att]; iL++)
                     {
                         var dMean = 0.0;
-                        for (var j1 = 0; j1 < _levelCounts[i]; j1++)
+                        for (var iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
                         {
-                            dMean += adWorth[i1][j1];
+                            dMean += adWorth[iL][iL2];
                         }
-                        _respondentPartWorthSums[att][i1] = dMean / _levelCounts[i];
+                        _respondentPartWorthSums[att][iL] = dMean / _levelCounts[iAtt];
                     }
 
-                    for (var j1 = 0; j1 < _levelCounts[i]; j1++)
+                    for (var iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
                     {
                         var dMean = 0.0;
-                        for (var i1 = 0; i1 < _levelCounts[att]; i1++)
+                        for (var iL = 0; iL < _levelCounts[att]; iL++)
                         {
-                            dMean += adWorth[i1][j1];
+                            dMean += adWorth[iL][iL2];
                         }
-                        _respondentPartWorthSums[i][j1] = dMean / _levelCounts[att];
+                        _respondentPartWorthSums[iAtt][iL2] = dMean / _levelCounts[att];
                     }
 
-                    for (var i1 = 0; i1 < _levelCounts[att]; i1++)
+                    for (var iL = 0; iL < _levelCounts[att]; iL++)
                     {
-                        for (var j1 = 0; j1 < _levelCounts[i]; j1++)
+                        for (var iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
                         {
-                            var dVal = adWorth[i1][j1] - _respondentPartWorthSums[att][i1] - _respondentPartWorthSums[i][j1];
-                            SetEffect(att, i1, i, j1, dVal);
+                            var dVal = adWorth[iL][iL2] - _respondentPartWorthSums[att][iL] - _respondentPartWorthSums[iAtt][iL2];
+                            SetEffect(att, iL, iAtt, iL2, dVal);
                         }
                     }
                 }
@@ -714,44 +714,44 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
         private void ConstrainLinearWithInteraction(int att, CbcConstraintComparator comparator, ref bool bOneEnforced)
         {
             const bool bDoConstrain = true;
-            for (var i = 0; i < _attributeCount; i++)
+            for (var jAtt = 0; jAtt < _attributeCount; jAtt++)
             {
-                if (i == att)
+                if (jAtt == att)
                 {
                     continue;
                 }
 
-                if (_effects[att][i] == 0)
+                if (_effects[att][jAtt] == 0)
                 {
                     continue;
                 }
 
-                if (_effects[i][i] > 0)
+                if (_effects[jAtt][jAtt] > 0)
                 {
-                    var adWorth = new double[_levelCounts[i]];
-                    for (var j = 0; j < _levelCounts[i]; j++)
+                    var adWorth = new double[_levelCounts[jAtt]];
+                    for (var iL2 = 0; iL2 < _levelCounts[jAtt]; iL2++)
                     {
-                        adWorth[j] = GetEffect(att, 0, i, j);
-                        adWorth[j] += _respondentPartWorthSums[att][0];
+                        adWorth[iL2] = GetEffect(att, 0, jAtt, iL2);
+                        adWorth[iL2] += _respondentPartWorthSums[att][0];
                     }
 
                     int iTry;
                     for (iTry = 0; iTry < MaxTries; iTry++)
                     {
                         var bEnforceThis = false;
-                        for (var j = 0; j < _levelCounts[i]; j++)
+                        for (var iL2 = 0; iL2 < _levelCounts[jAtt]; iL2++)
                         {
-                            if (comparator == CbcConstraintComparator.GreaterThan && adWorth[j] < 0)
+                            if (comparator == CbcConstraintComparator.GreaterThan && adWorth[iL2] < 0)
                             {
                                 // Setting a value to 0 satisfies both directions, so this loop
                                 // settles after one repair pass.
-                                adWorth[j] = 0;
+                                adWorth[iL2] = 0;
                                 bOneEnforced = bOneEnforced || bDoConstrain;
                                 bEnforceThis = true;
                             }
-                            else if (comparator == CbcConstraintComparator.LessThan && adWorth[j] > 0)
+                            else if (comparator == CbcConstraintComparator.LessThan && adWorth[iL2] > 0)
                             {
-                                adWorth[j] = 0;
+                                adWorth[iL2] = 0;
                                 bOneEnforced = bOneEnforced || bDoConstrain;
                                 bEnforceThis = true;
                             }
@@ -769,16 +769,16 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                     }
 
                     var dMean = 0.0;
-                    for (var j = 0; j < _levelCounts[i]; j++)
+                    for (var iL2 = 0; iL2 < _levelCounts[jAtt]; iL2++)
                     {
-                        dMean += adWorth[j];
+                        dMean += adWorth[iL2];
                     }
 
-                    dMean /= _levelCounts[i];
+                    dMean /= _levelCounts[jAtt];
                     _respondentPartWorthSums[att][0] = dMean;
-                    for (var j = 0; j < _levelCounts[i]; j++)
+                    for (var iL2 = 0; iL2 < _levelCounts[jAtt]; iL2++)
                     {
-                        SetEffect(att, 0, i, j, adWorth[j] - dMean);
+                        SetEffect(att, 0, jAtt, iL2, adWorth[iL2] - dMean);
                     }
                 }
                 else
