@@ -664,22 +664,22 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                     // then add back exactly to each cell total.
                     for (var iL = 0; iL < _levelCounts[att]; iL++)
                     {
-                        var dMean = 0.0;
+                        var dSum = 0.0;
                         for (var iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
                         {
-                            dMean += adWorth[iL][iL2];
+                            dSum += adWorth[iL][iL2];
                         }
-                        _respondentPartWorthSums[att][iL] = dMean / _levelCounts[iAtt];
+                        _respondentPartWorthSums[att][iL] = dSum / _levelCounts[iAtt];
                     }
 
                     for (var iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
                     {
-                        var dMean = 0.0;
+                        var dSum = 0.0;
                         for (var iL = 0; iL < _levelCounts[att]; iL++)
                         {
-                            dMean += adWorth[iL][iL2];
+                            dSum += adWorth[iL][iL2];
                         }
-                        _respondentPartWorthSums[iAtt][iL2] = dMean / _levelCounts[att];
+                        _respondentPartWorthSums[iAtt][iL2] = dSum / _levelCounts[att];
                     }
 
                     for (var iL = 0; iL < _levelCounts[att]; iL++)
