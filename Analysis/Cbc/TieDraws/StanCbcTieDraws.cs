@@ -298,16 +298,16 @@ public class StanCbcTieDraws
 					switch (_constraints[i].Type)
 					{
 						case CbcConstraintType.Level:
-							var constraint1 = (CbcLevelConstraint)_constraints[i];
-							strResults += string.Format("\n{0}, {1} > {2}\t\t{3,10:F1}", constraint1.Attribute, constraint1.Level1, constraint1.Level2, dPct);
+							var levelConstraint = (CbcLevelConstraint)_constraints[i];
+							strResults += string.Format("\n{0}, {1} > {2}\t\t{3,10:F1}", levelConstraint.Attribute, levelConstraint.Level1, levelConstraint.Level2, dPct);
 							break;
 						case CbcConstraintType.LinearZero:
-							var constraint2 = (CbcLinearZeroConstraint)_constraints[i];
-							strResults += string.Format("\n{0} {1} zero\t\t{2,10:F1}", constraint2.Attribute, (constraint2.Comparator == CbcConstraintComparator.GreaterThan ? ">" : "<"), dPct);
+							var linearZeroConstraint = (CbcLinearZeroConstraint)_constraints[i];
+							strResults += string.Format("\n{0} {1} zero\t\t{2,10:F1}", linearZeroConstraint.Attribute, (linearZeroConstraint.Comparator == CbcConstraintComparator.GreaterThan ? ">" : "<"), dPct);
 							break;
 						case CbcConstraintType.TwoLinears:
-							var constraint3 = (CbcTwoLinearsConstraint)_constraints[i];
-							strResults += string.Format("\n{0} {1} {2}\t\t{3,10:F1}", constraint3.Attribute1, (constraint3.Comparator == CbcConstraintComparator.GreaterThan ? ">" : "<"), constraint3.Attribute2, dPct);
+							var twoLinearsConstraint = (CbcTwoLinearsConstraint)_constraints[i];
+							strResults += string.Format("\n{0} {1} {2}\t\t{3,10:F1}", twoLinearsConstraint.Attribute1, (twoLinearsConstraint.Comparator == CbcConstraintComparator.GreaterThan ? ">" : "<"), twoLinearsConstraint.Attribute2, dPct);
 							break;
 						default:
 							throw new Exception("Unknown constraint type");
@@ -443,31 +443,31 @@ public class StanCbcTieDraws
 			switch (_constraints[i].Type)
 			{
 				case CbcConstraintType.Level:
-					var constraint1 = (CbcLevelConstraint)_constraints[i];
-					var iAtt1 = constraint1.Attribute - 1;
-					var iLevel1 = constraint1.Level1 - 1;
-					var iLevel2 = constraint1.Level2 - 1;
+					var levelConstraint = (CbcLevelConstraint)_constraints[i];
+					var iAtt1 = levelConstraint.Attribute - 1;
+					var iLevel1 = levelConstraint.Level1 - 1;
+					var iLevel2 = levelConstraint.Level2 - 1;
 
 					if (_respondentPartWorthSums[iAtt1][iLevel1] < _respondentPartWorthSums[iAtt1][iLevel2])
 						_violations[i]++;
 					break;
 				case CbcConstraintType.LinearZero:
-					var constraint2 = (CbcLinearZeroConstraint)_constraints[i];
-					var iAtt = constraint2.Attribute - 1;
+					var linearZeroConstraint = (CbcLinearZeroConstraint)_constraints[i];
+					var iAtt = linearZeroConstraint.Attribute - 1;
 
-					if ((constraint2.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAtt][0] < 0.0))
+					if ((linearZeroConstraint.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAtt][0] < 0.0))
 						_violations[i]++;
-					else if ((constraint2.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt][0] > 0.0))
+					else if ((linearZeroConstraint.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt][0] > 0.0))
 						_violations[i]++;
 					break;
 				case CbcConstraintType.TwoLinears:
-					var constraint3 = (CbcTwoLinearsConstraint)_constraints[i];
-					var iAttA = constraint3.Attribute1 - 1;
-					var iAttB = constraint3.Attribute2 - 1;
+					var twoLinearsConstraint = (CbcTwoLinearsConstraint)_constraints[i];
+					var iAttA = twoLinearsConstraint.Attribute1 - 1;
+					var iAttB = twoLinearsConstraint.Attribute2 - 1;
 
-					if ((constraint3.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAttA][0] < _respondentPartWorthSums[iAttB][0]))
+					if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAttA][0] < _respondentPartWorthSums[iAttB][0]))
 						_violations[i]++;
-					else if ((constraint3.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAttA][0] > _respondentPartWorthSums[iAttB][0]))
+					else if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAttA][0] > _respondentPartWorthSums[iAttB][0]))
 						_violations[i]++;
 					break;
 			}
@@ -499,10 +499,10 @@ public class StanCbcTieDraws
 				switch (_constraints[i].Type)
 				{
 					case CbcConstraintType.Level:
-						var constraint1 = (CbcLevelConstraint)_constraints[i];
-						var iAtt1 = constraint1.Attribute - 1;
-						var iLevel1 = constraint1.Level1 - 1;
-						var iLevel2 = constraint1.Level2 - 1;
+						var levelConstraint = (CbcLevelConstraint)_constraints[i];
+						var iAtt1 = levelConstraint.Attribute - 1;
+						var iLevel1 = levelConstraint.Level1 - 1;
+						var iLevel2 = levelConstraint.Level2 - 1;
 
 						// Level constraints only apply to effects-coded attributes; ramp/step
 						// attributes hold a single value with no separate levels.
@@ -532,8 +532,8 @@ public class StanCbcTieDraws
 						}
 						break;
 					case CbcConstraintType.LinearZero:
-						var constraint2 = (CbcLinearZeroConstraint)_constraints[i];
-						var iAtt = constraint2.Attribute - 1;
+						var linearZeroConstraint = (CbcLinearZeroConstraint)_constraints[i];
+						var iAtt = linearZeroConstraint.Attribute - 1;
 
 						// Linear constraints only apply to ramp/step attributes (negative
 						// diagonal). This uses continue rather than break, but inside the switch
@@ -543,12 +543,12 @@ public class StanCbcTieDraws
 							continue;
 						}
 
-						if ((constraint2.Comparator == CbcConstraintComparator.GreaterThan) &&
+						if ((linearZeroConstraint.Comparator == CbcConstraintComparator.GreaterThan) &&
 							(_respondentPartWorthSums[iAtt][0] < 0.0))
 						{
 							if (_attHasInteraction[iAtt])
 							{
-								ConstrainLinearWithInteraction(iAtt, constraint2.Comparator, ref bChangeMade);
+								ConstrainLinearWithInteraction(iAtt, linearZeroConstraint.Comparator, ref bChangeMade);
 							}
 							else
 							{
@@ -556,11 +556,11 @@ public class StanCbcTieDraws
 								bChangeMade |= bOneEnforced;
 							}
 						}
-						else if ((constraint2.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt][0] > 0.0))
+						else if ((linearZeroConstraint.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt][0] > 0.0))
 						{
 							if (_attHasInteraction[iAtt])
 							{
-								ConstrainLinearWithInteraction(iAtt, constraint2.Comparator, ref bChangeMade);
+								ConstrainLinearWithInteraction(iAtt, linearZeroConstraint.Comparator, ref bChangeMade);
 							}
 							else
 							{
@@ -570,15 +570,15 @@ public class StanCbcTieDraws
 						}
 						break;
 					case CbcConstraintType.TwoLinears:
-						var constraint3 = (CbcTwoLinearsConstraint)_constraints[i];
-						var iAtt2a = constraint3.Attribute1 - 1;
-						var iAtt2b = constraint3.Attribute2 - 1;
+						var twoLinearsConstraint = (CbcTwoLinearsConstraint)_constraints[i];
+						var iAtt2a = twoLinearsConstraint.Attribute1 - 1;
+						var iAtt2b = twoLinearsConstraint.Attribute2 - 1;
 
 						// Both attributes must be ramp/step; otherwise the constraint is skipped
 						// silently while CountViolations still counts it.
 						if ((_effects[iAtt2a][iAtt2a] < 0) && (_effects[iAtt2b][iAtt2b] < 0))
 						{
-							if ((constraint3.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAtt2a][0] < _respondentPartWorthSums[iAtt2b][0]))
+							if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAtt2a][0] < _respondentPartWorthSums[iAtt2b][0]))
 							{
 								double dAver = (_respondentPartWorthSums[iAtt2a][0] + _respondentPartWorthSums[iAtt2b][0]) / 2.0;
 								_respondentPartWorthSums[iAtt2a][0] = dAver + Epsilon;
@@ -586,7 +586,7 @@ public class StanCbcTieDraws
 
 								bChangeMade |= bOneEnforced;
 							}
-							else if ((constraint3.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt2b][0] < _respondentPartWorthSums[iAtt2a][0]))
+							else if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt2b][0] < _respondentPartWorthSums[iAtt2a][0]))
 							{
 								double dAver = (_respondentPartWorthSums[iAtt2a][0] + _respondentPartWorthSums[iAtt2b][0]) / 2.0;
 								_respondentPartWorthSums[iAtt2a][0] = dAver - Epsilon;
