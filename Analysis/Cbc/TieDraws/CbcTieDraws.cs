@@ -51,7 +51,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
         /// Working copy of the current draw, one row per attribute plus a final row that holds all
         /// interaction terms. The constraint repairs edit this row set in place.
         /// </summary>
-        private double[][] _respondentPartWorthSums;
+        private double[][] _drawPartWorths;
 
         public CbcTieDraws(IAttributeModel attributeModel, bool hasNoneUtility, IList<CbcConstraint> constraints)
         {
@@ -105,28 +105,28 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
                 // zero matrix to accumulate part worth sums
                 // initialize part worth matrix
-                _respondentPartWorthSums = new double[_attributeCount + 1][];
+                _drawPartWorths = new double[_attributeCount + 1][];
                 var aadPartWorthSum = new double[_attributeCount + 1][];
                 for (var i = 0; i < _attributeCount; i++)
                 {
                     if (_effects[i][i] > 0)
                     {
-                        _respondentPartWorthSums[i] = new double[_levelCounts[i]];
+                        _drawPartWorths[i] = new double[_levelCounts[i]];
                         aadPartWorthSum[i] = new double[_levelCounts[i]];
                     }
                     else if (_effects[i][i] < 0)
                     {
-                        _respondentPartWorthSums[i] = new double[1];
+                        _drawPartWorths[i] = new double[1];
                         aadPartWorthSum[i] = new double[1];
                     }
                     else
                     {
-                        _respondentPartWorthSums[i] = Array.Empty<double>();
+                        _drawPartWorths[i] = Array.Empty<double>();
                         aadPartWorthSum[i] = Array.Empty<double>();
                     }
                 }
 
-                _respondentPartWorthSums[_attributeCount] = new double[_totalInteractionTerms];
+                _drawPartWorths[_attributeCount] = new double[_totalInteractionTerms];
                 aadPartWorthSum[_attributeCount] = new double[_totalInteractionTerms];
 
                 var respondentsCompleted = 0;
@@ -164,18 +164,18 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                             {
                                 for (var j = 0; j < _levelCounts[i]; j++)
                                 {
-                                    _respondentPartWorthSums[i][j] = record.Utilities[iLoc++];
+                                    _drawPartWorths[i][j] = record.Utilities[iLoc++];
                                 }
                             }
                             else if (_effects[i][i] < 0)
                             {
-                                _respondentPartWorthSums[i][0] = record.Utilities[iLoc++];
+                                _drawPartWorths[i][0] = record.Utilities[iLoc++];
                             }
                         }
 
                         for (var i = 0; i < _totalInteractionTerms; i++)
                         {
-                            _respondentPartWorthSums[_attributeCount][i] = record.Utilities[iLoc++];
+                            _drawPartWorths[_attributeCount][i] = record.Utilities[iLoc++];
                         }
 
                         if (_hasNoneUtility)
@@ -194,18 +194,18 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                             {
                                 for (var j = 0; j < _levelCounts[i]; j++)
                                 {
-                                    aadPartWorthSum[i][j] += _respondentPartWorthSums[i][j];
+                                    aadPartWorthSum[i][j] += _drawPartWorths[i][j];
                                 }
                             }
                             else if (_effects[i][i] < 0)
                             {
-                                aadPartWorthSum[i][0] += _respondentPartWorthSums[i][0];
+                                aadPartWorthSum[i][0] += _drawPartWorths[i][0];
                             }
                         }
 
                         for (var i = 0; i < _totalInteractionTerms; i++)
                         {
-                            aadPartWorthSum[_attributeCount][i] += _respondentPartWorthSums[_attributeCount][i];
+                            aadPartWorthSum[_attributeCount][i] += _drawPartWorths[_attributeCount][i];
                         }
 
                         if (_hasNoneUtility)
@@ -427,7 +427,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                             att1 = c.Attribute - 1;
                             var level1 = c.Level1 - 1;
                             var level2 = c.Level2 - 1;
-                            if (_respondentPartWorthSums[att1][level1] < _respondentPartWorthSums[att1][level2])
+                            if (_drawPartWorths[att1][level1] < _drawPartWorths[att1][level2])
                             {
                                 _violations[i]++;
                             }
@@ -438,11 +438,11 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                         {
                             var c = (CbcLinearZeroConstraint)_constraints[i];
                             att1 = c.Attribute - 1;
-                            if (c.Comparator == CbcConstraintComparator.GreaterThan && _respondentPartWorthSums[att1][0] < 0)
+                            if (c.Comparator == CbcConstraintComparator.GreaterThan && _drawPartWorths[att1][0] < 0)
                             {
                                 _violations[i]++;
                             }
-                            else if (c.Comparator == CbcConstraintComparator.LessThan && _respondentPartWorthSums[att1][0] > 0)
+                            else if (c.Comparator == CbcConstraintComparator.LessThan && _drawPartWorths[att1][0] > 0)
                             {
                                 _violations[i]++;
                             }
@@ -454,11 +454,11 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                             var c = (CbcTwoLinearsConstraint)_constraints[i];
                             var attribute1 = c.Attribute1 - 1;
                             var attribute2 = c.Attribute2 - 1;
-                            if (c.Comparator == CbcConstraintComparator.GreaterThan && _respondentPartWorthSums[attribute1][0] < _respondentPartWorthSums[attribute2][0])
+                            if (c.Comparator == CbcConstraintComparator.GreaterThan && _drawPartWorths[attribute1][0] < _drawPartWorths[attribute2][0])
                             {
                                 _violations[i]++;
                             }
-                            else if (c.Comparator == CbcConstraintComparator.LessThan && _respondentPartWorthSums[attribute1][0] > _respondentPartWorthSums[attribute2][0])
+                            else if (c.Comparator == CbcConstraintComparator.LessThan && _drawPartWorths[attribute1][0] > _drawPartWorths[attribute2][0])
                             {
                                 _violations[i]++;
                             }
@@ -495,7 +495,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                                 var iLevel2 = c.Level2 - 1;
                                 // Level order is only enforced for +1 attributes. Otherwise the
                                 // constraint is still counted but left unrepaired.
-                                if (_effects[att1][att1] > 0 && _respondentPartWorthSums[att1][iLevel1] < _respondentPartWorthSums[att1][iLevel2])
+                                if (_effects[att1][att1] > 0 && _drawPartWorths[att1][iLevel1] < _drawPartWorths[att1][iLevel2])
                                 {
                                     if (_attHasInteraction[att1])
                                     {
@@ -507,9 +507,9 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                                         // 0.0001, so the preferred level ends up strictly higher
                                         // while their sum stays the same. For example, 1.0 and 3.0
                                         // become 2.0001 and 1.9999.
-                                        var dMean = (_respondentPartWorthSums[att1][iLevel1] + _respondentPartWorthSums[att1][iLevel2]) / 2.0;
-                                        _respondentPartWorthSums[att1][iLevel1] = dMean + 0.0001;
-                                        _respondentPartWorthSums[att1][iLevel2] = dMean - 0.0001;
+                                        var dMean = (_drawPartWorths[att1][iLevel1] + _drawPartWorths[att1][iLevel2]) / 2.0;
+                                        _drawPartWorths[att1][iLevel1] = dMean + 0.0001;
+                                        _drawPartWorths[att1][iLevel2] = dMean - 0.0001;
                                         bEnforceThisTime = bEnforceThisTime || bOneEnforced;
                                     }
                                 }
@@ -525,7 +525,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                                 // ascending and the descending check.
                                 if (_effects[att1][att1] < 0)
                                 {
-                                    if (c.Comparator == CbcConstraintComparator.GreaterThan && _respondentPartWorthSums[att1][0] < 0)
+                                    if (c.Comparator == CbcConstraintComparator.GreaterThan && _drawPartWorths[att1][0] < 0)
                                     {
                                         if (_attHasInteraction[att1])
                                         {
@@ -533,11 +533,11 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                                         }
                                         else
                                         {
-                                            _respondentPartWorthSums[att1][0] = 0;
+                                            _drawPartWorths[att1][0] = 0;
                                             bEnforceThisTime = bEnforceThisTime || bOneEnforced;
                                         }
                                     }
-                                    else if (c.Comparator == CbcConstraintComparator.LessThan && _respondentPartWorthSums[att1][0] > 0)
+                                    else if (c.Comparator == CbcConstraintComparator.LessThan && _drawPartWorths[att1][0] > 0)
                                     {
                                         if (_attHasInteraction[att1])
                                         {
@@ -545,7 +545,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                                         }
                                         else
                                         {
-                                            _respondentPartWorthSums[att1][0] = 0;
+                                            _drawPartWorths[att1][0] = 0;
                                             bEnforceThisTime = bEnforceThisTime || bOneEnforced;
                                         }
                                     }
@@ -560,18 +560,18 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                                 var iAtt2 = c.Attribute2 - 1;
                                 if (_effects[iAtt1][iAtt1] < 0 && _effects[iAtt2][iAtt2] < 0)
                                 {
-                                    if (c.Comparator == CbcConstraintComparator.GreaterThan && _respondentPartWorthSums[iAtt1][0] < _respondentPartWorthSums[iAtt2][0])
+                                    if (c.Comparator == CbcConstraintComparator.GreaterThan && _drawPartWorths[iAtt1][0] < _drawPartWorths[iAtt2][0])
                                     {
-                                        var dMean = (_respondentPartWorthSums[iAtt1][0] + _respondentPartWorthSums[iAtt2][0]) / 2.0;
-                                        _respondentPartWorthSums[iAtt1][0] = dMean + 0.0001;
-                                        _respondentPartWorthSums[iAtt2][0] = dMean - 0.0001;
+                                        var dMean = (_drawPartWorths[iAtt1][0] + _drawPartWorths[iAtt2][0]) / 2.0;
+                                        _drawPartWorths[iAtt1][0] = dMean + 0.0001;
+                                        _drawPartWorths[iAtt2][0] = dMean - 0.0001;
                                         bEnforceThisTime = bEnforceThisTime || bOneEnforced;
                                     }
-                                    else if (c.Comparator == CbcConstraintComparator.LessThan && _respondentPartWorthSums[iAtt2][0] < _respondentPartWorthSums[iAtt1][0])
+                                    else if (c.Comparator == CbcConstraintComparator.LessThan && _drawPartWorths[iAtt2][0] < _drawPartWorths[iAtt1][0])
                                     {
-                                        var dMean = (_respondentPartWorthSums[iAtt1][0] + _respondentPartWorthSums[iAtt2][0]) / 2.0;
-                                        _respondentPartWorthSums[iAtt1][0] = dMean - 0.0001;
-                                        _respondentPartWorthSums[iAtt2][0] = dMean + 0.0001;
+                                        var dMean = (_drawPartWorths[iAtt1][0] + _drawPartWorths[iAtt2][0]) / 2.0;
+                                        _drawPartWorths[iAtt1][0] = dMean - 0.0001;
+                                        _drawPartWorths[iAtt2][0] = dMean + 0.0001;
                                         bEnforceThisTime = bEnforceThisTime || bOneEnforced;
                                     }
                                 }
@@ -627,8 +627,8 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                         for (var iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
                         {
                             adWorth[iL][iL2] = GetEffect(att, iL, iAtt, iL2);
-                            adWorth[iL][iL2] += _respondentPartWorthSums[att][iL];
-                            adWorth[iL][iL2] += _respondentPartWorthSums[iAtt][iL2];
+                            adWorth[iL][iL2] += _drawPartWorths[att][iL];
+                            adWorth[iL][iL2] += _drawPartWorths[iAtt][iL2];
                         }
                     }
 
@@ -669,7 +669,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                         {
                             dSum += adWorth[iL][iL2];
                         }
-                        _respondentPartWorthSums[att][iL] = dSum / _levelCounts[iAtt];
+                        _drawPartWorths[att][iL] = dSum / _levelCounts[iAtt];
                     }
 
                     for (var iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
@@ -679,14 +679,14 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                         {
                             dSum += adWorth[iL][iL2];
                         }
-                        _respondentPartWorthSums[iAtt][iL2] = dSum / _levelCounts[att];
+                        _drawPartWorths[iAtt][iL2] = dSum / _levelCounts[att];
                     }
 
                     for (var iL = 0; iL < _levelCounts[att]; iL++)
                     {
                         for (var iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
                         {
-                            var dVal = adWorth[iL][iL2] - _respondentPartWorthSums[att][iL] - _respondentPartWorthSums[iAtt][iL2];
+                            var dVal = adWorth[iL][iL2] - _drawPartWorths[att][iL] - _drawPartWorths[iAtt][iL2];
                             SetEffect(att, iL, iAtt, iL2, dVal);
                         }
                     }
@@ -695,11 +695,11 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 {
                     // When the partner is not +1, the pair is tied on att's main effects alone,
                     // with no interaction decomposition.
-                    if (_respondentPartWorthSums[att][level1] < _respondentPartWorthSums[att][level2])
+                    if (_drawPartWorths[att][level1] < _drawPartWorths[att][level2])
                     {
-                        var dMean = (_respondentPartWorthSums[att][level1] + _respondentPartWorthSums[att][level2]) / 2.0;
-                        _respondentPartWorthSums[att][level1] = dMean + 0.0001;
-                        _respondentPartWorthSums[att][level2] = dMean - 0.0001;
+                        var dMean = (_drawPartWorths[att][level1] + _drawPartWorths[att][level2]) / 2.0;
+                        _drawPartWorths[att][level1] = dMean + 0.0001;
+                        _drawPartWorths[att][level2] = dMean - 0.0001;
                         bOneEnforced = bOneEnforced || bDoConstrain;
                     }
                 }
@@ -732,7 +732,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                     for (var iL2 = 0; iL2 < _levelCounts[jAtt]; iL2++)
                     {
                         adWorth[iL2] = GetEffect(att, 0, jAtt, iL2);
-                        adWorth[iL2] += _respondentPartWorthSums[att][0];
+                        adWorth[iL2] += _drawPartWorths[att][0];
                     }
 
                     int iTry;
@@ -775,7 +775,7 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                     }
 
                     dMean /= _levelCounts[jAtt];
-                    _respondentPartWorthSums[att][0] = dMean;
+                    _drawPartWorths[att][0] = dMean;
                     for (var iL2 = 0; iL2 < _levelCounts[jAtt]; iL2++)
                     {
                         SetEffect(att, 0, jAtt, iL2, adWorth[iL2] - dMean);
@@ -783,14 +783,14 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 }
                 else
                 {
-                    if (comparator == CbcConstraintComparator.GreaterThan && _respondentPartWorthSums[att][0] < 0)
+                    if (comparator == CbcConstraintComparator.GreaterThan && _drawPartWorths[att][0] < 0)
                     {
-                        _respondentPartWorthSums[att][0] = 0;
+                        _drawPartWorths[att][0] = 0;
                         bOneEnforced = bOneEnforced || bDoConstrain;
                     }
-                    else if (comparator == CbcConstraintComparator.LessThan && _respondentPartWorthSums[att][0] > 0)
+                    else if (comparator == CbcConstraintComparator.LessThan && _drawPartWorths[att][0] > 0)
                     {
-                        _respondentPartWorthSums[att][0] = 0;
+                        _drawPartWorths[att][0] = 0;
                         bOneEnforced = bOneEnforced || bDoConstrain;
                     }
                 }
@@ -878,15 +878,15 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
                 // When the lower attribute is single-value, only the partner's level selects the
                 // term. In the +1 by +1 case, terms are stored row-major by the lower attribute's
                 // level.
-                dVal = _respondentPartWorthSums[_attributeCount][iLoc + iLev2];
+                dVal = _drawPartWorths[_attributeCount][iLoc + iLev2];
             }
             else if (_effects[iAtt2][iAtt2] < 0)
             {
-                dVal = _respondentPartWorthSums[_attributeCount][iLoc + iLev1];
+                dVal = _drawPartWorths[_attributeCount][iLoc + iLev1];
             }
             else
             {
-                dVal = _respondentPartWorthSums[_attributeCount][iLoc + iLev1 * _levelCounts[iAtt2] + iLev2];
+                dVal = _drawPartWorths[_attributeCount][iLoc + iLev1 * _levelCounts[iAtt2] + iLev2];
             }
 
             return dVal;
@@ -967,17 +967,17 @@ namespace BRASATEC.Analysis.Cbc.TieDraws
 
             if (_effects[iAtt1][iAtt1] < 0)
             {
-                _respondentPartWorthSums[_attributeCount][iLoc + iLev2] = dVal;
+                _drawPartWorths[_attributeCount][iLoc + iLev2] = dVal;
                 return;
             }
 
             if (_effects[iAtt2][iAtt2] < 0)
             {
-                _respondentPartWorthSums[_attributeCount][iLoc + iLev1] = dVal;
+                _drawPartWorths[_attributeCount][iLoc + iLev1] = dVal;
                 return;
             }
 
-            _respondentPartWorthSums[_attributeCount][iLoc + iLev1 * _levelCounts[iAtt2] + iLev2] = dVal;
+            _drawPartWorths[_attributeCount][iLoc + iLev1 * _levelCounts[iAtt2] + iLev2] = dVal;
         }
     }
 }

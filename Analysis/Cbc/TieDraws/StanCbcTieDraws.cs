@@ -105,7 +105,7 @@ public class StanCbcTieDraws
 			//
 			//   Allocate part worth matrix
 			//
-			_respondentPartWorthSums = new double[_attributeCount + 1][];
+			_drawPartWorths = new double[_attributeCount + 1][];
 			double[][] aadPartWorthSum = new double[_attributeCount + 1][];
 			for (int iAtt = 0; iAtt < _attributeCount; iAtt++)
 			{
@@ -113,23 +113,23 @@ public class StanCbcTieDraws
 				// value), 0 no stored main effect.
 				if (_effects[iAtt][iAtt] > 0)
 				{
-					_respondentPartWorthSums[iAtt] = new double[_levelCounts[iAtt]];
+					_drawPartWorths[iAtt] = new double[_levelCounts[iAtt]];
 					aadPartWorthSum[iAtt] = new double[_levelCounts[iAtt]];
 				}
 				else if (_effects[iAtt][iAtt] < 0)
 				{
-					_respondentPartWorthSums[iAtt] = new double[1];
+					_drawPartWorths[iAtt] = new double[1];
 					aadPartWorthSum[iAtt] = new double[1];
 				}
 				else
 				{
-					_respondentPartWorthSums[iAtt] = Array.Empty<double>();
+					_drawPartWorths[iAtt] = Array.Empty<double>();
 					aadPartWorthSum[iAtt] = Array.Empty<double>();
 				}
 			}
 			// The extra row at index _attributeCount holds all interaction terms in the order
 			// GetEffect/SetEffect compute.
-			_respondentPartWorthSums[_attributeCount] = new double[_totalInteractionTerms];
+			_drawPartWorths[_attributeCount] = new double[_totalInteractionTerms];
 			aadPartWorthSum[_attributeCount] = new double[_totalInteractionTerms];
 
 			//
@@ -140,7 +140,7 @@ public class StanCbcTieDraws
 
 			foreach (var id in respIds)
 			{
-				// Sums are per respondent; _respondentPartWorthSums holds only the current draw
+				// Sums are per respondent; _drawPartWorths holds only the current draw
 				// and is overwritten each draw.
 				aadPartWorthSum.InitializeZero();
 
@@ -174,17 +174,17 @@ public class StanCbcTieDraws
 						{
 							for (int iLevel = 0; iLevel < _levelCounts[iAtt]; iLevel++)
 							{
-								_respondentPartWorthSums[iAtt][iLevel] = row[iLoc++];
+								_drawPartWorths[iAtt][iLevel] = row[iLoc++];
 							}
 						}
 						else if (_effects[iAtt][iAtt] < 0)
 						{
-							_respondentPartWorthSums[iAtt][0] = row[iLoc++];
+							_drawPartWorths[iAtt][0] = row[iLoc++];
 						}
 					}
 					for (int i = 0; i < _totalInteractionTerms; i++)
 					{
-						_respondentPartWorthSums[_attributeCount][i] = row[iLoc++];
+						_drawPartWorths[_attributeCount][i] = row[iLoc++];
 					}
 					if (_hasNoneUtility)
 					{
@@ -206,17 +206,17 @@ public class StanCbcTieDraws
 						{
 							for (int iLevel = 0; iLevel < _levelCounts[iAtt]; iLevel++)
 							{
-								aadPartWorthSum[iAtt][iLevel] += _respondentPartWorthSums[iAtt][iLevel];
+								aadPartWorthSum[iAtt][iLevel] += _drawPartWorths[iAtt][iLevel];
 							}
 						}
 						else if (_effects[iAtt][iAtt] < 0)
 						{
-							aadPartWorthSum[iAtt][0] += _respondentPartWorthSums[iAtt][0];
+							aadPartWorthSum[iAtt][0] += _drawPartWorths[iAtt][0];
 						}
 					}
 					for (int i = 0; i < _totalInteractionTerms; i++)
 					{
-						aadPartWorthSum[_attributeCount][i] += _respondentPartWorthSums[_attributeCount][i];
+						aadPartWorthSum[_attributeCount][i] += _drawPartWorths[_attributeCount][i];
 					}
 					if (_hasNoneUtility)
 					{
@@ -448,16 +448,16 @@ public class StanCbcTieDraws
 					var iLevel1 = levelConstraint.Level1 - 1;
 					var iLevel2 = levelConstraint.Level2 - 1;
 
-					if (_respondentPartWorthSums[iAtt1][iLevel1] < _respondentPartWorthSums[iAtt1][iLevel2])
+					if (_drawPartWorths[iAtt1][iLevel1] < _drawPartWorths[iAtt1][iLevel2])
 						_violations[i]++;
 					break;
 				case CbcConstraintType.LinearZero:
 					var linearZeroConstraint = (CbcLinearZeroConstraint)_constraints[i];
 					var iAtt = linearZeroConstraint.Attribute - 1;
 
-					if ((linearZeroConstraint.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAtt][0] < 0.0))
+					if ((linearZeroConstraint.Comparator == CbcConstraintComparator.GreaterThan) && (_drawPartWorths[iAtt][0] < 0.0))
 						_violations[i]++;
-					else if ((linearZeroConstraint.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt][0] > 0.0))
+					else if ((linearZeroConstraint.Comparator == CbcConstraintComparator.LessThan) && (_drawPartWorths[iAtt][0] > 0.0))
 						_violations[i]++;
 					break;
 				case CbcConstraintType.TwoLinears:
@@ -465,9 +465,9 @@ public class StanCbcTieDraws
 					var iAttA = twoLinearsConstraint.Attribute1 - 1;
 					var iAttB = twoLinearsConstraint.Attribute2 - 1;
 
-					if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAttA][0] < _respondentPartWorthSums[iAttB][0]))
+					if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.GreaterThan) && (_drawPartWorths[iAttA][0] < _drawPartWorths[iAttB][0]))
 						_violations[i]++;
-					else if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAttA][0] > _respondentPartWorthSums[iAttB][0]))
+					else if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.LessThan) && (_drawPartWorths[iAttA][0] > _drawPartWorths[iAttB][0]))
 						_violations[i]++;
 					break;
 			}
@@ -511,7 +511,7 @@ public class StanCbcTieDraws
 							break;
 						}
 
-						if (_respondentPartWorthSums[iAtt1][iLevel1] < _respondentPartWorthSums[iAtt1][iLevel2])
+						if (_drawPartWorths[iAtt1][iLevel1] < _drawPartWorths[iAtt1][iLevel2])
 						{
 							if (_attHasInteraction[iAtt1])
 							{
@@ -519,13 +519,13 @@ public class StanCbcTieDraws
 							}
 							else
 							{
-								double dAver = (_respondentPartWorthSums[iAtt1][iLevel1] + _respondentPartWorthSums[iAtt1][iLevel2]) / 2.0;
+								double dAver = (_drawPartWorths[iAtt1][iLevel1] + _drawPartWorths[iAtt1][iLevel2]) / 2.0;
 
 								// Splitting around the mean by Epsilon leaves level1 strictly
 								// above level2, so the same pair does not fail the strict < test
 								// again. Example: 1.0 and 3.0 become 2.0001 and 1.9999.
-								_respondentPartWorthSums[iAtt1][iLevel1] = dAver + Epsilon;
-								_respondentPartWorthSums[iAtt1][iLevel2] = dAver - Epsilon;
+								_drawPartWorths[iAtt1][iLevel1] = dAver + Epsilon;
+								_drawPartWorths[iAtt1][iLevel2] = dAver - Epsilon;
 
 								bChangeMade |= bOneEnforced;
 							}
@@ -544,7 +544,7 @@ public class StanCbcTieDraws
 						}
 
 						if ((linearZeroConstraint.Comparator == CbcConstraintComparator.GreaterThan) &&
-							(_respondentPartWorthSums[iAtt][0] < 0.0))
+							(_drawPartWorths[iAtt][0] < 0.0))
 						{
 							if (_attHasInteraction[iAtt])
 							{
@@ -552,11 +552,11 @@ public class StanCbcTieDraws
 							}
 							else
 							{
-								_respondentPartWorthSums[iAtt][0] = 0.0;
+								_drawPartWorths[iAtt][0] = 0.0;
 								bChangeMade |= bOneEnforced;
 							}
 						}
-						else if ((linearZeroConstraint.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt][0] > 0.0))
+						else if ((linearZeroConstraint.Comparator == CbcConstraintComparator.LessThan) && (_drawPartWorths[iAtt][0] > 0.0))
 						{
 							if (_attHasInteraction[iAtt])
 							{
@@ -564,7 +564,7 @@ public class StanCbcTieDraws
 							}
 							else
 							{
-								_respondentPartWorthSums[iAtt][0] = 0.0;
+								_drawPartWorths[iAtt][0] = 0.0;
 								bChangeMade |= bOneEnforced;
 							}
 						}
@@ -578,19 +578,19 @@ public class StanCbcTieDraws
 						// silently while CountViolations still counts it.
 						if ((_effects[iAtt2a][iAtt2a] < 0) && (_effects[iAtt2b][iAtt2b] < 0))
 						{
-							if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[iAtt2a][0] < _respondentPartWorthSums[iAtt2b][0]))
+							if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.GreaterThan) && (_drawPartWorths[iAtt2a][0] < _drawPartWorths[iAtt2b][0]))
 							{
-								double dAver = (_respondentPartWorthSums[iAtt2a][0] + _respondentPartWorthSums[iAtt2b][0]) / 2.0;
-								_respondentPartWorthSums[iAtt2a][0] = dAver + Epsilon;
-								_respondentPartWorthSums[iAtt2b][0] = dAver - Epsilon;
+								double dAver = (_drawPartWorths[iAtt2a][0] + _drawPartWorths[iAtt2b][0]) / 2.0;
+								_drawPartWorths[iAtt2a][0] = dAver + Epsilon;
+								_drawPartWorths[iAtt2b][0] = dAver - Epsilon;
 
 								bChangeMade |= bOneEnforced;
 							}
-							else if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[iAtt2b][0] < _respondentPartWorthSums[iAtt2a][0]))
+							else if ((twoLinearsConstraint.Comparator == CbcConstraintComparator.LessThan) && (_drawPartWorths[iAtt2b][0] < _drawPartWorths[iAtt2a][0]))
 							{
-								double dAver = (_respondentPartWorthSums[iAtt2a][0] + _respondentPartWorthSums[iAtt2b][0]) / 2.0;
-								_respondentPartWorthSums[iAtt2a][0] = dAver - Epsilon;
-								_respondentPartWorthSums[iAtt2b][0] = dAver + Epsilon;
+								double dAver = (_drawPartWorths[iAtt2a][0] + _drawPartWorths[iAtt2b][0]) / 2.0;
+								_drawPartWorths[iAtt2a][0] = dAver - Epsilon;
+								_drawPartWorths[iAtt2b][0] = dAver + Epsilon;
 
 								bChangeMade |= bOneEnforced;
 							}
@@ -643,8 +643,8 @@ public class StanCbcTieDraws
 							partWorth[iL][iL2] = GetEffect(att, iL, iAtt, iL2);
 							// Main effects are added so the ordering is enforced on total worth
 							// within each column.
-							partWorth[iL][iL2] = partWorth[iL][iL2] + _respondentPartWorthSums[att][iL];
-							partWorth[iL][iL2] = partWorth[iL][iL2] + _respondentPartWorthSums[iAtt][iL2];
+							partWorth[iL][iL2] = partWorth[iL][iL2] + _drawPartWorths[att][iL];
+							partWorth[iL][iL2] = partWorth[iL][iL2] + _drawPartWorths[iAtt][iL2];
 						}
 					}
 
@@ -690,7 +690,7 @@ public class StanCbcTieDraws
 						}
 						// The row mean becomes the new main effect of att. The column mean becomes
 						// iAtt's. The remainder becomes the interaction term.
-						_respondentPartWorthSums[att][iL] = sum / _levelCounts[iAtt];
+						_drawPartWorths[att][iL] = sum / _levelCounts[iAtt];
 					}
 
 					for (int iL2 = 0; iL2 < _levelCounts[iAtt]; iL2++)
@@ -700,7 +700,7 @@ public class StanCbcTieDraws
 						{
 							sum += partWorth[iL][iL2];
 						}
-						_respondentPartWorthSums[iAtt][iL2] = sum / _levelCounts[att];
+						_drawPartWorths[iAtt][iL2] = sum / _levelCounts[att];
 					}
 
 					//
@@ -712,7 +712,7 @@ public class StanCbcTieDraws
 						{
 							// Uses the main effects just recomputed, so the three parts add back
 							// to the adjusted cell.
-							SetEffect(att, iL, iAtt, iL2, partWorth[iL][iL2] - _respondentPartWorthSums[att][iL] - _respondentPartWorthSums[iAtt][iL2]);
+							SetEffect(att, iL, iAtt, iL2, partWorth[iL][iL2] - _drawPartWorths[att][iL] - _drawPartWorths[iAtt][iL2]);
 						}
 					}
 				}
@@ -722,12 +722,12 @@ public class StanCbcTieDraws
 					//  Interaction of factor with a ramp function; enforce the constraint
 					//  between the ramp function and the interacting attribute
 					//
-					if (_respondentPartWorthSums[att][level1] < _respondentPartWorthSums[att][level2])
+					if (_drawPartWorths[att][level1] < _drawPartWorths[att][level2])
 					{
-						double dAver = (_respondentPartWorthSums[att][level1] + _respondentPartWorthSums[att][level2]) / 2.0;
+						double dAver = (_drawPartWorths[att][level1] + _drawPartWorths[att][level2]) / 2.0;
 
-						_respondentPartWorthSums[att][level1] = dAver + 0.0001;
-						_respondentPartWorthSums[att][level2] = dAver - 0.0001;
+						_drawPartWorths[att][level1] = dAver + 0.0001;
+						_drawPartWorths[att][level2] = dAver - 0.0001;
 
 						bOneEnforced |= bDebug;
 					}
@@ -758,7 +758,7 @@ public class StanCbcTieDraws
 						partWorthSum[iL2] = GetEffect(att, 0, jAtt, iL2);
 						// Only the ramp main effect is added; the partner's main effect is left
 						// out of the combined worth.
-						partWorthSum[iL2] = partWorthSum[iL2] + _respondentPartWorthSums[att][0];
+						partWorthSum[iL2] = partWorthSum[iL2] + _drawPartWorths[att][0];
 					}
 
 					//
@@ -804,7 +804,7 @@ public class StanCbcTieDraws
 					dAverage = dAverage / _levelCounts[jAtt];
 					// Deviations from this mean sum to zero across the partner's levels. Example:
 					// clamped 0, 0.5, 1.0 give mean 0.5 and terms -0.5, 0, 0.5.
-					_respondentPartWorthSums[att][0] = dAverage;
+					_drawPartWorths[att][0] = dAverage;
 
 					for (int i = 0; i < _levelCounts[jAtt]; i++)
 					{
@@ -817,15 +817,15 @@ public class StanCbcTieDraws
 					//  Interaction of ramp function with another factor; just enforce the
 					//  constraint by itself
 					//
-					if ((comparator == CbcConstraintComparator.GreaterThan) && (_respondentPartWorthSums[att][0] < 0.0))
+					if ((comparator == CbcConstraintComparator.GreaterThan) && (_drawPartWorths[att][0] < 0.0))
 					{
-						_respondentPartWorthSums[att][0] = 0.0;
+						_drawPartWorths[att][0] = 0.0;
 
 						bOneEnforced |= bDebug;
 					}
-					else if ((comparator == CbcConstraintComparator.LessThan) && (_respondentPartWorthSums[att][0] > 0.0))
+					else if ((comparator == CbcConstraintComparator.LessThan) && (_drawPartWorths[att][0] > 0.0))
 					{
-						_respondentPartWorthSums[att][0] = 0.0;
+						_drawPartWorths[att][0] = 0.0;
 
 						bOneEnforced |= bDebug;
 					}
@@ -907,16 +907,16 @@ public class StanCbcTieDraws
 
 		if (_effects[iAtt1][iAtt1] < 0)
 		{
-			val = _respondentPartWorthSums[_attributeCount][iLoc + iLev2];
+			val = _drawPartWorths[_attributeCount][iLoc + iLev2];
 		}
 		else if (_effects[iAtt2][iAtt2] < 0)
 		{
-			val = _respondentPartWorthSums[_attributeCount][iLoc + iLev1];
+			val = _drawPartWorths[_attributeCount][iLoc + iLev1];
 		}
 		else
 		{
 			// Effects × effects terms are laid out row-major by iAtt1's level.
-			val = _respondentPartWorthSums[_attributeCount][iLoc + (iLev1 * _levelCounts[iAtt2]) + iLev2];
+			val = _drawPartWorths[_attributeCount][iLoc + (iLev1 * _levelCounts[iAtt2]) + iLev2];
 		}
 		return val;
 	}
@@ -986,17 +986,17 @@ public class StanCbcTieDraws
 
 		if (_effects[iAtt1][iAtt1] < 0)
 		{
-			_respondentPartWorthSums[_attributeCount][iLoc + iLev2] = dVal;
+			_drawPartWorths[_attributeCount][iLoc + iLev2] = dVal;
 		}
 		else
 		{
 			if (_effects[iAtt2][iAtt2] < 0)
 			{
-				_respondentPartWorthSums[_attributeCount][iLoc + iLev1] = dVal;
+				_drawPartWorths[_attributeCount][iLoc + iLev1] = dVal;
 			}
 			else
 			{
-				_respondentPartWorthSums[_attributeCount][iLoc + (iLev1 * _levelCounts[iAtt2]) + iLev2] = dVal;
+				_drawPartWorths[_attributeCount][iLoc + (iLev1 * _levelCounts[iAtt2]) + iLev2] = dVal;
 			}
 		}
 	}
@@ -1011,7 +1011,7 @@ public class StanCbcTieDraws
 	private int _totalInteractionTerms;
 	private bool[] _attHasInteraction;
 	private int[] _violations;
-	private double[][] _respondentPartWorthSums;
+	private double[][] _drawPartWorths;
 	#endregion
 
 }
