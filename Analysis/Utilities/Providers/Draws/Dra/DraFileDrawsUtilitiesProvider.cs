@@ -48,19 +48,19 @@ namespace BRASATEC.Analysis.Utilities.Providers.Draws.Dra
                     {
                         int resp = 0;
                         int draw = 0;
-                        double linkFit = 0;
+                        double fit = 0;
                         bool tab = false;
-                        double[] u = null;
+                        double[] utilities = null;
                         using (var writer = new BinaryWriter(new FileStream(_mmfFileName, FileMode.Create, FileAccess.Write)))
                         {
                             int line = 1;
-                            while (reader.ReadNextDraw(ref resp, ref draw, ref linkFit, ref tab, ref u))
+                            while (reader.ReadNextDraw(ref resp, ref draw, ref fit, ref tab, ref utilities))
                             {
                                 try
                                 {
                                     if (_utilityCount == 0)
                                     {
-                                        _utilityCount = u.Length;
+                                        _utilityCount = utilities.Length;
                                         // Each record is the fit value followed by the utilities,
                                         // all 8-byte doubles. For example, 10 utilities give 8 *
                                         // 11 = 88 bytes per record. The length is fixed by the
@@ -80,10 +80,10 @@ namespace BRASATEC.Analysis.Utilities.Providers.Draws.Dra
                                     // repeated respondent and draw pair replaces the earlier
                                     // offset without raising an error.
                                     _offsets[id][draw - 1] = offset;
-                                    writer.Write(linkFit);
-                                    for (int i = 0; i < u.Length; i++)
+                                    writer.Write(fit);
+                                    for (int i = 0; i < utilities.Length; i++)
                                     {
-                                        writer.Write(u[i]);
+                                        writer.Write(utilities[i]);
                                     }
                                     _drawCount++;
                                     line++;
