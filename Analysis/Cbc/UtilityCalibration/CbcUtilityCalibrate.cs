@@ -168,9 +168,9 @@ namespace BRASATEC.Analysis.Cbc.UtilityCalibration {
             _levelCounts[index] = 1;
         }
         int respNum = 0;
-        double converged = 0;
+        double fit = 0;
         double[] adUtilities = null;
-        while (reader.ReadNextRespondent(ref respNum, ref converged, ref adUtilities)) {
+        while (reader.ReadNextRespondent(ref respNum, ref fit, ref adUtilities)) {
           var resp = new RespondentInfo { RespNum = respNum, Utilities = adUtilities };
           // A repeated respondent number keeps only the last record read.
           _respondents[respNum] = resp;
