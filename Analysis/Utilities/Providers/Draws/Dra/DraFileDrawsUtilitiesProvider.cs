@@ -88,7 +88,7 @@ namespace BRASATEC.Analysis.Utilities.Providers.Draws.Dra
                                     _drawCount++;
                                     line++;
                                 }
-                                catch (System.ArgumentException)
+                                catch (ArgumentException)
                                 {
                                     throw new ArgumentException($"On or near line {line}: There is a duplicate respondent number in the utility data.");
                                 }
