@@ -133,20 +133,20 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                 _expandedTasksWritten += buildRespondent.Tasks.Length;
 
                 _writer.Write(buildRespondent.Tasks.Length);
-                for (int x = 0; x < buildRespondent.Tasks.Length; x++)
+                for (int t = 0; t < buildRespondent.Tasks.Length; t++)
                 {
                     // Each task stores its row and column counts, then one row at a time: the X
                     // values as floats, then that row's Y as a double. With 3 rows and 4 columns
                     // that is 8 + 3 × (16 + 8) = 80 bytes.
-                    _writer.Write(buildRespondent.Tasks[x].X.RowCount());
-                    _writer.Write(buildRespondent.Tasks[x].X.ColumnCount());
+                    _writer.Write(buildRespondent.Tasks[t].X.RowCount());
+                    _writer.Write(buildRespondent.Tasks[t].X.ColumnCount());
 
-                    for (int y = 0; y < buildRespondent.Tasks[x].X.RowCount(); y++)
+                    for (int r = 0; r < buildRespondent.Tasks[t].X.RowCount(); r++)
                     {
-                        for (int z = 0; z < buildRespondent.Tasks[x].X.ColumnCount(); z++)
-                            _writer.Write(Convert.ToSingle(buildRespondent.Tasks[x].X[y][z]));
+                        for (int c = 0; c < buildRespondent.Tasks[t].X.ColumnCount(); c++)
+                            _writer.Write(Convert.ToSingle(buildRespondent.Tasks[t].X[r][c]));
 
-                        _writer.Write(buildRespondent.Tasks[x].Y[y]);
+                        _writer.Write(buildRespondent.Tasks[t].Y[r]);
                     }
                 }
 
@@ -360,9 +360,9 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
         /// Tags have no length prefix. Every tag here has 8 characters, so each takes exactly 8
         /// bytes.
         /// </summary>
-        private void WriteSectionHeader(string text)
+        private void WriteSectionHeader(string tag)
         {
-            var bytes = Encoding.ASCII.GetBytes(text);
+            var bytes = Encoding.ASCII.GetBytes(tag);
             _writer.Write(bytes);
         }
 
@@ -394,7 +394,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 
             // This int is a placeholder for the section length and is patched at the end of this
             // method.
-            var projDataOffset = _writer.BaseStream.Position;
+            var dataLengthOffset = _writer.BaseStream.Position;
             _writer.Write((int)0);
             _writer.Write(Convert.ToInt16(_attributeModel.Count));
 
@@ -497,7 +497,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
             _writer.Seek(12, SeekOrigin.Begin);
             _writer.Write(secStartOffset);
 
-            _writer.Seek(Convert.ToInt32(projDataOffset), SeekOrigin.Begin);
+            _writer.Seek(Convert.ToInt32(dataLengthOffset), SeekOrigin.Begin);
             _writer.Write(dataLength);
 
             _writer.Seek(0, SeekOrigin.End);
