@@ -272,7 +272,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                 var avgTasksPerResp = 0.0;
 
                 if (_respondentCount > 0)
-                    avgTasksPerResp = Convert.ToDouble(_expandedTasksWritten) / Convert.ToDouble(_respondentCount);
+                    avgTasksPerResp = Convert.ToDouble(_expandedTasksWritten) / _respondentCount;
 
                 report.AppendLine();
                 report.AppendFormat("There are {0} expanded tasks in total, or an average of {1:F1} tasks per respondent.\n\nThe build file '{2}' was built successfully.\n", _expandedTasksWritten, avgTasksPerResp, _fileName);
@@ -311,7 +311,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                 var avgTasksPerResp = 0.0;
 
                 if (_respondentCount > 0)
-                    avgTasksPerResp = Convert.ToDouble(_expandedTasksWritten) / Convert.ToDouble(_respondentCount);
+                    avgTasksPerResp = Convert.ToDouble(_expandedTasksWritten) / _respondentCount;
 
                 reportGrid.Write(string.Format("There are {0} expanded tasks in total, or an average of {1:F1} tasks per respondent.", _expandedTasksWritten, avgTasksPerResp));
                 reportGrid.LineFeed();
@@ -362,8 +362,7 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
         /// </summary>
         private void WriteSectionHeader(string tag)
         {
-            var bytes = Encoding.ASCII.GetBytes(tag);
-            _writer.Write(bytes);
+            _writer.Write(Encoding.ASCII.GetBytes(tag));
         }
 
         /// <summary>
