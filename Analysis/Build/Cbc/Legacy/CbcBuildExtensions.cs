@@ -177,17 +177,17 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                             }
                         case AttributeCodingMethod.CategoricalCoding:
                             {
-                                var x = BRASATEC.Data.VariableCoding.Core.VariableCoderFactory.That.Create(BRASATEC.Data.Abstractions.VariableType.Continuous, varcoding, model[a].GetLevelValues(), Double.Epsilon);
+                                var coder = BRASATEC.Data.VariableCoding.Core.VariableCoderFactory.That.Create(BRASATEC.Data.Abstractions.VariableType.Continuous, varcoding, model[a].GetLevelValues(), Double.Epsilon);
                                 // Level 0 means the attribute is absent from the concept. It gets
                                 // all-zero codes of the usual width so that the later columns stay
                                 // aligned.
                                 if (conceptList[a] == 0)
                                 {
-                                    codes.AddRange(new double[x.CodedParameterCount]);
+                                    codes.AddRange(new double[coder.CodedParameterCount]);
                                 }
                                 else
                                 {
-                                    codes.AddRange(x.CodeValue(conceptList[a]));
+                                    codes.AddRange(coder.CodeValue(conceptList[a]));
                                 }
                                 break;
                             }
@@ -200,16 +200,16 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                                 // Levels are 1-based in the data, and level 0 codes as 0.
                                 // Convert.ToInt32 rounds to the nearest whole number, so a value
                                 // of 2.0 selects level index 1.
-                                int i = Convert.ToInt32(conceptList[a]);
-                                codes.Add(i > 0 ? model[a].GetLevelValue(i - 1, true) : 0);
+                                int level = Convert.ToInt32(conceptList[a]);
+                                codes.Add(level > 0 ? model[a].GetLevelValue(level - 1, true) : 0);
                                 break;
                             }
                         case AttributeCodingMethod.StepFunction:
                             {
-                                int i = Convert.ToInt32(conceptList[a]);
+                                int level = Convert.ToInt32(conceptList[a]);
                                 // Uses the natural log of the level's value, so level values must
                                 // be positive; for example, a value of 100 codes as about 4.605.
-                                codes.Add(i > 0 ? Math.Log(model[a][i - 1].Value) : 0);
+                                codes.Add(level > 0 ? Math.Log(model[a][level - 1].Value) : 0);
                                 break;
                             }
                         case AttributeCodingMethod.PriceSensitivity:
@@ -234,15 +234,15 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                         {
                             case AttributeCodingMethod.CategoricalCoding:
                                 {
-                                    var x = BRASATEC.Data.VariableCoding.Core.VariableCoderFactory.That.Create(BRASATEC.Data.Abstractions.VariableType.Continuous, varcoding, model[interaction.Attribute1].GetLevelValues(), Double.Epsilon);
+                                    var coder = BRASATEC.Data.VariableCoding.Core.VariableCoderFactory.That.Create(BRASATEC.Data.Abstractions.VariableType.Continuous, varcoding, model[interaction.Attribute1].GetLevelValues(), Double.Epsilon);
 
                                     if (conceptList[interaction.Attribute1] == 0)
                                     {
-                                        a1codes = new double[x.CodedParameterCount];
+                                        a1codes = new double[coder.CodedParameterCount];
                                     }
                                     else
                                     {
-                                        a1codes = x.CodeValue(conceptList[interaction.Attribute1]).ToArray();
+                                        a1codes = coder.CodeValue(conceptList[interaction.Attribute1]).ToArray();
                                     }
 
                                     break;
@@ -254,14 +254,14 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                                 }
                             case AttributeCodingMethod.LinearFunction:
                                 {
-                                    int xx = Convert.ToInt32(conceptList[interaction.Attribute1]);
-                                    a1codes = new double[] { xx > 0 ? model[interaction.Attribute1].GetLevelValue(xx - 1, true) : 0 };
+                                    int level = Convert.ToInt32(conceptList[interaction.Attribute1]);
+                                    a1codes = new double[] { level > 0 ? model[interaction.Attribute1].GetLevelValue(level - 1, true) : 0 };
                                     break;
                                 }
                             case AttributeCodingMethod.StepFunction:
                                 {
-                                    int xx = Convert.ToInt32(conceptList[interaction.Attribute1]);
-                                    a1codes = new double[] { xx > 0 ? Math.Log(model[interaction.Attribute1][xx - 1].Value) : 0 };
+                                    int level = Convert.ToInt32(conceptList[interaction.Attribute1]);
+                                    a1codes = new double[] { level > 0 ? Math.Log(model[interaction.Attribute1][level - 1].Value) : 0 };
                                     break;
                                 }
                             case AttributeCodingMethod.PriceSensitivity:
@@ -277,15 +277,15 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                         {
                             case AttributeCodingMethod.CategoricalCoding:
                                 {
-                                    var x = BRASATEC.Data.VariableCoding.Core.VariableCoderFactory.That.Create(BRASATEC.Data.Abstractions.VariableType.Continuous, varcoding, model[interaction.Attribute2].GetLevelValues(), Double.Epsilon);
+                                    var coder = BRASATEC.Data.VariableCoding.Core.VariableCoderFactory.That.Create(BRASATEC.Data.Abstractions.VariableType.Continuous, varcoding, model[interaction.Attribute2].GetLevelValues(), Double.Epsilon);
 
                                     if (conceptList[interaction.Attribute2] == 0)
                                     {
-                                        a2codes = new double[x.CodedParameterCount];
+                                        a2codes = new double[coder.CodedParameterCount];
                                     }
                                     else
                                     {
-                                        a2codes = x.CodeValue(conceptList[interaction.Attribute2]).ToArray();
+                                        a2codes = coder.CodeValue(conceptList[interaction.Attribute2]).ToArray();
                                     }
 
                                     break;
@@ -297,14 +297,14 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                                 }
                             case AttributeCodingMethod.LinearFunction:
                                 {
-                                    int xx = Convert.ToInt32(conceptList[interaction.Attribute2]);
-                                    a2codes = new double[] { xx > 0 ? model[interaction.Attribute2].GetLevelValue(xx - 1, true) : 0 };
+                                    int level = Convert.ToInt32(conceptList[interaction.Attribute2]);
+                                    a2codes = new double[] { level > 0 ? model[interaction.Attribute2].GetLevelValue(level - 1, true) : 0 };
                                     break;
                                 }
                             case AttributeCodingMethod.StepFunction:
                                 {
-                                    int xx = Convert.ToInt32(conceptList[interaction.Attribute2]);
-                                    a2codes = new double[] { xx > 0 ? Math.Log(model[interaction.Attribute2][xx - 1].Value) : 0 };
+                                    int level = Convert.ToInt32(conceptList[interaction.Attribute2]);
+                                    a2codes = new double[] { level > 0 ? Math.Log(model[interaction.Attribute2][level - 1].Value) : 0 };
                                     break;
                                 }
                             case AttributeCodingMethod.PriceSensitivity:
@@ -369,29 +369,29 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
             int noneIndex = none == CbcChoiceTaskNoneOption.ConceptNone ? task.NoneConceptIndex : -1;
             List<double[]> tXs = new List<double[]>();
             List<double> tYs = new List<double>();
-            for (int a = 0; a < task.NumConcepts; a++)
+            for (int iConcept = 0; iConcept < task.NumConcepts; iConcept++)
             {
-                if (noneIndex != a)
+                if (noneIndex != iConcept)
                 {
-                    tXs.Add(CodeConcept(task[a], model, varcoding, none).ToArray());
+                    tXs.Add(CodeConcept(task[iConcept], model, varcoding, none).ToArray());
                     // For example, responses {2,1,0,1} give shares 0.5, 0.25, 0 and 0.25.
-                    tYs.Add(task.Responses[a] / task.Responses.Sum());
+                    tYs.Add(task.Responses[iConcept] / task.Responses.Sum());
                 }
             }
             if (noneIndex > -1)
             {
                 // The none row is all zeros except the last column, which is set to 1.
-                double[] tX1 = new double[model.GetCodedParameterCount(varcoding)];
-                tX1[tX1.Length - 1] = 1;
-                tXs.Add(tX1);
+                double[] noneRow = new double[model.GetCodedParameterCount(varcoding)];
+                noneRow[noneRow.Length - 1] = 1;
+                tXs.Add(noneRow);
                 tYs.Add(task.Responses[noneIndex] / task.Responses.Sum());
             }
             // Under dual response, a none alternative is added with a Y of 0.
             if (none == CbcChoiceTaskNoneOption.IncludeFeatureAndDualResponse)
             {
-                double[] tX1 = new double[model.GetCodedParameterCount(varcoding)];
-                tX1[tX1.Length - 1] = 1;
-                tXs.Add(tX1);
+                double[] noneRow = new double[model.GetCodedParameterCount(varcoding)];
+                noneRow[noneRow.Length - 1] = 1;
+                tXs.Add(noneRow);
                 tYs.Add(0);
             }
 
@@ -416,19 +416,19 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
             int numConcepts = task.NumConcepts;
             int noneIndex = none == CbcChoiceTaskNoneOption.ConceptNone ? task.NoneConceptIndex : -1;
             List<double[]> tXs = new List<double[]>();
-            for (int t = 0; t < task.NumConcepts; t++)
+            for (int iConcept = 0; iConcept < task.NumConcepts; iConcept++)
             {
-                if (noneIndex != t)
+                if (noneIndex != iConcept)
                 {
-                    tXs.Add(CodeConcept(task[t], model, varcoding, none).ToArray());
+                    tXs.Add(CodeConcept(task[iConcept], model, varcoding, none).ToArray());
                 }
             }
 
             if (noneIndex > -1 || none == CbcChoiceTaskNoneOption.IncludeFeatureAndDualResponse)
             {
-                double[] tX1 = new double[model.GetCodedParameterCount(varcoding)];
-                tX1[tX1.Length - 1] = 1;
-                tXs.Add(tX1);
+                double[] noneRow = new double[model.GetCodedParameterCount(varcoding)];
+                noneRow[noneRow.Length - 1] = 1;
+                tXs.Add(noneRow);
             }
 
             int best = task.Responses.IndexOf(y => y == 1);
@@ -491,19 +491,19 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
             }
 
             List<CbcBuildRespondent.Task> list = new List<CbcBuildRespondent.Task>();
-            int num = task.NumConcepts;
-            // A none concept is taken to be last, so only the first num concepts are coded.
+            int conceptCount = task.NumConcepts;
+            // A none concept is taken to be last, so only the first conceptCount concepts are coded.
             if (task.HasNoneConcept)
-                num--;
+                conceptCount--;
 
             List<double[]> tbXs = new List<double[]>();
             List<double> tbYs = new List<double>();
             if (task.Responses.Sum() != 0)
             {
-                for (int t = 0; t < num; t++)
+                for (int iConcept = 0; iConcept < conceptCount; iConcept++)
                 {
-                    tbXs.Add(CodeConcept(task[t], model, varcoding, none).ToArray());
-                    tbYs.Add(task.Responses[t]);
+                    tbXs.Add(CodeConcept(task[iConcept], model, varcoding, none).ToArray());
+                    tbYs.Add(task.Responses[iConcept]);
                 }
 
                 var build2 = new CbcBuildRespondent.Task() { X = tbXs.Count.AllocateMatrix<double>(tbXs[0].Count()) };
@@ -519,9 +519,9 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 
             tbXs.Clear();
             tbYs.Clear();
-            for (int t = 0; t < num; t++)
+            for (int iConcept = 0; iConcept < conceptCount; iConcept++)
             {
-                tbXs.Add(CodeConcept(task[t], model, varcoding, none).ToArray());
+                tbXs.Add(CodeConcept(task[iConcept], model, varcoding, none).ToArray());
                 tbYs.Add(0);
             }
             var build = new CbcBuildRespondent.Task() { X = (tbXs.Count + 1).AllocateMatrix<double>(tbXs[0].Count()) };
@@ -553,11 +553,11 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
             int noneIndex = none == CbcChoiceTaskNoneOption.ConceptNone ? task.NoneConceptIndex : -1;
 
             List<double[]> tXs = new List<double[]>();
-            for (int t = 0; t < task.NumConcepts; t++)
+            for (int iConcept = 0; iConcept < task.NumConcepts; iConcept++)
             {
-                if (noneIndex != t)
+                if (noneIndex != iConcept)
                 {
-                    tXs.Add(CodeConcept(task[t], model, varcoding, none).ToArray());
+                    tXs.Add(CodeConcept(task[iConcept], model, varcoding, none).ToArray());
                 }
             }
 
@@ -588,9 +588,9 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
                 list.Add(build);
             }
 
-            double[] tXs2 = new double[model.GetCodedParameterCount(varcoding)];
-            tXs2[tXs2.Length - 1] = 1;
-            tXs.Add(tXs2);
+            double[] noneRow = new double[model.GetCodedParameterCount(varcoding)];
+            noneRow[noneRow.Length - 1] = 1;
+            tXs.Add(noneRow);
 
             var build2 = new CbcBuildRespondent.Task() { X = tXs.Count.AllocateMatrix<double>(tXs[0].Count()) };
             for (int r = 0; r < tXs.Count; r++)
@@ -620,16 +620,16 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
 
             if (task.HasResponseExcludingNone)
             {
-                var num = task.NumConcepts;
+                var conceptCount = task.NumConcepts;
                 if (task.HasNoneConcept)
-                    num--;
+                    conceptCount--;
 
                 List<double[]> tXs = new List<double[]>();
                 List<double> tYs = new List<double>();
-                for (int t = 0; t < num; t++)
+                for (int iConcept = 0; iConcept < conceptCount; iConcept++)
                 {
-                    tXs.Add(CodeConcept(task[t], model, varcoding, none).ToArray());
-                    tYs.Add(task.Responses[t]);
+                    tXs.Add(CodeConcept(task[iConcept], model, varcoding, none).ToArray());
+                    tYs.Add(task.Responses[iConcept]);
                 }
 
                 var build = new CbcBuildRespondent.Task() { X = tXs.Count.AllocateMatrix<double>(tXs[0].Count()) };
@@ -659,11 +659,11 @@ namespace BRASATEC.Analysis.Build.Cbc.Legacy
             int noneIndex = none == CbcChoiceTaskNoneOption.ConceptNone ? task.NoneConceptIndex : -1;
 
             List<double[]> tXs = new List<double[]>();
-            for (int t = 0; t < task.NumConcepts; t++)
+            for (int iConcept = 0; iConcept < task.NumConcepts; iConcept++)
             {
-                if (noneIndex != t)
+                if (noneIndex != iConcept)
                 {
-                    tXs.Add(CodeConcept(task[t], model, varcoding, none).ToArray());
+                    tXs.Add(CodeConcept(task[iConcept], model, varcoding, none).ToArray());
                 }
             }
 
